@@ -1,0 +1,416 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using IV_Play.Interfaces;
+using IV_Play.Classes;
+
+namespace IV_Play
+{
+    public partial class GameList : UserControl
+    {
+        /// <summary>
+        /// Runs every check in a fixed order on the caller's context and returns true only when no
+        /// test failed. Each test leaves the list, filter and settings in the state the next one
+        /// starts from, so reordering tests changes what they see. progress receives the whole
+        /// accumulated report after each test, not just the latest line.
+        /// </summary>
+        public async Task<bool> RunBVT(IProgress<string>? progress = null)
+        {
+            var vk = this;
+            var results = new StringBuilder();
+            int totalTests = 0;
+            int failedTests = 0;
+            int lastTestResultCount = -1;
+
+            // Wraps one test: counts it, times it, turns any exception into a failure and appends
+            // a PASS or FAIL line. Tests never throw out of here, so one failure cannot stop the
+            // rest of the run.
+            async Task RunTest(string testName, Func<Task<bool>> testFunc)
+            {
+                totalTests++;
+                bool passed = false;
+                // Reset before each test so a hit count is shown only for a test that set it
+                // during this run, which only TestFilter does; a stale value would attach the
+                // previous filter's hits to an unrelated test.
+                lastTestResultCount = -1;
+                Logger.WriteToLog($"[BVT] Running test: {testName}");
+
+                var testStopwatch = Stopwatch.StartNew();
+                try
+                {
+                    passed = await testFunc();
+                }
+                catch (Exception ex)
+                {
+                    Logger.WriteToLog($"[BVT] ERROR in test '{testName}': {ex.Message}");
+
+                    // Log the failing filter query from the test name
+                    if (testName.StartsWith("Filter Example:"))
+                    {
+                        // Strips the fixed "Filter Example: " prefix, including its trailing
+                        // space, to recover the query. This depends on the label keeping exactly
+                        // that prefix and space.
+                        var failedQuery = testName.Substring("Filter Example: ".Length);
+                        Logger.WriteToLog($"[BVT] Failing filter query was likely: {failedQuery}");
+                    }
+                    passed = false;
+                }
+                testStopwatch.Stop();
+                long duration = testStopwatch.ElapsedMilliseconds;
+
+                // Pads to four digits so result lines stay aligned, e.g. 7 ms becomes "(   7ms)"
+                // and 1500 ms "(1500ms)"; five or more digits simply widen the field.
+                string durationString = $"({duration,4}ms)"; // Use fixed-width padding
+                string hitCountString = lastTestResultCount >= 0 ? $" ({lastTestResultCount} hits)" : "";
+
+                if (passed)
+                {
+                    results.AppendLine($"[PASS] {durationString} {testName}{hitCountString}");
+                    Logger.WriteToLog($"[BVT] Result: PASS {durationString}{hitCountString}");
+                }
+                else
+                {
+                    results.AppendLine($"[FAIL] {durationString} {testName}{hitCountString}");
+                    Logger.WriteToLog($"[BVT] Result: FAIL {durationString}{hitCountString}");
+                    failedTests++;
+                }
+                // Sends the full report so far, so a listener can replace its display each time
+                // rather than append to it.
+                progress?.Report(results.ToString());
+
+                // Add a small delay to make UI changes visible
+                await Task.Delay(250);
+            }
+
+
+
+            // Helper function to test filtering
+            // ------------------------------------------------------------------
+            async Task<bool> TestFilter(string query)
+            {
+                // Passes only when the window title contains "Filtered" and at least one game is
+                // in view. A valid query that matches nothing therefore fails; parse errors and
+                // other exceptions are logged and also return false.
+                try
+                {
+                    // Ensure the filter text box contains the exact query
+                    vk.Filter = query;
+
+                    // Give the filter time to apply.
+                    await Task.Delay(1500); // arbitrary 1.5 s
+
+                    // Does the window title show the filtered state?
+                    bool hasCorrectControlText = Program.MainForm.Text.Contains("Filtered");
+                    // Read after the wait so the count reflects the applied filter. RunTest prints
+                    // it even when the test fails.
+                    lastTestResultCount = vk.TotalGamesInView; // Capture result count
+                    bool actualHasResults = vk.TotalGamesInView > 0;
+                    if (!actualHasResults) { Logger.WriteToLog($"[BVT] Filter '{query}' returned ZERO results."); }
+                    return hasCorrectControlText && actualHasResults;
+                }
+                catch (FilterParseException fpEx)
+                {
+                    Logger.WriteToLog($"[BVT] FilterParseException during filter test for query '{query}': {fpEx.Message} (Token: '{fpEx.FailedToken}')");
+                    return false;
+                }
+                catch (Exception ex)
+                {
+                    Logger.WriteToLog($"[BVT] General Exception during filter test for query '{query}': {ex.Message}");
+                    return false;
+                }
+            }
+
+
+
+            // ============================ 1. Gamelist Cycle ============================
+
+            // Backup the main gamelist setting to restore it after the test.
+            string originalGamelist = SettingsManager.custom_gamelist;
+            // Collect the gamelist filter names to cycle through.
+            var allLists = new List<string>();
+            // The order of the filter option keys decides the cycle order, and the reverse test
+            // walks the same list backwards.
+            allLists.AddRange(GamelistFilter.FilterOptions.Keys);
+
+            // Only checks that switching to every list completes without an exception; the game
+            // count is shown in a toast but never checked.
+            async Task<bool> Test_GamelistCycle()
+            {
+                foreach (var gameListName in allLists)
+                {
+                    // "Full" maps to an empty setting, so that name must match the key in
+                    // FilterOptions exactly.
+                    SettingsManager.custom_gamelist = gameListName == "Full" ? "" : gameListName;
+
+                    await vk.FilterGamesAsync();
+
+                    vk.ShowToast($"Gamelist: {gameListName} ({vk.TotalGamesInView})");
+                    await Task.Delay(200);
+                }
+
+                return true; // If the loop completes without error
+            }
+
+            async Task<bool> Test_GamelistCycleReverse()
+            {
+                foreach (var gameListName in allLists.AsEnumerable().Reverse())
+                {
+                    SettingsManager.custom_gamelist = gameListName == "Full" ? "" : gameListName;
+
+                    await vk.FilterGamesAsync();
+
+                    vk.ShowToast($"Gamelist: {gameListName} ({vk.TotalGamesInView})");
+                    await Task.Delay(200);
+                }
+
+                return true; // If the loop completes without error
+            }
+
+            await RunTest("Gamelist Cycle", Test_GamelistCycle);
+            await RunTest("Gamelist Cycle (Reverse)", Test_GamelistCycleReverse);
+            // Restored only after both cycle tests, so the reverse test starts from the last list
+            // left selected by the forward one.
+            SettingsManager.custom_gamelist = originalGamelist;
+            await vk.FilterGamesAsync(); // Re-filter with original to restore state
+
+
+
+            // ============================ 2. Non-working overlay ============================
+            async Task<bool> Test_NonWorkingSnap()
+            {
+                string originalFilter = vk.Filter;
+                vk.Filter = "nonworking machines";
+                await vk.FilterGamesAsync();
+
+                // With no non-working machines the snap cannot be checked, so that case passes
+                // rather than fails.
+                if (vk.Count > 0)
+                {
+                    vk.SelectAndCenterGame(vk.GetNodeAtRow(0));
+                    await Task.Delay(500);
+
+                    // Reads the private flag by reflection. If the field is renamed, snapField
+                    // becomes null, the next line throws, and RunTest records a failure.
+                    var snapField = typeof(GameList).GetField("_isDisplayingNonWorkingSnap", BindingFlags.Instance | BindingFlags.NonPublic);
+                    bool isDisplayingSnap = (bool)snapField.GetValue(vk);
+
+                    // The filter is restored before returning so later tests start from the user's
+                    // own filter.
+                    vk.Filter = originalFilter;
+                    await vk.FilterGamesAsync();
+                    return isDisplayingSnap;
+                }
+
+                // Nothing to check when there are no non-working machines.
+                vk.Filter = originalFilter;
+                await vk.FilterGamesAsync();
+                return true;
+            }
+
+            await RunTest("Non-working machine shows non-working snap", Test_NonWorkingSnap);
+
+
+
+            // ============================ X. Auto‑theme on pure‑white background ============================
+            async Task<bool> Test_PureBlackBackgroundTheme()
+            {
+                // The override mode and the "Default" theme are set first; the test passes only if
+                // feeding a white image leaves the theme at "Default" in this mode.
+                SettingsManager.auto_theme_on_brightness = true;
+                SettingsManager.BrightnessOverrideMode = ThemeOverrideMode.SuppressedByCycle;
+                SettingsManager.gamelist_theme = "Default";
+
+                // Create a pure‑white Image and feed it through the helper.
+                using (var blank = new Bitmap(100, 100))
+                using (var g = Graphics.FromImage(blank))
+                {
+                    g.Clear(Color.White);
+                    vk.AdaptColorSchemeToBackground(blank, false);
+                }
+
+                vk.InvalidateView();
+                await Task.Delay(500);
+                bool resetToDefault = SettingsManager.gamelist_theme == "Default";
+
+                return resetToDefault;
+            }
+
+            // ============================ X+1. Auto‑theme with override disabled ============================
+            var originalBgImage = ((Control)vk).BackgroundImage;
+
+            async Task<bool> Test_NonBlackBackgroundTheme()
+            {
+                SettingsManager.auto_theme_on_brightness = true;
+                // With no override, a white image passed with the second argument true is expected
+                // to switch the theme to "Black".
+                SettingsManager.BrightnessOverrideMode = ThemeOverrideMode.None;
+
+                // Create a pure‑white Image and feed it through the helper.
+                using (var blank = new Bitmap(100, 100))
+                using (var g = Graphics.FromImage(blank))
+                {
+                    g.Clear(Color.White);
+                    vk.AdaptColorSchemeToBackground(blank, true);
+                }
+
+                vk.InvalidateView();
+                await Task.Delay(500);
+                bool resetToDefault = SettingsManager.gamelist_theme == "Black";
+
+                // Re-adapts to the real background to undo the theme change. This runs only when
+                // no exception was thrown earlier in the test.
+                vk.AdaptColorSchemeToBackground(originalBgImage, true);
+
+                return resetToDefault;
+            }
+            await RunTest("Tall background has black bars theme", Test_PureBlackBackgroundTheme);
+            await RunTest("Non-Black background has Black bars theme", Test_NonBlackBackgroundTheme);
+
+
+
+            // ============================ SETTINGS DIALOG TEST ============================
+
+            var originalSettingsBVT = (
+                SettingsManager.GameListManufacturer,
+                SettingsManager.GameListYear,
+                SettingsManager.non_working_overlay,
+                SettingsManager.hide_nonworking,
+                SettingsManager.hide_clones,
+                SettingsManager.allow_grouping,
+                SettingsManager.GameListName,
+                SettingsManager.GridViewMode,
+                SettingsManager.art_scaling_nearest,
+                SettingsManager.scanlines_enabled
+            );
+
+            // Passes only if every one of the ten saved settings differs after one toggle pass. A
+            // single setting the dialog does not toggle fails the whole test.
+            await RunTest("Toggle all boolean settings via ConfigForm", async () =>
+            {
+                using (var form = new ConfigForm(null, vk, ((Control)vk).BackgroundImage, null))
+                {
+                    form.Show(Program.MainForm); // Test the GUI code page.
+                    await Task.Delay(500);
+                    form.BVT_ToggleAllBooleanCheckBoxes();
+                    await Task.Delay(500);
+                    form.BVT_ClickOK();
+                    await Task.Delay(500);
+                }
+
+                await Task.Delay(100); // Give settings a moment to be applied
+
+                // The two string and mode settings are included as well, so the dialog's toggle
+                // must change them too.
+                bool allChanged =
+                    SettingsManager.GameListManufacturer != originalSettingsBVT.Item1 &&
+                    SettingsManager.GameListYear != originalSettingsBVT.Item2 &&
+                    SettingsManager.non_working_overlay != originalSettingsBVT.Item3 &&
+                    SettingsManager.hide_nonworking != originalSettingsBVT.Item4 &&
+                    SettingsManager.hide_clones != originalSettingsBVT.Item5 &&
+                    SettingsManager.allow_grouping != originalSettingsBVT.Item6 &&
+                    SettingsManager.GameListName != originalSettingsBVT.Item7 &&
+                    SettingsManager.GridViewMode != originalSettingsBVT.Item8 &&
+                    SettingsManager.art_scaling_nearest != originalSettingsBVT.Item9 &&
+                    SettingsManager.scanlines_enabled != originalSettingsBVT.Item10;
+
+                return allChanged;
+            });
+
+            // A second toggle should return every setting to the values saved before the first
+            // dialog test. If the first test did not flip them all, this one fails too. There is
+            // no other restore of these settings.
+            await RunTest("Toggle all boolean settings back via ConfigForm", async () =>
+            {
+                using (var form = new ConfigForm(null, vk, ((Control)vk).BackgroundImage, null))
+                {
+                    form.Show(Program.MainForm); // Test the GUI code page.
+                    await Task.Delay(500);
+                    form.BVT_ToggleAllBooleanCheckBoxes();
+                    await Task.Delay(500);
+                    form.BVT_ClickOK();
+                    await Task.Delay(500);
+                }
+
+                await Task.Delay(100); // Give settings a moment to be applied
+
+                bool allChangedAgain =
+                    SettingsManager.GameListManufacturer == originalSettingsBVT.Item1 &&
+                    SettingsManager.GameListYear == originalSettingsBVT.Item2 &&
+                    SettingsManager.non_working_overlay == originalSettingsBVT.Item3 &&
+                    SettingsManager.hide_nonworking == originalSettingsBVT.Item4 &&
+                    SettingsManager.hide_clones == originalSettingsBVT.Item5 &&
+                    SettingsManager.allow_grouping == originalSettingsBVT.Item6 &&
+                    SettingsManager.GameListName == originalSettingsBVT.Item7 &&
+                    SettingsManager.GridViewMode == originalSettingsBVT.Item8 &&
+                    SettingsManager.art_scaling_nearest == originalSettingsBVT.Item9 &&
+                    SettingsManager.scanlines_enabled == originalSettingsBVT.Item10;
+
+                return allChangedAgain;
+            });
+
+
+
+            // ============================ FILTERING BASIC TEST ============================
+
+            await RunTest("Filter Example: \"Year >= \\\"1995\\\" noclones\"", () => TestFilter("Year >= \"1995\" noclones"));
+            await RunTest("Filter Example: \"manufacturer:Capcom working\"", () => TestFilter("manufacturer:Capcom working"));
+            await RunTest("Filter Example: \"special_filter:screens_2\"", () => TestFilter("special_filter:screens_2"));
+            // The label leaves out the "pacman" term that the query itself uses.
+            await RunTest("Filter Example: \"special_filter:override_all\"", () => TestFilter("pacman special_filter:override_all"));
+
+
+
+            await RunTest("Search Game: \"Sheriff\"", async () =>
+            {
+                // Feeds characters one at a time with short pauses, as if typed, so incremental
+                // search can act between keystrokes; the longer final pause lets the selection
+                // settle.
+                vk._search.Search('s');
+                await Task.Delay(50);
+                vk._search.Search('h');
+                await Task.Delay(50);
+                vk._search.Search('e');
+                await Task.Delay(50);
+                vk._search.Search('r');
+                await Task.Delay(50);
+                vk._search.Search('i');
+                await Task.Delay(50);
+                vk._search.Search('f');
+                await Task.Delay(50);
+                vk._search.Search('f');
+                await Task.Delay(800);
+                // Compares the selected game's name case-sensitively with the lowercase "sheriff".
+                bool passed10 = vk.SelectedGame?.Name == "sheriff";
+                return passed10;
+            });
+
+
+
+            // ============================ CLEANUP AND RESULTS ============================
+
+            // Clear the search
+            vk._search.Search('c');
+            await Task.Delay(100);
+
+            // Final report
+            progress?.Report(results.ToString());
+            await Task.Delay(100);
+
+            // Lines use \r\n so the summary shows correctly in Windows text controls.
+            var summary = $"\r\n--- BVT {(failedTests == 0 ? "PASSED" : "FAILED")} ---\r\n" +
+                          $"Total Tests: {totalTests}\r\n" +
+                          $"Total Failed Tests: {failedTests}\r\n";
+            results.AppendLine(summary);
+            progress?.Report(results.ToString());
+            await Task.Delay(100);
+
+            return failedTests == 0;
+        }
+    }
+}
