@@ -1,5 +1,4 @@
 using IV_Play.Classes;
-using IV_Play.Data.Managers;
 using IV_Play.Data.Models;
 using IV_Play.Properties;
 using System;

@@ -10,7 +10,6 @@ using System.Windows.Forms;
 using IV_Play.Classes;
 using IV_Play.Data;
 using IV_Play.Data.Models;
-using IV_Play.Utility;
 
 namespace IV_Play
 {
@@ -348,7 +347,7 @@ namespace IV_Play
                     restoreKey = BuildRestoreKey(fakeParent);
                 }
 
-                await FilterGamesAsync(restoreKey, showSoftlists: false);
+                await FilterGamesAsync(restoreKey, false);
                 return;
             }
 
@@ -385,7 +384,7 @@ namespace IV_Play
             if (!string.IsNullOrEmpty(_filter))
             {
                 _filter = "";
-                await FilterGamesAsync(null, showSoftlists: false);
+                await FilterGamesAsync(null, false);
             }
         }
         public void SelectAndCenterGame(Game game)

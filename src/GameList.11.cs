@@ -1,6 +1,5 @@
 using System.Reflection;
 using Direct2D = Vortice.Direct2D1;
-using DirectX = Vortice.DirectX;
 using Drawing = System.Drawing;
 using DXGI = Vortice.DXGI;
 using Forms = System.Windows.Forms;
@@ -50,17 +49,17 @@ namespace IV_Play
             Logger.WriteToLog("[BVT] Starting Character Jump Test...");
 
             // An empty list fails here, because GetNodeAtRow(0) has no row to select.
-            if (this.GameEntries.Count == 0) return false;
+            if (this.Count == 0) return false;
             
             int initialIndex = 0;
             this.SelectAndCenterGame(this.GetNodeAtRow(initialIndex));
             await Task.Delay(50);
 
-            HandleCharacterJump('M');
+            _search.Search('M');
             await Task.Delay(50);
             
             // Expect to land on a game starting with 'M'
-            GameEntry curr = GameEntries[SelectedRow];
+            var curr = GetNodeAtRow(SelectedRow);
             // The game that is selected after jumping to 'M' must have a name starting with M,
             // compared case-insensitively.
             bool success = curr.Name.StartsWith("M", StringComparison.OrdinalIgnoreCase);
@@ -78,7 +77,7 @@ namespace IV_Play
             SelectAndCenterGame(GetGameByName("mslug"));
             await Task.Delay(100);
 
-            GameEntry gameCheck = SelectedGame;
+            var gameCheck = SelectedGame;
 
             if (gameCheck?.Name != "mslug")
             {
@@ -285,5 +284,15 @@ namespace IV_Play
                 return false;
             }
         }
+    }
+
+    /// <summary>
+    /// Records the pass/fail outcome of each validation run.
+    /// </summary>
+    public class BatchReport
+    {
+        private readonly List<bool> _results = new List<bool>();
+
+        public void RecordPass(bool passed) => _results.Add(passed);
     }
 }

@@ -11,7 +11,6 @@ using System.Management;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using static IV_Play.SoftlistParser;
 using Color = System.Drawing.Color;
 using FontStyle = System.Drawing.FontStyle;
 
@@ -21,6 +20,9 @@ namespace IV_Play
     {
         private sealed partial class BuildVerificationTests
         {
+            private readonly GameList _gameList;
+
+            internal BuildVerificationTests(GameList gameList) => _gameList = gameList;
 
             /// <summary>
             /// Checks that five consecutive random backgrounds come back non-null and all with
@@ -55,9 +57,9 @@ namespace IV_Play
                     await Task.Delay(400);
 
                     // 🛡️ Failure Detection: Duplicate Check
-                    if (!drawnFilenames.Add(result.Filename))
+                    if (!drawnFilenames.Add(result.ResourceKey))
                     {
-                        Logger.WriteToLog($"[BVT] Background Logic Failure: Duplicate image '{result.Filename}' returned within {drawCount} draws.");
+                        Logger.WriteToLog($"[BVT] Background Logic Failure: Duplicate image '{result.ResourceKey}' returned within {drawCount} draws.");
                          
                         return false;
                     }
@@ -243,5 +245,20 @@ namespace IV_Play
                 return toastActiveDuringDisplay && !toastActiveAfterFade;
             }
         }
+
+        // The checks RunBVT (GameList.5.cs) runs, joined to the tests that carry them.
+        private Task<bool> CheckBagLogic() => new BuildVerificationTests(this).TestBackgroundRandomizationAsync();
+        private Task<bool> CheckGridNavigation() => new BuildVerificationTests(this).TestHomeEndWrapAsync();
+        private Task<bool> CheckGridArrowKeys() => new BuildVerificationTests(this).TestGridArrowKeysAsync();
+        private Task<bool> CheckSoftlistEscape() => new BuildVerificationTests(this).TestSoftlistEnterExitAsync();
+        private Task<bool> CheckFavoriteToggle() => new BuildVerificationTests(this).TestFavoritesToggleAsync();
+        private Task<bool> CheckToastMessages() => new BuildVerificationTests(this).TestToastAsync();
+        private Task<bool> CheckStateRestoration() => RunStateRestorationTest();
+        private Task<bool> CheckListNavigation() => RunFavoritesHomeEndTest();
+        private Task<bool> CheckScrollbarGeometry() => RunScrollbarTest();
+        private Task<bool> CheckViewRestoration() => RunViewCycleTest();
+        private Task<bool> CheckFullThemeCyclingForward() => RunThemeAsyncTest();
+        private Task<bool> CheckFullThemeCyclingBackward() => RunThemeAsyncTest();
+        private Task<bool> CheckGridToggle() => RunViewModeCycleTest();
     }
 }

@@ -16,7 +16,7 @@ public partial class GameList : UserControl
     /// <param name="saveCache">Indicates whether to save the resulting list to a cache or not.</param>
     /// <param name="softwareList">A new software list to show, or null to keep the current one.</param>
     /// <returns>A Task that represents the asynchronous operation. The task result contains the favorites list and the games list.</returns>
-    private async Task<(List<Game> FilteredGames, List<Game> UnfilteredGames)> GenerateFilteredListsAsync(bool saveCache, List<SoftlistIndexItem>? softwareList = null)
+    public async Task<(List<Game> FilteredGames, List<Game> UnfilteredGames)> GenerateFilteredListsAsync(Game gameToRestore = null, List<SoftlistIndexItem>? softwareList = null, bool saveCache = false)
     {
         // Every return path raises this again with false.
         FilteringInProgress?.Invoke(true);

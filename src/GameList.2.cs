@@ -14,6 +14,7 @@ using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
 using Drawing = System.Drawing;
+using Timer = System.Windows.Forms.Timer;
 
 namespace IV_Play
 {
@@ -39,12 +40,6 @@ namespace IV_Play
         private Color4 _scrollbarTrackColor = new Color4(0.3f, 0.3f, 0.3f, 0.3f);
         private int _multiLaunchCount = 1;
         private readonly Stack<Game> _viewStack = new Stack<Game>();
-
-        [DllImport("user32.dll", CharSet = CharSet.Auto)]
-        private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
-
-        [DllImport("user32.dll")]
-        private static extern int SendMessage(IntPtr hWnd, int wMsg, IntPtr wParam, ref POINT lParam);
 
         public GameList()
         {

@@ -8,13 +8,11 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using ComboBox = System.Windows.Forms.ComboBox;
-using CpuUsageMonitor = IV_Play.Classes.CpuUsageMonitor;
 using Graphics = System.Drawing.Graphics;
 using Image = System.Drawing.Image;
 
 // Vortice namespaces
 using Vortice.DXGI;
-using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.Direct2D1;
 using Vortice.Mathematics;
@@ -764,11 +762,10 @@ namespace IV_Play
 
         public async Task FilterGamesAsync()
         {
-            var (favoriteGames, mainGames) = await GenerateFilteredListsAsync(SelectedGame, null, false);
-            ApplyFilterResults(favoriteGames, mainGames, SelectedGame?.Name);
+            await FilterGamesAsync(BuildRestoreKey(SelectedGame));
         }
 
-        public void ApplyFilterResults(List<Game> favoriteGames, List<Game> mainGames, string gameNameToRestore)
+        public void ApplyFilterResults(List<Game> favoriteGames, List<Game> mainGames, string gameNameToRestore = null)
         {
             // Apply arcade-only filter to favorites in all list views
             if (!string.IsNullOrEmpty(Filter) && Filter.IndexOf("special_filter:arcade_only", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -805,7 +802,7 @@ namespace IV_Play
                 Game? gameToSelect = null;
                 if (!string.IsNullOrEmpty(gameNameToRestore))
                 {
-                    gameToSelect = GetGameByName(gameNameToRestore, caseInsensitive: true);
+                    gameToSelect = GetGameByName(gameNameToRestore);
                 }
                 gameToSelect = gameToSelect ?? FirstGame;
 
@@ -1038,114 +1035,6 @@ namespace IV_Play
             
             // Case 3: A regular game is selected.
             return SelectedGame.Name;
-        }
-
-        public async void StartGame(int launchCount = 1)
-        {
-            // A valid game cannot be launched without a selection
-            if (SelectedGame == null) return;
-
-            // FOUNDATION STEP: The engine must be in a known, running state before we can interact with it.
-            var currentDriver = MameDriverCache.GetDriver(SelectedGame);
-            // Nothing is hidden or launched unless the driver's backend reports ready.
-            if (!await EmulatorEngine.IsReadyAsync(currentDriver.Backend))
-            {
-                MessageBoxLibrary.ServerConnectionErrorMessageBox(this.FindForm()!, currentDriver.Backend);
-                return;
-            }
-
-            UiService.Instance.PrepForEmulatorLaunch(this.FindForm());
-
-            // --- SCREENSHOT LOGIC ---
-            if (SettingsManager.ui_orbit_enabled)
-            {
-                // This happens while the frontend is still visible.
-                UiService.Instance.IsOrbiting = true;
-
-                // Index 1 is the snap folder. The image is loaded first so the orbit animation can
-                // use it.
-                string? snapPath = FindArtPath(_artTypes[1], SelectedGame);
-                if (snapPath != null)
-                {
-                    _currentSnapImage = await _artCache.GetAsync(snapPath, SelectedGame);
-                }
-
-                try
-                {
-                    // Play the "pre-game jaunt" and WAIT for it to finish.
-                    await ShowOrbitingScreenshotsAsync(SelectedGame);
-                }
-                finally
-                {
-                    // This is now GUARANTEED to run.
-                    UiService.Instance.IsOrbiting = false;
-                }
-            }
-            // --- END OF SCREENSHOT LOGIC ---
-
-            string argString = GetLaunchCommandForSelectedGame();
-
-            var displayInfo = $"{SelectedGame.Description}\r\n{SelectedGame.Manufacturer}\r\n{SelectedGame.Year}\r\n{SelectedGame.Players}\r\n{SelectedGame.Cloneof}\r\n{SelectedGame.Driver}";
-            var emulatorExeName = SettingsManager.emulator_executable;
-            var emulatorImports = SettingsManager.emulator_imports;
-
-
-            // --- Hide UI and Launch ---
-            if (this.FindForm() is MainForm mainForm)
-            {
-                mainForm.HideForEmulatorLaunch();
-                mainForm.SetStatusText("Executing: " + emulatorExeName + " " + argString);
-            }
-
-            bool success = false;
-
-            // Trigger the "Ready to Play" state so instants work on the first try.
-            EmulatorEngine.NotifyReadyToPlay();
-
-            try
-            {
-                // When launchCount is greater than 1, launches repeat with a 500 ms gap. success
-                // reflects only the last launch.
-                for (int i = 0; i < launchCount; i++)
-                {
-                    success = await currentDriver.LaunchAsync(emulatorExeName, SelectedGame, this.FindForm(), _mainMenuStrip);
-
-                    if (launchCount > 1)
-                    {
-                        if (this.FindForm() is MainForm mainForm2)
-                        {
-                            mainForm2.StartTimer(1000);
-                        }
-                        DebugLogger.Log($"Spam launch {i + 1} of {launchCount} complete.");
-                        await Task.Delay(500); // Small gap between spammed launches
-                    }
-                }
-
-                if (success)
-                {
-                    // Now that the first game instance is launched, discard the preStarted snap image.
-                    _currentSnapImage?.Dispose();
-                    _currentSnapImage = null;
-
-                    if (!this.IsDisposed)
-                    {
-                        // Refresh the info panel with new game info
-                        LaunchInfoPanelWindow();
-                    }
-                }
-                else
-                {
-                    // Only restore the UI if the launch FAILED (e.g. file not found)
-                    SafeSetFormState(FormState.Normal);
-                    this.SetFocus();
-                }
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show($"An unexpected error occurred during game launch: {ex.Message}");
-                SafeSetFormState(FormState.Normal);
-                this.SetFocus();
-            }
         }
         #endregion
     }

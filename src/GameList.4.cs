@@ -8,8 +8,6 @@ using Vortice.Direct2D1;
 using Vortice.DirectWrite;
 using Vortice.DXGI;
 using Vortice.Mathematics;
-using static IV_Play.CommonFunctions;
-using static IV_Play.SettingsForm;
 
 namespace IV_Play
 {

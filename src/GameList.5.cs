@@ -87,12 +87,13 @@ public partial class GameList : UserControl
     public async Task<string> RunBVT(IProgress<string> progress)
     {
         Stopwatch bvtStopwatch = Stopwatch.StartNew();
-        var results = new StringBuilder();
+        this.progress = progress;
+        results = new StringBuilder();
         results.AppendLine($"BVT Results - {DateTime.Now:yyyy-MM-dd h:mm:ss tt}");
         results.AppendLine("========================================");
-        int totalTests = 0;
-        int failedTests = 0;
-        int lastTestResultCount = -1;
+        totalTests = 0;
+        failedTests = 0;
+        lastTestResultCount = -1;
         Logger.WriteToLogRaw("\n--- BVT START ---");
 
         // Captured before anything below changes them. Both the mid-run filter teardown and the
@@ -119,7 +120,7 @@ public partial class GameList : UserControl
         Game gameToRestoreAtEnd = this.SelectedGame; // Capture current selection
         // The image object is kept as well as the setting, so the exact visual background can be
         // put back.
-        var originalBgImage = this.BackgroundImage;
+        originalBgImage = this.BackgroundImage;
         results.AppendLine("\n--- Suite 0: Test Setup (Forcing Canonical State) ---");
         progress?.Report(results.ToString());
 
@@ -287,7 +288,7 @@ public partial class GameList : UserControl
             // The same ordering as the gamelist cycle: "Full", then "Arcade", then custom lists in
             // sorted key order.
             var customLists = CustomIniParser.Parse(SettingsManager.custom_gamelist_ini).Keys.OrderBy(k => k).ToList();
-            var allLists = new List<string> { "Full", "Arcade" };
+            allLists = new List<string> { "Full", "Arcade" };
             allLists.AddRange(customLists);
 
             await RunTest("Gamelist: Full Cycle Forward", () => this.CheckFullGamelistCyclingForward());
@@ -307,7 +308,7 @@ public partial class GameList : UserControl
             progress?.Report(results.ToString());
             // A second snapshot, taken after suites 1 to 5, so it holds the state those suites
             // left behind and not the user's original state.
-            var originalSettingsBVT = (
+            originalSettingsBVT = (
                 // Save display toggles to reset them after softlist tests
                 manufact: SettingsManager.GameListManufacturer,
                 year: SettingsManager.GameListYear,
@@ -316,7 +317,7 @@ public partial class GameList : UserControl
                 hideClon: SettingsManager.hide_clones,
                 grouped: SettingsManager.allow_grouping,
                 cursorName: SettingsManager.GameListName,
-                displayMode: (gv: SettingsManager.GridViewMode, nearest: SettingsManager.art_scaling_nearest, scanlines: SettingsManager.scanlines_enabled)
+                gv: SettingsManager.GridViewMode, nearest: SettingsManager.art_scaling_nearest, scanlines: SettingsManager.scanlines_enabled
             );
 
             await RunTest("Favorites: Add and Remove", () => this.CheckFavoriteToggle());

@@ -210,7 +210,7 @@ namespace IV_Play
                 return;
             }
             float dpiScale = GetDpiScale();
-            int iconSize = (SettingsManager.icon_size_mode == 1) ? SettingsManager.icon_size_large : SettingsManager.icon_size_regular;
+            float iconSize = (SettingsManager.icon_size_mode == 1) ? SettingsManager.icon_size_large : SettingsManager.icon_size_regular;
             SizeF logicalIconSize = new SizeF(iconSize / dpiScale, iconSize / dpiScale);
 
             // Eight wide "M" glyphs set the cell width, so names up to about that length fit
@@ -514,7 +514,7 @@ namespace IV_Play
             }
 
             // Icon
-            int iconSize = (SettingsManager.icon_size_mode == 1) ? SettingsManager.icon_size_large : SettingsManager.icon_size_regular;
+            float iconSize = (SettingsManager.icon_size_mode == 1) ? SettingsManager.icon_size_large : SettingsManager.icon_size_regular;
             SizeF logicalIconSize = new SizeF(iconSize / dpiScale, iconSize / dpiScale);
             float logicalPadding = 5;
             float iconX = cellRect.X + (cellRect.Width - logicalIconSize.Width) / 2;
@@ -553,7 +553,7 @@ namespace IV_Play
             string displayText = game.Name;
             // Favourites are matched by position: entries whose index is below the favourites
             // count are taken to be the favourites block at the top of the list.
-            bool isFavoriteItem = !IsInSoftlistView && FavoritesMode != FavoritesMode.Off && game.Index < _favoriteGameList.Count;
+            bool isFavoriteItem = !IsInSoftlistView && FavoritesMode != FavoritesMode.Games && game.Index < _favoriteGameList.Count;
             bool isNonWorking = IsEffectivelyNonWorking(game);
 
             // Determine text color

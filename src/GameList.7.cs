@@ -19,19 +19,14 @@ using Vortice.DXGI;
 using Vortice.Direct3D11;
 using Vortice.Direct2D1;
 using Vortice.DirectWrite;
-using Vortice.WIC;
-using Windows.Win32;
-using Windows.Win32.Foundation;
 using Vortice.Mathematics;
 using Vortice.DCommon;
-using Vortice.Direct3D;
+using InterpolationMode = Vortice.Direct2D1.InterpolationMode;
 using static IV_Play.Data.DatabaseManager;
 using static System.Collections.Specialized.BitVector32;
 using static System.Resources.ResXFileRef;
 using static System.Windows.Forms.VisualStyles.VisualStyleElement;
 using static System.Windows.Forms.VisualStyles.VisualStyleElement.ToolTip;
-using static IV_Play.Utilities;
-using static System.Runtime.InteropServices.JavaScript.JSType;
 
 namespace IV_Play
 {

@@ -158,12 +158,12 @@ namespace IV_Play
                     }
                     else
                     {
-                        CycleDatOverlay(next: true);
+                        CycleDatOverlay(forward: true);
                     }
                 }
                 else if (e.Button == MouseButtons.Right)
                 {
-                    CycleDatOverlaySize(next: true);
+                    CycleDatOverlaySize(forward: true);
                 }
                 
                 // Execution falls through after overlay handling, so the same click also goes
@@ -449,7 +449,7 @@ namespace IV_Play
         {
             // Crossing between the favorites block and the main list applies only in modes where
             // both are shown together.
-            if (FavoritesMode == FavoritesMode.Favorites || FavoritesMode == FavoritesMode.None) return false;
+            if (FavoritesMode == FavoritesMode.Favorites || FavoritesMode == FavoritesMode.Games) return false;
             
             int favCount = _favoriteGameList.Count;
             if (favCount == 0) return false;

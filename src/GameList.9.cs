@@ -41,10 +41,10 @@ public partial class GameList : UserControl
         // Both the singular and plural forms are accepted, with or without "only". Only whole
         // words match, so a title that merely contains "softlist" inside a longer word is left
         // alone.
-        if (System.Text.RegularExpressions.Regex.IsMatch(actualFilter, @"\b(softlist|softlists)(\s+only)?\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+        if (System.Text.RegularExpressions.Regex.IsMatch(actualFilter, @"\b(softlist|softlists)(\s+only)?\b(?!\s+devices)", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
         {
             softlistsKeywordPresent = true;
-            actualFilter = System.Text.RegularExpressions.Regex.Replace(actualFilter, @"\b(softlist|softlists)(\s+only)?\b", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Trim();
+            actualFilter = System.Text.RegularExpressions.Regex.Replace(actualFilter, @"\b(softlist|softlists)(\s+only)?\b(?!\s+devices)", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Trim();
         }
         // This is checked before the target_* tokens are pulled out. A filter made only of tokens
         // therefore still counts as user text, and the main list gets HybridGameComparer rather
@@ -1052,5 +1052,13 @@ public partial class GameList : UserControl
         LogDebug($"--- BuildGameLists: Finished in-memory query. FilteredMachineCount: {FilteredMachineCount}");
 
         return (favoritesList, mainList);
+    }
+
+    /// <summary>
+    /// Whole-word, case-insensitive: "PAL" is found in "Game (PAL)" but not in "Paladin".
+    /// </summary>
+    private static bool ContainsWord(string text, string word)
+    {
+        return Regex.IsMatch(text, @"\b" + Regex.Escape(word) + @"\b", RegexOptions.IgnoreCase);
     }
 }

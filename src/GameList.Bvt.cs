@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using IV_Play.Interfaces;
 using IV_Play.Classes;
 
 namespace IV_Play
@@ -15,15 +14,14 @@ namespace IV_Play
     public partial class GameList : UserControl
     {
         /// <summary>
-        /// Runs every check in a fixed order on the caller's context and returns true only when no
-        /// test failed. Each test leaves the list, filter and settings in the state the next one
+        /// The report of the running RunBVT (GameList.5.cs), shared by RunTest and the checks below.
+        /// Each test leaves the list, filter and settings in the state the next one
         /// starts from, so reordering tests changes what they see. progress receives the whole
         /// accumulated report after each test, not just the latest line.
         /// </summary>
-        public async Task<bool> RunBVT(IProgress<string>? progress = null)
-        {
-            var vk = this;
-            var results = new StringBuilder();
+            IProgress<string>? progress = null;
+            GameList vk => this;
+            StringBuilder results = new StringBuilder();
             int totalTests = 0;
             int failedTests = 0;
             int lastTestResultCount = -1;
@@ -130,17 +128,13 @@ namespace IV_Play
 
             // ============================ 1. Gamelist Cycle ============================
 
-            // Backup the main gamelist setting to restore it after the test.
-            string originalGamelist = SettingsManager.custom_gamelist;
-            // Collect the gamelist filter names to cycle through.
-            var allLists = new List<string>();
-            // The order of the filter option keys decides the cycle order, and the reverse test
-            // walks the same list backwards.
-            allLists.AddRange(GamelistFilter.FilterOptions.Keys);
+            // The gamelist names to cycle through, set by RunBVT in the order of the gamelist
+            // cycle; the reverse test walks the same list backwards.
+            List<string> allLists;
 
             // Only checks that switching to every list completes without an exception; the game
             // count is shown in a toast but never checked.
-            async Task<bool> Test_GamelistCycle()
+            async Task<bool> CheckFullGamelistCyclingForward()
             {
                 foreach (var gameListName in allLists)
                 {
@@ -157,7 +151,7 @@ namespace IV_Play
                 return true; // If the loop completes without error
             }
 
-            async Task<bool> Test_GamelistCycleReverse()
+            async Task<bool> CheckFullGamelistCyclingBackward()
             {
                 foreach (var gameListName in allLists.AsEnumerable().Reverse())
                 {
@@ -172,17 +166,11 @@ namespace IV_Play
                 return true; // If the loop completes without error
             }
 
-            await RunTest("Gamelist Cycle", Test_GamelistCycle);
-            await RunTest("Gamelist Cycle (Reverse)", Test_GamelistCycleReverse);
-            // Restored only after both cycle tests, so the reverse test starts from the last list
-            // left selected by the forward one.
-            SettingsManager.custom_gamelist = originalGamelist;
-            await vk.FilterGamesAsync(); // Re-filter with original to restore state
 
 
 
             // ============================ 2. Non-working overlay ============================
-            async Task<bool> Test_NonWorkingSnap()
+            async Task<bool> CheckNonWorkingArtworkFallback()
             {
                 string originalFilter = vk.Filter;
                 vk.Filter = "nonworking machines";
@@ -213,12 +201,11 @@ namespace IV_Play
                 return true;
             }
 
-            await RunTest("Non-working machine shows non-working snap", Test_NonWorkingSnap);
 
 
 
             // ============================ X. Auto‑theme on pure‑white background ============================
-            async Task<bool> Test_PureBlackBackgroundTheme()
+            async Task<bool> CheckThemeSuppression()
             {
                 // The override mode and the "Default" theme are set first; the test passes only if
                 // feeding a white image leaves the theme at "Default" in this mode.
@@ -242,9 +229,9 @@ namespace IV_Play
             }
 
             // ============================ X+1. Auto‑theme with override disabled ============================
-            var originalBgImage = ((Control)vk).BackgroundImage;
+            Image originalBgImage;
 
-            async Task<bool> Test_NonBlackBackgroundTheme()
+            async Task<bool> CheckThemeSwitch()
             {
                 SettingsManager.auto_theme_on_brightness = true;
                 // With no override, a white image passed with the second argument true is expected
@@ -269,29 +256,17 @@ namespace IV_Play
 
                 return resetToDefault;
             }
-            await RunTest("Tall background has black bars theme", Test_PureBlackBackgroundTheme);
-            await RunTest("Non-Black background has Black bars theme", Test_NonBlackBackgroundTheme);
 
 
 
             // ============================ SETTINGS DIALOG TEST ============================
 
-            var originalSettingsBVT = (
-                SettingsManager.GameListManufacturer,
-                SettingsManager.GameListYear,
-                SettingsManager.non_working_overlay,
-                SettingsManager.hide_nonworking,
-                SettingsManager.hide_clones,
-                SettingsManager.allow_grouping,
-                SettingsManager.GameListName,
-                SettingsManager.GridViewMode,
-                SettingsManager.art_scaling_nearest,
-                SettingsManager.scanlines_enabled
-            );
+            // Taken by RunBVT before the two dialog checks.
+            (bool, bool, bool, bool, bool, bool, bool, bool, bool, bool) originalSettingsBVT;
 
             // Passes only if every one of the ten saved settings differs after one toggle pass. A
             // single setting the dialog does not toggle fails the whole test.
-            await RunTest("Toggle all boolean settings via ConfigForm", async () =>
+            async Task<bool> CheckSettingsDifferenceVisual(bool invert)
             {
                 using (var form = new ConfigForm(null, vk, ((Control)vk).BackgroundImage, null))
                 {
@@ -319,26 +294,11 @@ namespace IV_Play
                     SettingsManager.art_scaling_nearest != originalSettingsBVT.Item9 &&
                     SettingsManager.scanlines_enabled != originalSettingsBVT.Item10;
 
-                return allChanged;
-            });
+                if (invert) return allChanged;
 
             // A second toggle should return every setting to the values saved before the first
             // dialog test. If the first test did not flip them all, this one fails too. There is
             // no other restore of these settings.
-            await RunTest("Toggle all boolean settings back via ConfigForm", async () =>
-            {
-                using (var form = new ConfigForm(null, vk, ((Control)vk).BackgroundImage, null))
-                {
-                    form.Show(Program.MainForm); // Test the GUI code page.
-                    await Task.Delay(500);
-                    form.BVT_ToggleAllBooleanCheckBoxes();
-                    await Task.Delay(500);
-                    form.BVT_ClickOK();
-                    await Task.Delay(500);
-                }
-
-                await Task.Delay(100); // Give settings a moment to be applied
-
                 bool allChangedAgain =
                     SettingsManager.GameListManufacturer == originalSettingsBVT.Item1 &&
                     SettingsManager.GameListYear == originalSettingsBVT.Item2 &&
@@ -352,21 +312,21 @@ namespace IV_Play
                     SettingsManager.scanlines_enabled == originalSettingsBVT.Item10;
 
                 return allChangedAgain;
-            });
+            }
 
 
 
             // ============================ FILTERING BASIC TEST ============================
 
-            await RunTest("Filter Example: \"Year >= \\\"1995\\\" noclones\"", () => TestFilter("Year >= \"1995\" noclones"));
-            await RunTest("Filter Example: \"manufacturer:Capcom working\"", () => TestFilter("manufacturer:Capcom working"));
-            await RunTest("Filter Example: \"special_filter:screens_2\"", () => TestFilter("special_filter:screens_2"));
+            Task<bool> CheckFilterHybridParents() => TestFilter("Year >= \"1995\" noclones");
+            Task<bool> CheckFilterHybridWorking() => TestFilter("manufacturer:Capcom working");
+            Task<bool> CheckFilterHybridScreens() => TestFilter("special_filter:screens_2");
             // The label leaves out the "pacman" term that the query itself uses.
-            await RunTest("Filter Example: \"special_filter:override_all\"", () => TestFilter("pacman special_filter:override_all"));
+            Task<bool> CheckFilterHybridOverrideAll() => TestFilter("pacman special_filter:override_all");
 
 
 
-            await RunTest("Search Game: \"Sheriff\"", async () =>
+            async Task<bool> CheckSearchCenter()
             {
                 // Feeds characters one at a time with short pauses, as if typed, so incremental
                 // search can act between keystrokes; the longer final pause lets the selection
@@ -388,29 +348,6 @@ namespace IV_Play
                 // Compares the selected game's name case-sensitively with the lowercase "sheriff".
                 bool passed10 = vk.SelectedGame?.Name == "sheriff";
                 return passed10;
-            });
-
-
-
-            // ============================ CLEANUP AND RESULTS ============================
-
-            // Clear the search
-            vk._search.Search('c');
-            await Task.Delay(100);
-
-            // Final report
-            progress?.Report(results.ToString());
-            await Task.Delay(100);
-
-            // Lines use \r\n so the summary shows correctly in Windows text controls.
-            var summary = $"\r\n--- BVT {(failedTests == 0 ? "PASSED" : "FAILED")} ---\r\n" +
-                          $"Total Tests: {totalTests}\r\n" +
-                          $"Total Failed Tests: {failedTests}\r\n";
-            results.AppendLine(summary);
-            progress?.Report(results.ToString());
-            await Task.Delay(100);
-
-            return failedTests == 0;
-        }
+            }
     }
 }

@@ -17,14 +17,11 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using IV_Play.Data.Models;
 using Vortice.Direct2D1;
-using Vortice.Direct2D1.Effects;
-using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DirectWrite;
 using Vortice.DXGI;
 using Vortice.Mathematics;
 
-using static IV_Play.MAMEConfigReader;
 
 namespace IV_Play
 {

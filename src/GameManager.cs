@@ -10,7 +10,6 @@ using SharpCompress.Common;
 using SharpCompress.Readers;
 using IV_Play.Data;
 using IV_Play.Data.Models;
-using IV_Play.Data.Repositories;
 
 namespace IV_Play
 {

@@ -1,5 +1,4 @@
 using IV_Play.Classes;
-using IV_Play.Controls;
 using IV_Play.Properties; // Make sure this is included for Properties.Resources
 using System;
 using System.Drawing;
@@ -446,9 +445,22 @@ namespace IV_Play
             _isDirty = false;
         }
 
+        private const int EM_GETFIRSTVISIBLELINE = 0x00CE, EM_LINESCROLL = 0x00B6, WM_VSCROLL = 0x0115, SB_PAGEUP = 2, SB_PAGEDOWN = 3, SB_TOP = 6, SB_BOTTOM = 7;
+
         private void ScrollOverlayText(IntPtr hWnd, Keys key)
         {
             if (hWnd == IntPtr.Zero) return;
+            // Off Windows, user32's SendMessage is a stub that reaches no text box, so the box is
+            // scrolled by moving its caret to the line that must come into view.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT && Control.FromHandle(hWnd) is TextBoxBase box)
+            {
+                int first = box.GetLineFromCharIndex(box.GetCharIndexFromPosition(new DrawingPoint(1, 1)));
+                int page = Math.Max(1, box.ClientSize.Height / box.Font.Height), last = box.GetLineFromCharIndex(box.TextLength);
+                int line = key == Keys.Up ? first - 1 : key == Keys.Down ? first + page : key == Keys.PageUp ? first - page : key == Keys.PageDown ? first + 2 * page - 1 : key == Keys.Home ? 0 : last;
+                box.SelectionStart = box.GetFirstCharIndexFromLine(Math.Max(0, Math.Min(line, last)));
+                box.ScrollToCaret();
+                return;
+            }
 
             switch (key)
             {
@@ -525,11 +537,11 @@ namespace IV_Play
 
                     // These keys are routed to the OVERLAY CYCLE/SIZE
                     case Keys.Left:
-                        CycleDatOverlaySize(increase: true);
+                        CycleDatOverlaySize(forward: true);
                         e.Handled = true;
                         break;
                     case Keys.Right:
-                        CycleDatOverlaySize(increase: false);
+                        CycleDatOverlaySize(forward: false);
                         e.Handled = true;
                         break;
                     case Keys.Escape:
@@ -867,7 +879,15 @@ namespace IV_Play
         {
             StringBuilder sb = new(256);
             byte[] keyboardState = new byte[256];
-            GetKeyboardState(keyboardState);
+            try { GetKeyboardState(keyboardState); }
+            catch (Exception ex) when (ex is EntryPointNotFoundException || ex is DllNotFoundException)
+            {
+                // No user32 keyboard layout here (Mono): letters, digits and space as typed.
+                if (key >= Keys.A && key <= Keys.Z) return shift ? (char)key : (char)(key + 32);
+                if (key >= Keys.D0 && key <= Keys.D9 && !shift) return (char)key;
+                if (key >= Keys.NumPad0 && key <= Keys.NumPad9) return (char)(key - Keys.NumPad0 + '0');
+                return key == Keys.Space ? ' ' : '\0';
+            }
 
             // Manually set the shift state. This is crucial because the keystate in this
             // application's own thread may not yet reflect the shift key being pressed.

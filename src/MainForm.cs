@@ -2605,7 +2605,7 @@ namespace IV_Play
                 // a file path, which ends at the default image.
                 if (result.Image != null)
                 {
-                    _currentRandomBackgroundPath = result.Path;
+                    _currentRandomBackgroundPath = result.ResourceKey;
                     return result.Image;
                 }
             }

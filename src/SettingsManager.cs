@@ -1342,7 +1342,7 @@ namespace IV_Play
             // While settings are loading, the flag may still hold its earlier value.
             if (debug_mode)
             {
-                IV_Play.Classes.Logger.WriteToLog($"[SM] {message}");
+                Logger.WriteToLog($"[SM] {message}");
             }
         }
 

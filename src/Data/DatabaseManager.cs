@@ -64,6 +64,16 @@ namespace IV_Play.Data
                 { "segacd", new List<string> { "megadriv", "genesis" } }
             };
 
+        /// <summary>
+        /// The standard art folder names, indexed like SettingsManager.ArtPaths (0 is "None", then
+        /// the folders in the order SettingsManager.SetPaths adds them).
+        /// </summary>
+        public static readonly List<string> ArtTypes = new()
+        {
+            "None", "snap", "flyers", "cabinets", "cpanel", "marquees", "pcb", "titles", "bosses", "ends",
+            "gameover", "logo", "scores", "select", "versus", "howto", "warning", "artpreview"
+        };
+
         private static bool _debugMode => SettingsManager.debug_mode;
 
         private static void LogDebug(string message)
@@ -419,8 +429,10 @@ namespace IV_Play.Data
 
             if (File.Exists(SettingsManager.DatabasePath))
             {
-                // Release all SQLite connection pool handles before deleting the file
-                SqliteConnection.ClearAllPools();
+                // Release the file handles of connections not yet disposed before deleting the
+                // file (this SQLite provider keeps no connection pool to clear)
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
                 File.Delete(SettingsManager.DatabasePath);
                 LogDebug("Existing database deleted.");
             }
@@ -593,6 +605,7 @@ namespace IV_Play.Data
                             DriverStatus TEXT,
                             InputInfo TEXT,
                             FeaturesInfo TEXT,
+                            Features TEXT,
                             DisplayInfo TEXT,
                             DisplayType TEXT,
                             Roms TEXT,
@@ -696,8 +709,7 @@ namespace IV_Play.Data
 
             using (var context = GetContext())
             {
-                await context.Machines
-                    .ExecuteUpdateAsync(s => s.SetProperty(m => m.IsFavorite, false));
+                await context.Database.ExecuteSqlRawAsync("UPDATE Machines SET IsFavorite = 0;");
                 await context.Database.ExecuteSqlRawAsync(
                     "UPDATE MachinesSummary SET IsFavorite = 0;"
                 );
@@ -720,7 +732,7 @@ namespace IV_Play.Data
             using (var context = GetContext())
             {
                 // 1. Clear all existing favorite flags efficiently
-                await context.Machines.ExecuteUpdateAsync(s => s.SetProperty(m => m.IsFavorite, false));
+                await context.Database.ExecuteSqlRawAsync("UPDATE Machines SET IsFavorite = 0;");
                 await context.Database.ExecuteSqlRawAsync("UPDATE MachinesSummary SET IsFavorite = 0;");
 
                 var machineFavoriteNames = FavoriteKeys
@@ -730,17 +742,14 @@ namespace IV_Play.Data
                 int updatedCount = 0;
                 if (machineFavoriteNames.Any())
                 {
-                    // Update flags for these machines efficiently
-                    var machinesToUpdate = context.Machines
-                        .Where(m => machineFavoriteNames.Contains(m.Name));
-
-                    updatedCount = await machinesToUpdate.ExecuteUpdateAsync(s => s.SetProperty(m => m.IsFavorite, true));
-                    
                     var favoriteNameList = machineFavoriteNames.ToList();
                     // Builds positional placeholders {0},{1},… that EF turns into parameters. For
                     // three names the clause becomes {0},{1},{2}, so names are never inlined into
                     // the SQL.
                     string inClause = string.Join(",", favoriteNameList.Select((n, i) => "{" + i + "}"));
+
+                    // Update flags for these machines efficiently
+                    updatedCount = await context.Database.ExecuteSqlRawAsync($"UPDATE Machines SET IsFavorite = 1 WHERE Name IN ({inClause});", favoriteNameList);
                     await context.Database.ExecuteSqlRawAsync($"UPDATE MachinesSummary SET IsFavorite = 1 WHERE Name IN ({inClause});", favoriteNameList);
                 }
 

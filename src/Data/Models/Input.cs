@@ -11,7 +11,7 @@ public class Input
     public string? Coins { get; set; }
 
     [XmlElement]
-    public Control[]? control { get; set; }
+    public InputControl[]? control { get; set; }
 
     public override string ToString()
     {

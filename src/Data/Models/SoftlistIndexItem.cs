@@ -88,6 +88,53 @@ public class SoftlistIndexItem
     [XmlIgnore]
     public string? Interface => Parts?.FirstOrDefault()?.Interface;
 
+    public SoftlistIndexItem()
+    {
+    }
+
+    /// <summary>
+    /// Reads one item back in the order Write writes it. Index 0 stands for a null or empty
+    /// string and reads back as null; Compatibility comes from the shared features, as when the
+    /// list is parsed.
+    /// </summary>
+    public SoftlistIndexItem(BinaryReader reader, string[] stringTable)
+    {
+        string? ReadString() { int index = reader.ReadInt32(); return index == 0 ? null : stringTable[index]; }
+
+        Name = ReadString();
+        SupportedString = ReadString() ?? "";
+        CloneOf = ReadString();
+        Title = ReadString();
+        Year = ReadString();
+        Manufacturer = ReadString();
+        SystemName = ReadString();
+        ParentSystemName = ReadString();
+        RequiredSoftware = ReadString();
+
+        int featCount = reader.ReadInt32();
+        if (featCount > 0)
+        {
+            SharedFeats = new List<SharedFeat>(featCount);
+            for (int i = 0; i < featCount; i++)
+            {
+                SharedFeats.Add(new SharedFeat { Name = ReadString(), Value = ReadString() });
+            }
+        }
+
+        string? partInterface = ReadString();
+        string? partName = ReadString();
+        if (partInterface != null || partName != null)
+        {
+            Parts = new List<Part> { new Part { Interface = partInterface, Name = partName } };
+        }
+
+        Name_lower = ReadString();
+        Title_lower = ReadString();
+        Manufacturer_lower = ReadString();
+        YearInt = reader.ReadInt32();
+        Compatibility = SharedFeats?.FirstOrDefault(f => f.Name == "compatibility")?.Value;
+    }
+
     /// <summary>
     /// The field order here is the binary layout, so any reader must follow it exactly. A string
     /// missing from stringMap, or null, is written as index 0, which cannot be told apart from

@@ -1,0 +1,36 @@
+using System.Xml.Serialization;
+
+namespace IV_Play.Data.Models;
+
+public class Disk
+{
+    [XmlAttribute("name")]
+    public string? name { get; set; }
+
+    [XmlAttribute("sha1")]
+    public string? sha1 { get; set; }
+
+    [XmlAttribute("region")]
+    public string? region { get; set; }
+
+    [XmlAttribute("index")]
+    public string? index { get; set; }
+
+    [XmlAttribute("writable")]
+    public string? writable { get; set; }
+
+    [XmlAttribute("optional")]
+    public string? optional { get; set; }
+
+    /// <summary>
+    /// Same default as Rom.status: a disk without the attribute counts as good.
+    /// </summary>
+    [XmlAttribute("status")]
+    public string status { get; set; } = "good";
+
+    public override string ToString()
+    {
+        // Same columns as Rom.ToString, so disk lines line up under the ROM lines in Roms.
+        return $"{region,-8} {status,-8} {name,-16}";
+    }
+}
