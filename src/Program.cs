@@ -4,7 +4,7 @@ using System.Diagnostics;
 
 namespace IV_Play
 {
-    internal static class Program
+    public static class Program
     {
         /// <summary>
         /// The main window, for code that has no reference to it (logger, process manager, BVT).
@@ -71,9 +71,22 @@ namespace IV_Play
             }
             Logger.WriteToLog($"[Program] Rebuild needed: Database={needsRebuild}, Softlists={needsSoftlistIndexRebuild}, Assets={needsAssetRebuild}");
 
-            // MainForm closes the splash when the list is ready.
-            var splash = new SplashForm();
-            splash.Show();
+            // The splash runs on a UI thread of its own, so it keeps painting while this thread
+            // is busy loading; MainForm closes it through its Invoke when the list is ready.
+            SplashForm splash = null;
+            using (var splashShown = new ManualResetEventSlim())
+            {
+                var splashThread = new Thread(() =>
+                {
+                    splash = new SplashForm();
+                    splash.Shown += (s, e) => splashShown.Set();
+                    Application.Run(splash);
+                });
+                splashThread.SetApartmentState(ApartmentState.STA);
+                splashThread.IsBackground = true;
+                splashThread.Start();
+                splashShown.Wait();
+            }
 
             MainForm = new MainForm(splash, needsRebuild, needsAssetRebuild, needsSoftlistIndexRebuild);
             Application.Run(MainForm);

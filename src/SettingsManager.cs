@@ -57,7 +57,7 @@ namespace IV_Play
         /// <summary>
         /// Defines predefined icon size scaling defaults for standard setups.
         /// </summary>
-        public static readonly Dictionary<string, (float small, float large)> IconScalingPresets = new Dictionary<string, (float small, float large)>
+        public static readonly Dictionary<string, (float regular, float large)> IconScalingPresets = new Dictionary<string, (float regular, float large)>
         {
             { "Small (32 / 48px)",    (32.0f, 48.0f) }, // Ultra-compact minimalist
             { "Standard (48 / 64px)", (48.0f, 64.0f) }, // Legacy style standard

@@ -14,6 +14,7 @@ namespace IV_Play
             FormBorderStyle = FormBorderStyle.None;
             StartPosition = FormStartPosition.CenterScreen;
             ShowInTaskbar = false;
+            TopMost = true;
             Size = new Size(480, 110);
             Padding = new Padding(20);
             BackColor = Color.FromArgb(45, 45, 48);
@@ -56,6 +57,8 @@ namespace IV_Play
 
             _lblStatus.Text = message;
             _progressBar.Value = Math.Clamp(percent, 0, 100);
+            // The main window is already shown while it loads; keep the splash above it.
+            BringToFront();
             Update();
         }
     }

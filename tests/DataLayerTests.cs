@@ -10,37 +10,18 @@ namespace IV_Play.Tests
     /// <summary>
     /// The catalogue as MainForm drives it: XmlParser reads the stand-in emulator's -listxml into
     /// SQLite, DatabaseManager loads it back, follows Favorites.ini and caches the software lists.
-    /// Each test works on a copy of the stand-in emulator and its own data folder.
+    /// Each test works on a copy of the stand-in emulator and its own data folder (TestEnvironment).
     /// </summary>
     public class DataLayerTests : IDisposable
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "ivplay-data-" + Guid.NewGuid().ToString("N"));
-        private readonly string _exe;
+        private readonly TestEnvironment _env = new TestEnvironment();
 
         public DataLayerTests()
         {
-            string emuBin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "stubs", "emulator", "bin"));
-            string emuDir = Path.Combine(_dir, "emu");
-            Directory.CreateDirectory(Path.Combine(emuDir, "hash"));
-            foreach (var file in Directory.GetFiles(emuBin)) File.Copy(file, Path.Combine(emuDir, Path.GetFileName(file)));
-            foreach (var file in Directory.GetFiles(Path.Combine(emuBin, "hash"))) File.Copy(file, Path.Combine(emuDir, "hash", Path.GetFileName(file)));
-            _exe = Path.Combine(emuDir, "emulator.exe");
-
-            // The settings file sits beside the program; it is written just for the reload and the
-            // one found there (if any) is put back, so the settings point at this test's folders.
-            string cfg = Path.Combine(Application.StartupPath, "IV-Play.cfg");
-            string? saved = File.Exists(cfg) ? File.ReadAllText(cfg) : null;
-            File.WriteAllText(cfg, $"MAME_EXE={_exe}\r\nasset_directory={Path.Combine(_dir, "data")}\r\n");
-            try { SettingsManager.ReloadFromFile(); }
-            finally { if (saved != null) File.WriteAllText(cfg, saved); else File.Delete(cfg); }
-            SettingsManager.favorites_ini = Path.Combine(_dir, "Favorites.ini");
             DatabaseManager.UseSummaryTableForLoad = true;
         }
 
-        public void Dispose()
-        {
-            try { Directory.Delete(_dir, true); } catch (IOException) { }
-        }
+        public void Dispose() => _env.Dispose();
 
         /// <summary>
         /// MainForm's cold start: parse, write the database, load it back, save the meta json.
@@ -75,12 +56,12 @@ namespace IV_Play.Tests
             Assert.Equal("nes", DatabaseManager.SoftlistToMachineMap["nes"]);
             Assert.False(parser.ShouldRebuildDatabase(SettingsManager.DatabasePath));
 
-            var exe = new FileInfo(_exe);
+            var exe = new FileInfo(_env.EmulatorExe);
             var mtime = exe.LastWriteTimeUtc;
-            File.SetLastWriteTimeUtc(_exe, mtime.AddMinutes(1));
+            File.SetLastWriteTimeUtc(_env.EmulatorExe, mtime.AddMinutes(1));
             Assert.True(parser.ShouldRebuildDatabase(SettingsManager.DatabasePath));
-            File.AppendAllText(_exe, "\0");
-            File.SetLastWriteTimeUtc(_exe, mtime);
+            File.AppendAllText(_env.EmulatorExe, "\0");
+            File.SetLastWriteTimeUtc(_env.EmulatorExe, mtime);
             Assert.True(parser.ShouldRebuildDatabase(SettingsManager.DatabasePath));
         }
 
@@ -182,7 +163,7 @@ namespace IV_Play.Tests
             Assert.Equal(parsed.OrderBy(kv => kv.Key).Select(kv => kv.Key + "=" + Item(kv.Value)),
                          DatabaseManager.SoftlistIndex.OrderBy(kv => kv.Key).Select(kv => kv.Key + "=" + Item(kv.Value)));
 
-            File.SetLastWriteTimeUtc(_exe, DateTime.UtcNow.AddMinutes(1));
+            File.SetLastWriteTimeUtc(_env.EmulatorExe, DateTime.UtcNow.AddMinutes(1));
             Assert.False(DatabaseManager.Instance.LoadSoftlistIndexCache());
         }
 

@@ -78,10 +78,39 @@ namespace Vortice.DXGI
         /// <summary>The back buffer every draw lands in; tests read it.</summary>
         public Bitmap BackBuffer { get; private set; }
 
+        private readonly FrameKeeper _keeper;
+        private bool _presented, _disposed;
+
         internal IDXGISwapChain1(IntPtr hwnd, int width, int height)
         {
             _hwnd = hwnd;
             BackBuffer = new Bitmap(Math.Max(1, width), Math.Max(1, height), PixelFormat.Format32bppPArgb);
+            if (Type.GetType("Mono.Runtime") != null) _keeper = new FrameKeeper(this, hwnd);
+        }
+
+        /// <summary>
+        /// A DXGI window keeps showing its last frame when uncovered. Under Mono each NativeWindow
+        /// on a handle sees the messages after the control, so this one shows the frame again
+        /// after every repaint.
+        /// </summary>
+        private sealed class FrameKeeper : NativeWindow
+        {
+            private readonly IDXGISwapChain1 _owner;
+
+            internal FrameKeeper(IDXGISwapChain1 owner, IntPtr hwnd) { _owner = owner; AssignHandle(hwnd); }
+
+            protected override void WndProc(ref Message m)
+            {
+                if (m.Msg == 0x000F && _owner._presented) _owner.Present(0, PresentFlags.None); // WM_PAINT
+            }
+        }
+
+        protected override bool IsDisposed => _disposed;
+
+        protected override void DisposeCore(IntPtr nativePointer, bool disposing)
+        {
+            _disposed = true;
+            _keeper?.ReleaseHandle();
         }
 
         public T GetBuffer<T>(uint index) where T : ComObject => (T)(ComObject)new Direct3D11.ID3D11Texture2D(BackBuffer);
@@ -95,6 +124,7 @@ namespace Vortice.DXGI
                 {
                     g.DrawImageUnscaled(BackBuffer, 0, 0);
                 }
+                _presented = true;
             }
             return Result.Ok;
         }

@@ -1,0 +1,153 @@
+using System.Reflection;
+using IV_Play;
+
+namespace IV_Play.Tests
+{
+    /// <summary>
+    /// The program's files for one test: a temp copy of the stand-in emulator (stubs/emulator/bin),
+    /// a temp data folder (asset_directory: database, caches, log), and a settings file beside the
+    /// program (Application.StartupPath, which under the xunit console is the runner's folder)
+    /// that pairs the two. Dispose puts back whatever settings, favourites and custom lists stood
+    /// there before and removes the temp folders.
+    /// </summary>
+    public sealed class TestEnvironment : IDisposable
+    {
+        public string EmulatorDir { get; }
+        public string EmulatorExe { get; }
+        public string DataDir { get; }
+        public string ConfigPath { get; } = Path.Combine(Application.StartupPath, "IV-Play.cfg");
+        public string FavoritesPath { get; } = Path.Combine(Application.StartupPath, "Favorites.ini");
+        public string CustomListPath { get; } = Path.Combine(Application.StartupPath, "IV-Play.Custom.ini");
+
+        private readonly string _root;
+        private readonly Dictionary<string, byte[]> _saved = new Dictionary<string, byte[]>();
+
+        /// <summary>
+        /// Writes the settings file (MAME_EXE, asset_directory and the given "key=value" lines),
+        /// with no favourites or custom lists, and loads it as Program.Main does.
+        /// </summary>
+        public TestEnvironment(params string[] settings)
+        {
+            _root = Path.Combine(Path.GetTempPath(), "ivtest-" + Guid.NewGuid().ToString("N"));
+            EmulatorDir = Path.Combine(_root, "emulator");
+            DataDir = Path.Combine(_root, "data");
+            Directory.CreateDirectory(DataDir);
+            CopyDirectory(Path.Combine(RepoRoot, "stubs", "emulator", "bin"), EmulatorDir);
+            EmulatorExe = Path.Combine(EmulatorDir, "emulator.exe");
+
+            foreach (var path in new[] { ConfigPath, FavoritesPath, CustomListPath })
+            {
+                _saved[path] = File.Exists(path) ? File.ReadAllBytes(path) : null;
+                File.Delete(path);
+            }
+
+            var lines = new List<string> { "MAME_EXE=" + EmulatorExe, "asset_directory=" + DataDir };
+            lines.AddRange(settings);
+            File.WriteAllLines(ConfigPath, lines);
+            SettingsManager.ReloadFromFile();
+            ShortcutManager.LoadFromSettings();
+        }
+
+        /// <summary>The checkout's root, found upwards from the test assembly.</summary>
+        public static string RepoRoot
+        {
+            get
+            {
+                var dir = new DirectoryInfo(Path.GetDirectoryName(typeof(TestEnvironment).Assembly.Location));
+                while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "stubs")))
+                    dir = dir.Parent;
+                return dir?.FullName ?? throw new DirectoryNotFoundException("stubs/ not found above the test assembly");
+            }
+        }
+
+        /// <summary>The lines the stand-in logged for each launch it got.</summary>
+        public string[] LaunchLog
+        {
+            get
+            {
+                string path = Path.Combine(EmulatorDir, "launch.log");
+                return File.Exists(path) ? File.ReadAllLines(path) : new string[0];
+            }
+        }
+
+        /// <summary>
+        /// Runs the main window as Program.Main does, on its own UI thread, waits until the list
+        /// is ready (the splash has been closed), runs the steps there, then closes the window
+        /// (which saves the settings as the program does on exit).
+        /// </summary>
+        public void RunMainForm(Func<MainForm, Task> steps, bool coldStart = true, int timeoutSeconds = 120)
+        {
+            Exception failure = null;
+            var thread = new Thread(() =>
+            {
+                var splash = new SplashForm();
+                splash.Show();
+                var form = new MainForm(splash, coldStart, coldStart, coldStart);
+                Program.MainForm = form;
+                form.Shown += async (s, e) =>
+                {
+                    try
+                    {
+                        await WaitUntil(() => splash.IsDisposed, timeoutSeconds);
+                        await steps(form);
+                    }
+                    catch (Exception ex)
+                    {
+                        failure = ex;
+                    }
+                    finally
+                    {
+                        if (!form.IsDisposed) form.Close();
+                    }
+                };
+                Application.Run(form);
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            if (!thread.Join(TimeSpan.FromSeconds(timeoutSeconds + 30)))
+                throw new TimeoutException("The main window did not close.");
+            if (failure != null)
+                throw new Exception("Step failed: " + failure.Message, failure);
+        }
+
+        /// <summary>Waits, letting the UI thread run, until the condition holds.</summary>
+        public static async Task WaitUntil(Func<bool> condition, int timeoutSeconds = 30)
+        {
+            var deadline = DateTime.Now.AddSeconds(timeoutSeconds);
+            while (!condition())
+            {
+                if (DateTime.Now > deadline) throw new TimeoutException("Condition not met in time.");
+                await Task.Delay(50);
+            }
+        }
+
+        /// <summary>
+        /// A key press as the focused list gets it: GameList's key handling first, then the main
+        /// window's shortcuts.
+        /// </summary>
+        public static bool PressKey(MainForm form, Keys keys)
+        {
+            var method = typeof(Control).GetMethod("ProcessDialogKey", BindingFlags.Instance | BindingFlags.NonPublic);
+            return (bool)method.Invoke(form.GetGameListControl(), new object[] { keys });
+        }
+
+        public void Dispose()
+        {
+            foreach (var pair in _saved)
+            {
+                if (pair.Value != null) File.WriteAllBytes(pair.Key, pair.Value);
+                else File.Delete(pair.Key);
+            }
+            try { Directory.Delete(_root, true); } catch { }
+        }
+
+        private static void CopyDirectory(string source, string target)
+        {
+            Directory.CreateDirectory(target);
+            foreach (var file in Directory.GetFiles(source))
+                File.Copy(file, Path.Combine(target, Path.GetFileName(file)));
+            foreach (var dir in Directory.GetDirectories(source))
+                CopyDirectory(dir, Path.Combine(target, Path.GetFileName(dir)));
+        }
+    }
+}
