@@ -48,7 +48,7 @@ case "${1:-}" in
         build tests
         runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe
         set +e
-        xvfb-run -a -s "-screen 0 1280x1024x24" mono "$runner" "$ROOT/tests/bin/Debug/IV_Play.Tests.dll" -parallel none "${@:2}" 2>&1 | tee "$ROOT/tests/bin/last-run.txt"
+        xvfb-run -a -s "-screen 0 1280x1024x24" mono "$runner" "$ROOT/tests/bin/Debug/IV_Play.Tests.dll" -parallel none -noshadow "${@:2}" 2>&1 | tee "$ROOT/tests/bin/last-run.txt"
         set -e
         summary=$(grep -E 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+' "$ROOT/tests/bin/last-run.txt" | tail -1)
         total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$summary")
