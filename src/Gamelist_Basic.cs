@@ -455,8 +455,8 @@ namespace IV_Play
             if (Environment.OSVersion.Platform != PlatformID.Win32NT && Control.FromHandle(hWnd) is TextBoxBase box)
             {
                 int first = box.GetLineFromCharIndex(box.GetCharIndexFromPosition(new DrawingPoint(1, 1)));
-                int page = Math.Max(1, box.ClientSize.Height / box.Font.Height), last = box.GetLineFromCharIndex(box.TextLength);
-                int line = key == Keys.Up ? first - 1 : key == Keys.Down ? first + page : key == Keys.PageUp ? first - page : key == Keys.PageDown ? first + 2 * page - 1 : key == Keys.Home ? 0 : last;
+                int bottom = box.GetLineFromCharIndex(box.GetCharIndexFromPosition(new DrawingPoint(1, box.ClientSize.Height - 1))), last = box.GetLineFromCharIndex(box.TextLength);
+                int line = key == Keys.Up ? first - 1 : key == Keys.Down ? bottom + 1 : key == Keys.PageUp ? 2 * first - bottom : key == Keys.PageDown ? 2 * bottom - first : key == Keys.Home ? 0 : last;
                 box.SelectionStart = box.GetFirstCharIndexFromLine(Math.Max(0, Math.Min(line, last)));
                 box.ScrollToCaret();
                 return;

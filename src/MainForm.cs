@@ -315,6 +315,9 @@ namespace IV_Play
                 // This will trigger a Resize event, but we will prevent it from saving to settings
                 FormBorderStyle = FormBorderStyle.None;
                 WindowState = FormWindowState.Maximized;
+                // Without a window manager (X11 under Mono) the state stays Normal; the window
+                // then covers the screen itself.
+                if (WindowState != FormWindowState.Maximized) Bounds = Screen.FromControl(this).Bounds;
                 _isFullscreen = true;
             }
             else

@@ -73,6 +73,9 @@ namespace IV_Play
 
             // The splash runs on a UI thread of its own, so it keeps painting while this thread
             // is busy loading; MainForm closes it through its Invoke when the list is ready.
+            // Mono posts the await continuations of every Windows Forms thread to the thread that
+            // made the first WindowsFormsSynchronizationContext: that must be this one.
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             SplashForm splash = null;
             using (var splashShown = new ManualResetEventSlim())
             {

@@ -15,8 +15,8 @@ namespace IV_Play
         private const int WindowWaitTimeoutMs = 10000;
 
         /// <summary>
-        /// Polls the process until it has a main window. Returns IntPtr.Zero when it exits first, or has
-        /// none within the time limit (as on platforms that give no window handles).
+        /// Polls the process until it has a main window. Returns IntPtr.Zero when it has none within the
+        /// time limit (as on platforms that give no window handles) or is gone.
         /// </summary>
         public static async Task<IntPtr> WaitForWindowHandle(Process process)
         {
@@ -27,7 +27,8 @@ namespace IV_Play
             {
                 try
                 {
-                    if (process.HasExited) return IntPtr.Zero;
+                    // HasExited is not asked: it can raise Exited a second time once the process
+                    // manager's Exited handler has disposed the process.
                     process.Refresh();
                     if (process.MainWindowHandle != IntPtr.Zero) return process.MainWindowHandle;
                 }

@@ -71,43 +71,82 @@ namespace IV_Play.Tests
         }
 
         /// <summary>
-        /// Runs the main window as Program.Main does, on its own UI thread, waits until the list
-        /// is ready (the splash has been closed), runs the steps there, then closes the window
+        /// Runs the main window as Program.Main does, on the test run's UI thread, waits until the
+        /// list is ready (the splash has been closed), runs the steps there, then closes the window
         /// (which saves the settings as the program does on exit).
         /// </summary>
         public void RunMainForm(Func<MainForm, Task> steps, bool coldStart = true, int timeoutSeconds = 120)
         {
             Exception failure = null;
-            var thread = new Thread(() =>
+            var closed = new ManualResetEventSlim();
+            UiThread.BeginInvoke((Action)(() =>
             {
-                var splash = new SplashForm();
-                splash.Show();
-                var form = new MainForm(splash, coldStart, coldStart, coldStart);
-                Program.MainForm = form;
-                form.Shown += async (s, e) =>
+                try
                 {
-                    try
+                    var splash = new SplashForm();
+                    splash.Show();
+                    var form = new MainForm(splash, coldStart, coldStart, coldStart);
+                    Program.MainForm = form;
+                    form.FormClosed += (s, e) => closed.Set();
+                    form.Shown += async (s, e) =>
                     {
-                        await WaitUntil(() => splash.IsDisposed, timeoutSeconds);
-                        await steps(form);
-                    }
-                    catch (Exception ex)
-                    {
-                        failure = ex;
-                    }
-                    finally
-                    {
-                        if (!form.IsDisposed) form.Close();
-                    }
-                };
-                Application.Run(form);
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            if (!thread.Join(TimeSpan.FromSeconds(timeoutSeconds + 30)))
+                        try
+                        {
+                            await WaitUntil(() => splash.IsDisposed, timeoutSeconds);
+                            await steps(form);
+                        }
+                        catch (Exception ex)
+                        {
+                            failure = ex;
+                        }
+                        finally
+                        {
+                            if (!form.IsDisposed) form.Close();
+                        }
+                    };
+                    form.Show();
+                }
+                catch (Exception ex)
+                {
+                    failure = ex;
+                    closed.Set();
+                }
+            }));
+            if (!closed.Wait(TimeSpan.FromSeconds(timeoutSeconds + 30)))
                 throw new TimeoutException("The main window did not close.");
             if (failure != null)
                 throw new Exception("Step failed: " + failure.Message, failure);
+        }
+
+        private static Control _uiThread;
+
+        /// <summary>
+        /// One UI thread for the whole test run: under Mono every await continuation of Windows
+        /// Forms goes to the first UI thread that used it, so each main window runs on this one.
+        /// </summary>
+        private static Control UiThread
+        {
+            get
+            {
+                lock (typeof(TestEnvironment))
+                {
+                    if (_uiThread == null)
+                    {
+                        var ready = new ManualResetEventSlim();
+                        var thread = new Thread(() =>
+                        {
+                            _uiThread = new Control();
+                            _ = _uiThread.Handle;
+                            ready.Set();
+                            Application.Run();
+                        }) { IsBackground = true };
+                        thread.SetApartmentState(ApartmentState.STA);
+                        thread.Start();
+                        ready.Wait();
+                    }
+                    return _uiThread;
+                }
+            }
         }
 
         /// <summary>Waits, letting the UI thread run, until the condition holds.</summary>

@@ -20,7 +20,9 @@ namespace IV_Play.Classes
 
             var destImage = new Bitmap(newWidth, newHeight, PixelFormat.Format32bppPArgb);
             // Carries the source DPI over so the result keeps the same physical size metadata.
-            destImage.SetResolution(sourceBitmap.HorizontalResolution, sourceBitmap.VerticalResolution);
+            // Mono's copy of an image reports 0 DPI, which SetResolution refuses; the default stays then.
+            if (sourceBitmap.HorizontalResolution > 0 && sourceBitmap.VerticalResolution > 0)
+                destImage.SetResolution(sourceBitmap.HorizontalResolution, sourceBitmap.VerticalResolution);
 
             using (var graphics = Graphics.FromImage(destImage))
             {

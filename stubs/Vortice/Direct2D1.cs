@@ -293,12 +293,17 @@ namespace Vortice.Direct2D1
             var src = sourceRectangle ?? new Rect(0, 0, size.Width, size.Height);
             // Source rectangles are DIPs of the bitmap; GDI+ wants its pixels.
             float sx = bitmap.DpiX / 96f, sy = bitmap.DpiY / 96f;
+            var srcPixels = new RectangleF(src.X * sx, src.Y * sy, src.Width * sx, src.Height * sy);
             _g.InterpolationMode = interpolationMode == InterpolationMode.NearestNeighbor ? GdiInterpolationMode.NearestNeighbor : GdiInterpolationMode.HighQualityBicubic;
+            if (opacity >= 1f)
+            {
+                _g.DrawImage(bitmap.Pixels, dest.ToRectangleF(), srcPixels, GraphicsUnit.Pixel);
+                return;
+            }
+            // libgdiplus honours image attributes only with a whole-pixel destination.
             using (var attributes = OpacityAttributes(opacity))
             {
-                _g.DrawImage(bitmap.Pixels,
-                    new[] { new PointF(dest.Left, dest.Top), new PointF(dest.Right, dest.Top), new PointF(dest.Left, dest.Bottom) },
-                    new RectangleF(src.X * sx, src.Y * sy, src.Width * sx, src.Height * sy), GraphicsUnit.Pixel, attributes);
+                _g.DrawImage(bitmap.Pixels, Rectangle.Round(dest.ToRectangleF()), srcPixels.X, srcPixels.Y, srcPixels.Width, srcPixels.Height, GraphicsUnit.Pixel, attributes);
             }
         }
 
@@ -307,9 +312,7 @@ namespace Vortice.Direct2D1
         internal static ImageAttributes OpacityAttributes(float opacity)
         {
             var attributes = new ImageAttributes();
-            // Edge pixels are sampled from the image itself, not from transparent surroundings.
-            attributes.SetWrapMode(WrapMode.TileFlipXY);
-            if (opacity < 1f) attributes.SetColorMatrix(new ColorMatrix { Matrix33 = Math.Max(0f, opacity) });
+            attributes.SetColorMatrix(new ColorMatrix { Matrix33 = Math.Max(0f, opacity) });
             return attributes;
         }
 
