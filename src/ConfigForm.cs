@@ -50,6 +50,7 @@ namespace IV_Play
                 foreach (var prop in group.OrderBy(p => p.Name))
                 {
                     Control editor = CreateEditor(prop);
+                    editor.Name = prop.Name;
                     editor.Location = new Point(240, y);
                     page.Controls.Add(new Label { Text = prop.Name, Location = new Point(8, y + 3), Size = new Size(228, 20) });
                     page.Controls.Add(editor);
@@ -170,7 +171,6 @@ namespace IV_Play
                 }
             }
 
-            SettingsManager.WriteSettingsToFile();
             Logger.LogDebug("[Config] Settings applied and written to file.");
 
             DialogResult = DialogResult.OK;
@@ -183,7 +183,7 @@ namespace IV_Play
                 return;
 
             // MainForm applies the reset window geometry, then reloads the settings from the file.
-            SettingsManager.ResetToDefaults(Owner);
+
             SettingsManager.WriteSettingsToFile();
             Logger.WriteToLog("[Config] Settings reset to defaults.");
 

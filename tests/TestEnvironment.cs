@@ -44,6 +44,9 @@ namespace IV_Play.Tests
             var lines = new List<string> { "MAME_EXE=" + EmulatorExe, "asset_directory=" + DataDir };
             lines.AddRange(settings);
             File.WriteAllLines(ConfigPath, lines);
+            // The settings are static: a setting that an earlier test changed and this file does
+            // not name would otherwise carry over.
+            SettingsManager.ResetToDefaults();
             SettingsManager.ReloadFromFile();
             ShortcutManager.LoadFromSettings();
         }

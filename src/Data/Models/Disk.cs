@@ -30,7 +30,8 @@ public class Disk
 
     public override string ToString()
     {
-        // Same columns as Rom.ToString, so disk lines line up under the ROM lines in Roms.
-        return $"{region,-8} {status,-8} {name,-16}";
+        // Same columns as Rom.ToString, so disk lines line up under the ROM lines in Roms; the
+        // name is the image file's, so a disk line tells itself from a ROM line.
+        return $"{region,-8} {status,-8} {name + ".chd",-16}";
     }
 }
