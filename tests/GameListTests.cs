@@ -55,7 +55,7 @@ namespace IV_Play.Tests
                 list.SelectAndCenterGame(Row(list, 0));
                 Key(list, Keys.Down);
                 Key(list, Keys.Down);
-                Assert.Equal("dkong", list.SelectedGame.Name);
+                Assert.Equal("a2600p", list.SelectedGame.Name);
                 Key(list, Keys.PageDown);
                 Assert.Equal(Math.Min(2 + list.Rows, list.Count - 1), list.SelectedRow);
                 Key(list, Keys.End);

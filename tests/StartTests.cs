@@ -130,7 +130,10 @@ namespace IV_Play.Tests
                     Select(form.GetGameListControl(), "kinst");
                     await Launch(form);
                     await TestEnvironment.WaitUntil(() => OpenForm(f => f.GetType().Name == "ErrorOverlayForm") != null);
-                    Assert.Contains("Required files are missing", AllText(OpenForm(f => f.GetType().Name == "ErrorOverlayForm")));
+                    var overlay = OpenForm(f => f.GetType().Name == "ErrorOverlayForm");
+                    string text = AllText(overlay);
+                    overlay.Close();
+                    Assert.Contains("Required files are missing", text);
                 });
             }
         }
@@ -226,16 +229,17 @@ namespace IV_Play.Tests
         [Fact]
         public void Insert_pressed_twice_cycles_the_theme()
         {
-            using (var env = new TestEnvironment("random_dynamic_theme=False"))
+            using (var env = new TestEnvironment("random_dynamic_theme=False", "user_selected_theme=Black"))
             {
                 env.RunMainForm(form =>
                 {
-                    var themes = SettingsManager.EnabledCycleThemeNames;
-                    int current = themes.IndexOf(SettingsManager.gamelist_theme);
+                    // The first press names the theme; a second one while its toast shows cycles,
+                    // Insert backwards.
                     TestEnvironment.PressKey(form, Keys.Insert);
+                    Assert.Equal("Black", SettingsManager.gamelist_theme);
                     TestEnvironment.PressKey(form, Keys.Insert);
-                    // Insert cycles backwards.
-                    Assert.Equal(themes[(current - 1 + themes.Count) % themes.Count], SettingsManager.gamelist_theme);
+                    Assert.Equal("Grayscale", SettingsManager.gamelist_theme);
+                    Assert.Equal("Grayscale", SettingsManager.user_selected_theme);
                     return Task.CompletedTask;
                 });
             }
@@ -309,6 +313,38 @@ namespace IV_Play.Tests
                     Assert.Contains("- titles.7z", AllText(OpenForm(f => f.Text.EndsWith("Archive Warning"))));
                 });
                 Assert.Equal(new[] { "*notagame", "kidniki" }, File.ReadAllLines(env.FavoritesPath));
+            }
+        }
+        [Fact]
+        public void F8_after_Yes_resets_settings_and_caches_keeps_favourites_and_starts_again()
+        {
+            using (var env = new TestEnvironment("command_line_switches=-window"))
+            {
+                File.WriteAllLines(env.FavoritesPath, new[] { "kidniki" });
+                File.WriteAllLines(env.CustomListPath, new[] { "[Capcom]", "sf2" });
+                env.RunMainForm(form =>
+                {
+                    var timer = new System.Windows.Forms.Timer { Interval = 50 };
+                    timer.Tick += (s, e) =>
+                    {
+                        var box = OpenForm(f => f.Text == "Confirm Factory Reset" && f.Visible);
+                        if (box == null) return;
+                        timer.Dispose();
+                        box.Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == "Yes").PerformClick();
+                    };
+                    timer.Start();
+                    TestEnvironment.PressKey(form, Keys.F8);
+                    return Task.CompletedTask;
+                });
+                var settings = File.ReadAllLines(env.ConfigPath);
+                Assert.Contains("command_line_switches=", settings);
+                Assert.Contains("MAME_EXE=" + env.EmulatorExe, settings);
+                // Closing did not save over the reset (it would store this machine's id).
+                Assert.Contains("last_machine_id=", settings);
+                Assert.False(File.Exists(SettingsManager.DatabasePath));
+                Assert.False(File.Exists(SettingsManager.SoftlistIndexCachePath));
+                Assert.Equal(new[] { "kidniki" }, File.ReadAllLines(env.FavoritesPath));
+                Assert.Equal(new[] { "[Capcom]", "sf2" }, File.ReadAllLines(env.CustomListPath));
             }
         }
     }

@@ -49,6 +49,8 @@ namespace IV_Play.Tests
             SettingsManager.ResetToDefaults();
             SettingsManager.ReloadFromFile();
             ShortcutManager.LoadFromSettings();
+            // The background list too: it would still name the pictures of an earlier test's copy.
+            BackgroundManager.Initialize();
         }
 
         /// <summary>The checkout's root, found upwards from the test assembly.</summary>
@@ -91,6 +93,8 @@ namespace IV_Play.Tests
                     var form = new MainForm(splash, coldStart, coldStart, coldStart);
                     Program.MainForm = form;
                     form.FormClosed += (s, e) => closed.Set();
+                    // Application.Exit (factory reset) disposes the window without FormClosed under Mono.
+                    form.Disposed += (s, e) => closed.Set();
                     form.Shown += async (s, e) =>
                     {
                         try
