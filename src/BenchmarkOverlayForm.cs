@@ -67,7 +67,7 @@ namespace IV_Play
                     if (_process != null && !_process.HasExited)
                     {
                         Logger.WriteToLog("[Bench] Overlay closed while running. Stopping the emulator.");
-
+                        _process.Kill();
                     }
                 }
                 catch (Exception ex)
@@ -105,7 +105,7 @@ namespace IV_Play
                 string result = speed.HasValue ? $"{speed.Value.ToString("F2", CultureInfo.InvariantCulture)}%" : $"no result (exit code {exitCode})";
                 AppendText(result + "\n");
                 Logger.WriteToLog($"[Bench] {command}: {result}");
-                
+                if (speed.HasValue) speeds.Add(speed.Value);
             }
 
             total.Stop();

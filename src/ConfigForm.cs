@@ -171,6 +171,7 @@ namespace IV_Play
                 }
             }
 
+            SettingsManager.WriteSettingsToFile();
             Logger.LogDebug("[Config] Settings applied and written to file.");
 
             DialogResult = DialogResult.OK;
@@ -183,7 +184,7 @@ namespace IV_Play
                 return;
 
             // MainForm applies the reset window geometry, then reloads the settings from the file.
-
+            SettingsManager.ResetToDefaults(Owner);
             SettingsManager.WriteSettingsToFile();
             Logger.WriteToLog("[Config] Settings reset to defaults.");
 

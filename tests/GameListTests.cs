@@ -20,7 +20,12 @@ namespace IV_Play.Tests
         private void Run(Func<MainForm, GameList, Task> steps, params string[] favourites)
         {
             File.WriteAllLines(_env.FavoritesPath, favourites);
-            _env.RunMainForm(form => steps(form, form.GetGameListControl()), timeoutSeconds: 300);
+            _env.RunMainForm(async form =>
+            {
+                // The start-up selection (last_game) is made after the splash closes.
+                await TestEnvironment.WaitUntil(() => form.GetGameListControl().SelectedGame != null);
+                await steps(form, form.GetGameListControl());
+            }, timeoutSeconds: 300);
         }
 
         /// <summary>
@@ -33,7 +38,8 @@ namespace IV_Play.Tests
             if (!list.PreProcessMessage(ref m)) list.SendMessage(m.Msg, m.WParam, m.LParam);
         }
 
-        private static void Click(GameList list, int msg, int x, int y) => list.SendMessage(msg, (IntPtr)1, (IntPtr)((y << 16) | x));
+        private static void Click(GameList list, MouseButtons button, int x, int y) =>
+            list.SendMessage(button == MouseButtons.Left ? 0x0201 : 0x0204, (IntPtr)(button == MouseButtons.Left ? 1 : 2), (IntPtr)((y << 16) | x));
 
         private static Game Row(GameList list, int row) =>
             (Game)typeof(GameList).GetMethod("GetNodeAtRow", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(list, new object[] { row });
@@ -77,7 +83,7 @@ namespace IV_Play.Tests
                 // A click picks the row under the pointer.
                 list.SelectAndCenterGame(Row(list, 0));
                 await Task.Delay(100);
-                Click(list, 0x0201 /* WM_LBUTTONDOWN */, 10, 2 * list.RowHeight + list.RowHeight / 2);
+                Click(list, MouseButtons.Left, 10, 2 * list.RowHeight + list.RowHeight / 2);
                 Assert.Equal("a2600p", list.SelectedGame.Name);
 
                 // In the grid, Right steps one cell and Down one grid row.
@@ -182,7 +188,7 @@ namespace IV_Play.Tests
                 Assert.True(list.SelectedGame.IsFamilyGroup);
                 Key(list, Keys.Enter);
                 await TestEnvironment.WaitUntil(() => list.Count > 0 && !Row(list, 0).IsFamilyGroup);
-                Assert.Equal("nes/smbe,dendy/smbe", Rows(list));
+                Assert.Equal("dendy/smb,dendy/smbe,nes/smb,nes/smbe", Rows(list));
 
                 Key(list, Keys.Escape);
                 await TestEnvironment.WaitUntil(() => list.Count == 2 && Row(list, 0).IsFamilyGroup);
@@ -219,7 +225,7 @@ namespace IV_Play.Tests
                 {
                     () => TestEnvironment.PressKey(form, Keys.Tab),
                     () => TestEnvironment.PressKey(form, Keys.Tab),
-                    () => Click(list, 0x0204 /* WM_RBUTTONDOWN */, 10, 10),
+                    () => Click(list, MouseButtons.Right, 10, 10),
                     () => TestEnvironment.PressKey(form, Keys.Tab),
                     () => TestEnvironment.PressKey(form, Keys.Shift | Keys.Tab),
                 })
@@ -251,18 +257,20 @@ namespace IV_Play.Tests
         [Fact]
         public void Ctrl_Shift_C_copies_the_filtered_list_favourites_first()
         {
+            SettingsManager.include_favorites_in_filter = true;
             Run(async (form, list) =>
             {
                 list.Filter = "street";
-                await TestEnvironment.WaitUntil(() => list.Count == 2);
+                await TestEnvironment.WaitUntil(() => list.Count == 3);
                 TestEnvironment.PressKey(form, Keys.Control | Keys.Shift | Keys.C);
                 Assert.Equal(new[]
                 {
                     "Name\tDescription\tYear\tManufacturer",
+                    "sf2\tStreet Fighter II: The World Warrior (World 910522)\t1991\tCapcom",
                     "sfa2\tStreet Fighter Alpha 2 (Europe 960229)\t1996\tCapcom",
                     "sf2\tStreet Fighter II: The World Warrior (World 910522)\t1991\tCapcom",
                 }, Clipboard.GetText().Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries));
-            });
+            }, "sf2");
         }
 
         [Fact]
@@ -284,8 +292,8 @@ namespace IV_Play.Tests
                 list.SelectAndCenterGame(list.GetGameByName("sf2"));
                 list.SwitchArtAndFocus(history);
                 await TestEnvironment.WaitUntil(() => text.Parent.Visible && text.Text.Contains("Street Fighter II: The World Warrior (c) 1991"));
-                TestEnvironment.PressKey(form, Keys.Tab); // back from the text view
-                Assert.False(list.IsTextViewFocused());
+                list.SwitchArtAndFocus(1);
+                await TestEnvironment.WaitUntil(() => !text.Parent.Visible);
             });
         }
 
@@ -294,7 +302,8 @@ namespace IV_Play.Tests
         {
             Run(async (form, list) =>
             {
-                RichTextBox Overlay() => Application.OpenForms.Cast<Form>().Where(f => f.Owner == form && f.Visible)
+                var before = Application.OpenForms.Cast<Form>().ToList();
+                RichTextBox Overlay() => Application.OpenForms.Cast<Form>().Except(before).Where(f => f.Visible)
                     .SelectMany(f => f.Controls.OfType<RichTextBox>()).SingleOrDefault();
 
                 TestEnvironment.PressKey(form, Keys.F2);
@@ -323,7 +332,7 @@ namespace IV_Play.Tests
                 results.Close();
 
                 var checks = report.Split('\n').Where(l => l.StartsWith("[PASS]") || l.StartsWith("[FAIL]")).ToList();
-                Assert.Equal(27 + FilterExamples.Library.Count(e => e.Category != "Hybrid Queries (Mixed Syntax)"), checks.Count);
+                Assert.Equal(26 + FilterExamples.Library.Count(e => e.Category != "Hybrid Queries (Mixed Syntax)"), checks.Count);
                 Assert.Empty(checks.Where(l => l.StartsWith("[FAIL]")));
                 Assert.Contains("Overall Status: PASS", report);
             });

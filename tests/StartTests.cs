@@ -148,9 +148,8 @@ namespace IV_Play.Tests
                     var list = form.GetGameListControl();
                     Select(list, "kidniki");
                     TestEnvironment.PressKey(form, Keys.Control | Keys.D);
-                    await TestEnvironment.WaitUntil(() => list.FavoritesCount == 1);
-                    Assert.Equal(new[] { "kidniki" }, File.ReadAllLines(env.FavoritesPath));
-                    Assert.EndsWith("22 Games / 1 Favorites", form.Text);
+                    await TestEnvironment.WaitUntil(() => File.Exists(env.FavoritesPath) && File.ReadAllText(env.FavoritesPath).Trim() == "kidniki");
+                    await TestEnvironment.WaitUntil(() => form.Text.EndsWith("22 Games / 1 Favorites"));
 
                     TestEnvironment.PressKey(form, Keys.Alt | Keys.D);
                     await TestEnvironment.WaitUntil(() => form.Text.EndsWith(" 1 Favorites") && !form.Text.Contains("Games"));
