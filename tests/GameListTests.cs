@@ -322,7 +322,6 @@ namespace IV_Play.Tests
         [Fact]
         public void F10_runs_the_verification_tests_to_a_report_with_a_line_per_check()
         {
-            SettingsManager.bkground_directory = Path.Combine(_env.EmulatorDir, "bkground");
             Run(async (form, list) =>
             {
                 TestEnvironment.PressKey(form, Keys.F10);
