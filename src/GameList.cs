@@ -252,7 +252,7 @@ namespace IV_Play
         /// <summary>
         /// Helper to extract the title without articles (The, A, An) for "First Letter" sorting
         /// </summary>
-        private static string NormalizeTitle(string title)
+        internal static string NormalizeTitle(string title)
         {
             // Null or empty titles sort as an empty string.
             if (string.IsNullOrEmpty(title)) return "";
