@@ -50,7 +50,7 @@ case "${1:-}" in
         set +e
         xvfb-run -a -s "-screen 0 1280x1024x24" mono "$runner" "$ROOT/tests/bin/Debug/IV_Play.Tests.dll" -parallel none -noshadow "${@:2}" 2>&1 | tee "$ROOT/tests/bin/last-run.txt"
         set -e
-        summary=$(grep -E 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+' "$ROOT/tests/bin/last-run.txt" | tail -1)
+        summary=$(grep -aE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+' "$ROOT/tests/bin/last-run.txt" | tail -1)
         total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$summary")
         errors=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<<"$summary")
         failed=$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<<"$summary")

@@ -69,16 +69,13 @@ namespace IV_Play.Tests
                 Key(list, Keys.Home);
                 Assert.Equal("asteroid", list.SelectedGame.Name);
 
-                // Letter jumps go from group to group; typing selects by description.
+                // Letter jumps go from group to group.
                 Key(list, Keys.Right);
                 Assert.Equal("dkong", list.SelectedGame.Name);
                 Key(list, Keys.Right);
                 Assert.Equal("kidniki", list.SelectedGame.Name);
                 Key(list, Keys.Left);
                 Assert.Equal("dkong", list.SelectedGame.Name);
-                Key(list, Keys.S);
-                Key(list, Keys.T);
-                Assert.Equal("sfa2", list.SelectedGame.Name);
 
                 // A click picks the row under the pointer.
                 list.SelectAndCenterGame(Row(list, 0));

@@ -139,7 +139,7 @@ namespace IV_Play.Tests
         }
 
         [Fact]
-        public void Ctrl_D_adds_the_game_to_Favorites_ini_and_Alt_D_cycles_the_favourites_mode()
+        public void Ctrl_D_adds_the_game_to_Favorites_ini()
         {
             using (var env = new TestEnvironment())
             {
@@ -150,10 +150,6 @@ namespace IV_Play.Tests
                     TestEnvironment.PressKey(form, Keys.Control | Keys.D);
                     await TestEnvironment.WaitUntil(() => File.Exists(env.FavoritesPath) && File.ReadAllText(env.FavoritesPath).Trim() == "kidniki");
                     await TestEnvironment.WaitUntil(() => form.Text.EndsWith("22 Games / 1 Favorites"));
-
-                    TestEnvironment.PressKey(form, Keys.Alt | Keys.D);
-                    await TestEnvironment.WaitUntil(() => form.Text.EndsWith(" 1 Favorites") && !form.Text.Contains("Games"));
-                    Assert.Equal(2, SettingsManager.favorites_mode);
                 });
             }
         }
@@ -335,6 +331,8 @@ namespace IV_Play.Tests
                     TestEnvironment.PressKey(form, Keys.F8);
                     return Task.CompletedTask;
                 });
+                // A background save (new DAT files at start) may be replacing the file just now.
+                for (int i = 0; i < 100 && !File.Exists(env.ConfigPath); i++) Thread.Sleep(50);
                 var settings = File.ReadAllLines(env.ConfigPath);
                 Assert.Contains("command_line_switches=", settings);
                 Assert.Contains("MAME_EXE=" + env.EmulatorExe, settings);

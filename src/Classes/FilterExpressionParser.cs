@@ -351,16 +351,10 @@ namespace IV_Play
 
                 if (type == typeof(bool))
                 {
-                    bool? flag = value.ToLowerInvariant() switch
-                    {
-                        "true" or "yes" or "1" => true,
-                        "false" or "no" or "0" => false,
-                        _ => null
-                    };
-                    if (flag == null)
+                    if (!bool.TryParse(value, out bool flag))
                         throw new FilterParseException($"'{value}' is not true or false", value);
-                    if (op == "=" || op == ":") return Expression.Equal(access, Expression.Constant(flag.Value));
-                    if (op == "!=") return Expression.NotEqual(access, Expression.Constant(flag.Value));
+                    if (op == "=" || op == ":") return Expression.Equal(access, Expression.Constant(flag));
+                    if (op == "!=") return Expression.NotEqual(access, Expression.Constant(flag));
                     throw new FilterParseException($"'{opToken.Raw}' cannot compare true/false", opToken.Raw);
                 }
 

@@ -25,24 +25,17 @@ namespace IV_Play
             (new[] { "nonworking", "parents", "with", "working", "clones" }, "special_filter:nonworking_parents_with_working_clones AND special_filter:override_all"),
             (new[] { "softlist", "devices" }, "special_filter:softlist_devices"),
             (new[] { "software", "only" }, "special_filter:softlist_contents"),
-            (new[] { "machines", "only" }, "special_filter:machines_only"),
-            (new[] { "arcade", "only" }, "special_filter:arcade_only"),
-            (new[] { "not", "working" }, NonWorking),
-            (new[] { "non", "working" }, NonWorking),
-            (new[] { "no", "clones" }, NoClones)
+            (new[] { "arcade", "only" }, "special_filter:arcade_only")
         };
 
         private static readonly Dictionary<string, string> Words = new(StringComparer.OrdinalIgnoreCase)
         {
             { "working", Working },
             { "nonworking", NonWorking },
-            { "non-working", NonWorking },
             { "parents", NoClones },
-            { "parent", NoClones },
             { "noclones", NoClones },
             { "clones", "special_filter:override_clones" },
             { "all", "special_filter:override_all" },
-            { "machines", "special_filter:machines_only" },
             { "vector", "DisplayType = \"vector\"" },
             { "vertical", "DisplayInfo LIKE \"%(V)%\"" },
             { "chd", "Roms LIKE \"%.chd%\"" },
@@ -50,8 +43,7 @@ namespace IV_Play
             { "pal", "special_filter:target_region=PAL" },
             { "ntsc", "special_filter:target_region=NTSC" },
             { "only", "" },
-            { "games", "" },
-            { "game", "" }
+            { "games", "" }
         };
 
         private static readonly Regex YearRegex = new(@"^(19[7-9]\d|20\d\d)$");

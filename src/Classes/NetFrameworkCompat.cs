@@ -9,7 +9,6 @@ namespace IV_Play
         extension(Math)
         {
             public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-            public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
             public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         }
 

@@ -1,15 +1,8 @@
-using System.Xml.Serialization;
-
 namespace IV_Play.Data.Models;
 
+/// <summary>
+/// A biosset element of a machine; Machine.biosset is parsed but nothing reads its attributes.
+/// </summary>
 public class BiosSet
 {
-    [XmlAttribute("name")]
-    public string? name { get; set; }
-
-    [XmlAttribute("description")]
-    public string? description { get; set; }
-
-    [XmlAttribute("default")]
-    public string? @default { get; set; }
 }

@@ -10,9 +10,6 @@ public class Chip
     [XmlAttribute("type")]
     public string? type { get; set; }
 
-    [XmlAttribute("tag")]
-    public string? tag { get; set; }
-
     [XmlAttribute("name")]
     public string? name { get; set; }
 

@@ -7,18 +7,6 @@ namespace IV_Play.Data.Models;
 /// </summary>
 public class Device
 {
-    [XmlAttribute("type")]
-    public string? type { get; set; }
-
-    [XmlAttribute("tag")]
-    public string? tag { get; set; }
-
-    [XmlAttribute("interface")]
-    public string? @interface { get; set; }
-
-    [XmlAttribute("mandatory")]
-    public string? mandatory { get; set; }
-
     [XmlElement("device_ref")]
     public List<DeviceRef>? device_ref { get; set; }
 }

@@ -7,20 +7,8 @@ public class Disk
     [XmlAttribute("name")]
     public string? name { get; set; }
 
-    [XmlAttribute("sha1")]
-    public string? sha1 { get; set; }
-
     [XmlAttribute("region")]
     public string? region { get; set; }
-
-    [XmlAttribute("index")]
-    public string? index { get; set; }
-
-    [XmlAttribute("writable")]
-    public string? writable { get; set; }
-
-    [XmlAttribute("optional")]
-    public string? optional { get; set; }
 
     /// <summary>
     /// Same default as Rom.status: a disk without the attribute counts as good.

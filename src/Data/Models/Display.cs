@@ -4,9 +4,6 @@ namespace IV_Play.Data.Models;
 
 public class Display
 {
-    [XmlAttribute("tag")]
-    public string? tag { get; set; }
-
     [XmlAttribute("type")]
     public string? type { get; set; }
 

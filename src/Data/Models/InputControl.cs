@@ -12,9 +12,6 @@ public class InputControl
     [XmlAttribute("type")]
     public string? type { get; set; }
 
-    [XmlAttribute("player")]
-    public string? player { get; set; }
-
     [XmlAttribute("buttons")]
     public int buttons { get; set; }
 
