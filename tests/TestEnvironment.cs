@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Text.RegularExpressions;
 using IV_Play;
 
 namespace IV_Play.Tests
@@ -34,6 +35,9 @@ namespace IV_Play.Tests
             Directory.CreateDirectory(DataDir);
             CopyDirectory(Path.Combine(RepoRoot, "stubs", "emulator", "bin"), EmulatorDir);
             EmulatorExe = Path.Combine(EmulatorDir, "emulator.exe");
+            // What an earlier ./build.sh run left beside the stand-in is not this test's.
+            File.Delete(Path.Combine(EmulatorDir, "launch.log"));
+            if (Directory.Exists(Path.Combine(EmulatorDir, "inp"))) Directory.Delete(Path.Combine(EmulatorDir, "inp"), true);
 
             foreach (var path in new[] { ConfigPath, FavoritesPath, CustomListPath })
             {
@@ -84,6 +88,7 @@ namespace IV_Play.Tests
         {
             Exception failure = null;
             var closed = new ManualResetEventSlim();
+            int summariesBefore = SystemSummariesLogged();
             UiThread.BeginInvoke((Action)(() =>
             {
                 try
@@ -100,6 +105,11 @@ namespace IV_Play.Tests
                         try
                         {
                             await WaitUntil(() => splash.IsDisposed, timeoutSeconds);
+                            // The start ends with background work (DAT scan, favourites audit)
+                            // that writes the settings file and Favorites.ini and then logs the
+                            // system summary; the steps wait for it, so none of it lands in the
+                            // next test's files.
+                            await WaitUntil(() => SystemSummariesLogged() > summariesBefore, timeoutSeconds);
                             await steps(form);
                         }
                         catch (Exception ex)
@@ -123,6 +133,19 @@ namespace IV_Play.Tests
                 throw new TimeoutException("The main window did not close.");
             if (failure != null)
                 throw new Exception("Step failed: " + failure.Message, failure);
+        }
+
+        private static int SystemSummariesLogged()
+        {
+            Logger.FlushNow();
+            try
+            {
+                return File.Exists(Logger.LogFilePath) ? Regex.Matches(File.ReadAllText(Logger.LogFilePath), "--- System Information ---|Failed to log system hardware").Count : 0;
+            }
+            catch (IOException)
+            {
+                return -1;
+            }
         }
 
         private static Control _uiThread;
