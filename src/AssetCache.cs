@@ -218,6 +218,9 @@ namespace IV_Play
                         // what the bitmap can hold.
                         using var destStream = new System.IO.UnmanagedMemoryStream((byte*)bmpData.Scan0.ToPointer(), (long)height * bmpData.Stride, (long)height * bmpData.Stride, FileAccess.Write);
                         fstream.CopyTo(destStream);
+                        // A truncated file leaves part of the bitmap unfilled; that is a failed
+                        // load, not a half-loaded atlas.
+                        if (destStream.Position < destStream.Length) throw new EndOfStreamException("The atlas pixel file is truncated.");
                     }
                     finally
                     {
@@ -245,9 +248,11 @@ namespace IV_Play
             catch (Exception ex)
             {
                 Logger.WriteToLog("Error loading atlas from cache, rebuilding. Error: " + ex.Message);
-                // Only deletes the files. Whatever _iconAtlas and _iconMap hold at that point is
-                // left as is.
+                // Deletes the files and drops the atlas, so LoadFromCacheAsync returns null and the
+                // caller rebuilds. _iconMap is left as is; the rebuild sets it again.
                 Invalidate();
+                _iconAtlas?.Dispose();
+                _iconAtlas = null;
             }
         }
 
@@ -431,10 +436,11 @@ namespace IV_Play
                         }
 
                         // BYTE HASHING
-                        // Use a CRC32 hex string hash of the raw file bytes.
-                        using (var crc32 = new Crc32())
+                        // Use a SHA-256 hex string hash of the raw file bytes; a 32-bit checksum
+                        // would let two different icons pass for duplicates.
+                        using (var sha256 = System.Security.Cryptography.SHA256.Create())
                         {
-                            var hash = crc32.ComputeHash(bytes);
+                            var hash = sha256.ComputeHash(bytes);
                             var hashStr = BitConverter.ToString(hash).Replace("-", "");
 
                             // The check and the later add are not atomic, so two workers with

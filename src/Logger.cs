@@ -20,6 +20,7 @@ public static class Logger
     private static readonly object _fileLock = new object();
 
     private static System.Threading.Timer _flushTimer;
+    private static Task _pendingAppend = Task.CompletedTask;
     private const int FLUSH_THRESHOLD = 250;
     private const int FLUSH_INTERVAL_SECONDS = 30;
 
@@ -74,9 +75,10 @@ public static class Logger
     public static void Stop()
     {
         // Stopping the timer first means the final synchronous flush is the last write from here
-        // before exit.
+        // before exit; a background append still pending is waited for before it.
         _flushTimer?.Change(Timeout.Infinite, 0);
         _flushTimer?.Dispose();
+        _pendingAppend.Wait();
         Flush(true);
     }
 
@@ -301,7 +303,7 @@ public static class Logger
             }
             else
             {
-                Task.Run(() =>
+                _pendingAppend = Task.Run(() =>
                 {
                     try
                     {

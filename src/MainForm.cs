@@ -1634,13 +1634,13 @@ namespace IV_Play
             LogDebug("[Main] CycleCommandLine called.");
 
             // History is a '|'-separated list. Split always returns at least one item, so an empty
-            // history gives one empty entry rather than an empty list.
+            // history gives one empty entry rather than an empty list; it counts as empty.
             var history = SettingsManager.command_line_history
                           .Split('|')
                           .Select(s => s.Trim())
                           .ToList();
 
-            if (!history.Any())
+            if (!history.Any(s => s.Length > 0))
             {
                 LogDebug("[Main] Command line history is empty.");
 
@@ -1862,7 +1862,7 @@ namespace IV_Play
                 bvtProgressForm.Top = this.Bottom;
                 // The progress window sits under the main window. Its height is capped at 400 px
                 // and by the space left above the bottom of the working area minus 20 px.
-                bvtProgressForm.Height = Math.Min(400, Screen.FromControl(this).WorkingArea.Height - this.Bottom - 20);
+                bvtProgressForm.Height = Math.Min(400, Screen.FromControl(this).WorkingArea.Bottom - this.Bottom - 20);
                 Logger.WriteToLog($"[BVT Progress Window] Placing Below Main: W={bvtProgressForm.Width}, H={bvtProgressForm.Height}, L={bvtProgressForm.Left}, T={bvtProgressForm.Top}");
             }
             else
@@ -3028,9 +3028,11 @@ namespace IV_Play
             }
 
             // The audit runs when either the machine list or the softlist index is loaded. With
-            // neither, every entry would be wrongly marked.
-            if ((DatabaseManager.AllMachines == null || !DatabaseManager.AllMachines.Any()) &&
-                (DatabaseManager.SoftlistIndex == null || !DatabaseManager.SoftlistIndex.Any()))
+            // neither, every entry would be wrongly marked; entries of a kind that is not loaded
+            // are kept as they stand.
+            bool machinesLoaded = DatabaseManager.AllMachines != null && DatabaseManager.AllMachines.Any();
+            bool softlistsLoaded = DatabaseManager.SoftlistIndex != null && DatabaseManager.SoftlistIndex.Any();
+            if (!machinesLoaded && !softlistsLoaded)
             {
                 LogDebug("[FavAudit] Audit skipped: Neither Machine list nor Softlist Index are loaded.");
                 return;
@@ -3049,7 +3051,7 @@ namespace IV_Play
                 return;
             }
 
-            var machineNames = new HashSet<string>(DatabaseManager.AllMachines.Select(m => m.Name), StringComparer.OrdinalIgnoreCase);
+            var machineNames = new HashSet<string>(machinesLoaded ? DatabaseManager.AllMachines.Select(m => m.Name) : Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
             
             // Validate main and softlist favorites
             var validatedLines = new List<string>();
@@ -3073,6 +3075,11 @@ namespace IV_Play
                 {
                     validatedLines.Add(trimmedLine);
                     if (isMarkedUnrecognized) unrecognizedEntries.Add(trimmedLine);
+                    continue;
+                }
+                if (!(pureName.Contains('/') ? softlistsLoaded : machinesLoaded))
+                {
+                    validatedLines.Add(trimmedLine);
                     continue;
                 }
 
@@ -3137,7 +3144,7 @@ namespace IV_Play
                     await File.WriteAllLinesAsync(favPath, validatedLines, Encoding.ASCII);
                     // Favorite flags in the database are updated only after the file has been
                     // written successfully.
-                    DatabaseManager.Instance.UpdateFavoriteFlagsInDatabaseAsync();
+                    await DatabaseManager.Instance.UpdateFavoriteFlagsInDatabaseAsync();
                 }
                 catch (Exception ex)
                 {

@@ -204,9 +204,10 @@ namespace IV_Play
         // --- Default Colors for Scrollbar and Art Border ---
 
         /// <summary>
-        /// Default Colors for Scrollbar Color #0.
+        /// Default Colors for Scrollbar Color #0. A property, so the Themes table above can read
+        /// it while the static fields are still being initialised.
         /// </summary>
-        public static readonly Color DefaultScrollbarThumbColor = Color.FromArgb(178, 178, 178);
+        public static Color DefaultScrollbarThumbColor => Color.FromArgb(178, 178, 178);
 
         /// <summary>
         /// Default Colors for Scrollbar Color #1.
@@ -214,9 +215,9 @@ namespace IV_Play
         public static readonly Color DefaultScrollbarThumbActiveColor = Color.FromArgb(230, 230, 230);
 
         /// <summary>
-        /// Default Art Border Color
+        /// Default Art Border Color (a property for the same reason)
         /// </summary>
-        public static readonly Color DefaultArtBorderColor = Color.Black;
+        public static Color DefaultArtBorderColor => Color.Black;
 
         // --- Dynamic Theme Settings & State ---
 
@@ -723,9 +724,9 @@ namespace IV_Play
             if (File.Exists(ConfigPath))
             {
                 IsFirstRun = false;
-                // The file is read and written as ASCII, so non-ASCII characters in paths or
-                // values do not round-trip.
-                var lines = File.ReadAllLines(ConfigPath, System.Text.Encoding.ASCII);
+                // The file is read and written as UTF-8, so non-ASCII characters in paths or
+                // values round-trip.
+                var lines = File.ReadAllLines(ConfigPath, System.Text.Encoding.UTF8);
                 foreach (var line in lines)
                 {
                     // Only lines starting with ';' are comments. A ';' later in a line belongs to
@@ -2128,7 +2129,7 @@ namespace IV_Play
 
             try
             {
-                using (var writer = new StreamWriter(tempPath, false, System.Text.Encoding.ASCII))
+                using (var writer = new StreamWriter(tempPath, false, new System.Text.UTF8Encoding(false)))
                 {
                     writer.WriteLine("; IV/Play Configuration File");
 
@@ -2230,7 +2231,8 @@ namespace IV_Play
                             }
                             else
                             {
-                                valueToWrite = propValueObj?.ToString() ?? "";
+                                // The invariant culture, as CastHelper reads it back ("0.47" in any locale).
+                                valueToWrite = Convert.ToString(propValueObj, CultureInfo.InvariantCulture) ?? "";
                             }
 
                             // The on-disk key name is mapped here; everything else is written

@@ -191,19 +191,28 @@ namespace IV_Play.Tests
         {
             using (var env = new TestEnvironment())
             {
+                File.WriteAllLines(env.CustomListPath, new[] { "[Capcom]", "sf2" });
                 env.RunMainForm(async form =>
                 {
+                    // A second audit replaces the first one's section of the custom lists.
                     string report = null;
-                    WhenShown<AuditResultsForm>(results =>
+                    for (int run = 0; run < 2; run++)
                     {
-                        report = results.Controls.OfType<RichTextBox>().Single().Text;
-                        results.Close();
-                    });
-                    TestEnvironment.PressKey(form, Keys.F6);
-
-                    await TestEnvironment.WaitUntil(() => report != null, 60);
+                        report = null;
+                        WhenShown<AuditResultsForm>(results =>
+                        {
+                            report = results.Controls.OfType<RichTextBox>().Single().Text;
+                            results.Close();
+                        });
+                        TestEnvironment.PressKey(form, Keys.F6);
+                        await TestEnvironment.WaitUntil(() => report != null, 60);
+                    }
                     Assert.Contains("dkong", report.Substring(0, report.IndexOf("Orphan Snaps")));
                     Assert.Contains("Orphan Snaps : 1", report);
+                    var lists = File.ReadAllLines(env.CustomListPath);
+                    Assert.Equal(new[] { "[Capcom]", "sf2" }, lists.Take(2));
+                    Assert.Single(lists, "[Asset Audit Results]");
+                    Assert.Single(lists, "dkong");
                 });
             }
         }

@@ -47,29 +47,43 @@ namespace IV_Play.Tests
         {
             using (var env = new TestEnvironment())
             {
+                var culture = System.Globalization.CultureInfo.CurrentCulture;
                 env.RunMainForm(async form =>
                 {
                     Select(form.GetGameListControl(), "sheriff");
+                    // Saved where the decimal separator is a comma, with a folder name that is not ASCII.
+                    System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                    SettingsManager.command_line_switches = "-rompath /home/Jürgen/roms";
                     // Esc first closes the start-up overlays, then the window.
                     for (int i = 0; i < 5 && !form.IsDisposed; i++)
                     {
                         TestEnvironment.PressKey(form, Keys.Escape);
                         await Task.Delay(100);
                     }
+                    System.Globalization.CultureInfo.CurrentCulture = culture;
                     Assert.True(form.IsDisposed);
                 });
                 var saved = File.ReadAllLines(env.ConfigPath);
                 Assert.Contains("last_game=main/sheriff", saved);
                 Assert.Contains(saved, l => l.StartsWith("window_width="));
+                Assert.Contains("brightness_threshold=0.47", saved);
+                Assert.Contains("command_line_switches=-rompath /home/Jürgen/roms", saved);
+
+                // A cut-off icon atlas cache is not taken as loaded: the warm start rebuilds it.
+                string atlas = Path.ChangeExtension(SettingsManager.IconAtlasImagePath, ".bin");
+                long atlasLength = new FileInfo(atlas).Length;
+                using (var file = File.OpenWrite(atlas)) file.SetLength(atlasLength / 2);
 
                 SettingsManager.ReloadFromFile();
                 string selected = null;
-                env.RunMainForm(form =>
+                env.RunMainForm(async form =>
                 {
                     selected = form.GetGameListControl().SelectedGame?.Name;
-                    return Task.CompletedTask;
+                    await TestEnvironment.WaitUntil(() => File.Exists(atlas) && new FileInfo(atlas).Length == atlasLength);
                 }, coldStart: false);
                 Assert.Equal("sheriff", selected);
+                Assert.Equal(0.47f, SettingsManager.brightness_threshold);
+                Assert.Equal("-rompath /home/Jürgen/roms", SettingsManager.command_line_switches);
             }
         }
 
@@ -82,6 +96,13 @@ namespace IV_Play.Tests
                 {
                     Select(form.GetGameListControl(), "dkong");
                     await Launch(form);
+
+                    // An emulator that writes more to stderr than a pipe holds still runs to its end.
+                    SettingsManager.MAME_EXE = "/bin/sh";
+                    SettingsManager.command_line_switches = "-c \"yes warning | head -c 200000 >&2\"";
+                    await Launch(form);
+                    SettingsManager.MAME_EXE = env.EmulatorExe;
+                    SettingsManager.command_line_switches = "";
                 });
                 Assert.Equal(new[] { "dkong" }, env.LaunchLog);
             }
@@ -235,6 +256,9 @@ namespace IV_Play.Tests
                     TestEnvironment.PressKey(form, Keys.Insert);
                     Assert.Equal("Grayscale", SettingsManager.gamelist_theme);
                     Assert.Equal("Grayscale", SettingsManager.user_selected_theme);
+                    // Grayscale keeps the default scrollbar thumb and art border colours.
+                    Assert.Equal(Color.FromArgb(178, 178, 178).ToArgb(), SettingsManager.scrollbar_thumb_color.ToArgb());
+                    Assert.Equal(Color.Black.ToArgb(), SettingsManager.art_border_color.ToArgb());
                     return Task.CompletedTask;
                 });
             }

@@ -377,9 +377,9 @@ namespace IV_Play.Classes
                 string normalizedAssetName = assetName.Replace('/', Path.DirectorySeparatorChar);
                 if (fileMap.TryGetValue(normalizedAssetName, out var entry))
                 {
-                    // Taken from the archive entry as stored, which may be null when the entry
-                    // carries no timestamp.
-                    return entry.LastModifiedTime;
+                    // The archive entry stores local time, turned into UTC here as for loose
+                    // files; null when the entry carries no timestamp.
+                    return entry.LastModifiedTime?.ToUniversalTime();
                 }
             }
 

@@ -74,12 +74,13 @@ namespace IV_Play.Classes
         public void Dispose()
         {
             // CompleteAdding comes first so new requests are cancelled instead of queued. Cancel
-            // then stops the workers. Requests still waiting in the queue are never completed.
+            // then stops the workers. Requests still waiting in the queue are cancelled below.
             _requestQueue.CompleteAdding();
             _cts.Cancel();
             // Waits at most 500 ms. Workers still running after that can touch the token and queue
             // after they are disposed.
             try { Task.WaitAll(_workers.ToArray(), 500); } catch (Exception) { }
+            while (_requestQueue.TryTake(out var pending)) pending.Tcs.TrySetCanceled();
             _cts.Dispose();
             _requestQueue.Dispose();
         }

@@ -35,7 +35,7 @@ namespace IV_Play.Classes
 
         public AuditResults RunAudit(List<Machine> allMachines)
         {
-            _timer.Start();
+            _timer.Restart();
             
             // This throws before any file is touched, so an unloaded list never rewrites the
             // custom list file.
@@ -270,9 +270,11 @@ namespace IV_Play.Classes
                 if (File.Exists(_customIniFile))
                 {
                     string existingIni = File.ReadAllText(_customIniFile);
-                    // The pattern targets the earlier audit section, case-insensitively, so a
-                    // rerun replaces it instead of adding a second header; other text is kept.
-                    var rx = new System.Text.RegularExpressions.Regex(@"^\[Asset Audit Results\](\r?\n|.)*?(?=(^\[.*\])|$)", 
+                    // The pattern targets the earlier audit section, case-insensitively, up to the
+                    // next section header or the end of the file (\z: with Multiline, $ would stop
+                    // at the header's own line end), so a rerun replaces it instead of adding a
+                    // second header; other text is kept.
+                    var rx = new System.Text.RegularExpressions.Regex(@"^\[Asset Audit Results\](\r?\n|.)*?(?=(^\[.*\])|\z)", 
                                                                       System.Text.RegularExpressions.RegexOptions.Multiline | 
                                                                       System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                     iniContent = rx.Replace(existingIni, "").Trim();

@@ -118,23 +118,32 @@ namespace IV_Play.Classes
                 RecordingName = gameNameForRecording
             };
 
+            // stderr is read while the process runs, so a full pipe never blocks the emulator.
+            var errorOutput = new System.Text.StringBuilder();
+            process.ErrorDataReceived += (sender, args) => { if (args.Data != null) lock (errorOutput) errorOutput.AppendLine(args.Data); };
+
             // Set up exit handler (will validate PID at exit time)
-            process.Exited += (sender, args) => OnMameProcessExited(sender, meta);
+            process.Exited += (sender, args) => OnMameProcessExited(sender, meta, errorOutput);
 
             try
             {
-                // Exited can fire only after Start, and ActiveProcesses is filled just below. A
-                // very short-lived process may therefore exit before the entry is added, and its
-                // removal will miss.
-                process.Start();
-
-                // Create a real meta object with the actual PID before adding
-                ActiveMameProcess realMeta = meta with { Pid = process.Id };
-
-                // Add to tracking AFTER starting (so PID is valid)
-                if (ActiveProcesses.TryAdd(process.Id, realMeta))
+                // Exited can fire only after Start, and ActiveProcesses is filled just below. The
+                // exit handler takes the same lock before its removal, so a very short-lived
+                // process is still added first and then removed.
+                ActiveMameProcess realMeta;
+                lock (ActiveProcesses)
                 {
-                    Logger.WriteToLog($"[ProcMgr] Launching MAME: game={game.Name}, pid={process.Id}, args={remainingArgs}");
+                    process.Start();
+                    process.BeginErrorReadLine();
+
+                    // Create a real meta object with the actual PID before adding
+                    realMeta = meta with { Pid = process.Id };
+
+                    // Add to tracking AFTER starting (so PID is valid)
+                    if (ActiveProcesses.TryAdd(process.Id, realMeta))
+                    {
+                        Logger.WriteToLog($"[ProcMgr] Launching MAME: game={game.Name}, pid={process.Id}, args={remainingArgs}");
+                    }
                 }
 
                 return realMeta; // Return the real meta object
@@ -165,19 +174,21 @@ namespace IV_Play.Classes
         }
 
         /// <summary>
-        /// Runs when the process exits: it reads the captured stderr, stops tracking the process,
+        /// Runs when the process exits: it takes the captured stderr, stops tracking the process,
         /// and shows an overlay when the exit code is nonzero and stderr holds a known error
         /// marker.
         /// </summary>
-        private static void OnMameProcessExited(object? sender, ActiveMameProcess meta)
+        private static void OnMameProcessExited(object? sender, ActiveMameProcess meta, System.Text.StringBuilder capturedError)
         {
             var proc = (Process)sender!; // Use '!' because sender is guaranteed non-null when used
 
             string errorOutput = "";
             try
             {
-                // stderr is read only after exit, so all of the output is available at once.
-                errorOutput = proc.StandardError.ReadToEnd();
+                // WaitForExit returns once the asynchronous stderr reader has reached the end of
+                // the stream, so all of the output is in the buffer.
+                proc.WaitForExit();
+                lock (capturedError) errorOutput = capturedError.ToString();
             }
             catch (Exception ex)
             {
@@ -185,9 +196,12 @@ namespace IV_Play.Classes
             }
 
             // Remove from tracking. Use the actual process id as the key — meta.Pid may be 0
-            // when the meta object was captured before Start() assigned the real PID.
+            // when the meta object was captured before Start() assigned the real PID. The lock
+            // waits until LaunchGame has added the entry.
             ActiveMameProcess original;
-            if (ActiveProcesses.TryRemove(proc.Id, out original))
+            bool removed;
+            lock (ActiveProcesses) removed = ActiveProcesses.TryRemove(proc.Id, out original);
+            if (removed)
             {
                 Logger.WriteToLog($"[ProcMgr] MAME exited: pid={proc.Id}, game={original.Game}, code={proc.ExitCode}");
             }
