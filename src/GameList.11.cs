@@ -35,9 +35,9 @@ namespace IV_Play
                 
                 // Tests run in list order and stop at the first failure, so later checks start
                 // from whatever state the earlier ones left (for example Grid Mode after
-                // RunViewModeCycleTest). ConfigureAwait(false) lets later tests resume off the UI
-                // thread.
-                if (!await test().ConfigureAwait(false)) return false;
+                // RunViewModeCycleTest). Each test resumes on the UI thread, as they drive the
+                // control.
+                if (!await test()) return false;
                 
             }
 

@@ -51,12 +51,13 @@ public partial class GameList : UserControl
                     initialItems = initialItems.Where(item =>
                     {
                         var comp = item.Compatibility;
-                        // This fast path uses only the bare "PAL" and "NTSC" substrings. A title
-                        // containing both stays unknown and is kept.
+                        // This fast path uses only the "(PAL)" and "(NTSC)" tags, so a word that
+                        // merely holds those letters does not count. A title tagged with both stays
+                        // unknown and is kept.
                         if (string.IsNullOrEmpty(comp) && !string.IsNullOrEmpty(item.Title))
                         {
-                            var containsPal = item.Title.Contains("PAL", StringComparison.OrdinalIgnoreCase);
-                            var containsNtsc = item.Title.Contains("NTSC", StringComparison.OrdinalIgnoreCase);
+                            var containsPal = item.Title.Contains("(PAL)", StringComparison.OrdinalIgnoreCase);
+                            var containsNtsc = item.Title.Contains("(NTSC)", StringComparison.OrdinalIgnoreCase);
                             if (containsPal && !containsNtsc) comp = "PAL";
                             else if (containsNtsc && !containsPal) comp = "NTSC";
                         }

@@ -302,8 +302,8 @@ namespace IV_Play
                 }
 
                 Process proc = launchResult.Process;
-                // Each started process sets the running state; any instance exiting clears it,
-                // even if others still run.
+                // Each started process sets the running state; an instance exiting clears it once
+                // no other instance still runs.
                 if (proc != null)
                 {
                     // Notify MainForm so it can set UI focus and play sounds
@@ -316,7 +316,7 @@ namespace IV_Play
                     proc.Exited += (s, e) =>
                     {
                         // Ensure running state cleared when process exits
-                        MainForm.Instance?.BeginInvoke(new MethodInvoker(() => MainForm.Instance.SetGameRunningState(false)));
+                        MainForm.Instance?.BeginInvoke(new MethodInvoker(() => { if (!MameProcessManager.IsMameRunning()) MainForm.Instance.SetGameRunningState(false); }));
                     };
 
                     // If process already exited quickly (rare), ensure running false

@@ -659,8 +659,8 @@ namespace IV_Play
         }
         public void CopyFilteredListToClipboard()
         {
-            // Count is checked, but what is copied is the favourites list followed by the main
-            // list, not the list currently shown.
+            // What is copied is the favourites list followed by the main list: the rows shown,
+            // as GetNodeAtRow reads them.
             if (this.Count == 0)
             {
                 LogDebug("Copy to clipboard aborted: List is empty.");

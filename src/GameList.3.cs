@@ -883,6 +883,9 @@ namespace IV_Play
             this.BeginInvoke(() => SetFocus());
         }
 
+        /// <summary>The last background save of the favourites; each save runs after it.</summary>
+        private Task _favoritesSave = Task.CompletedTask;
+
         public async Task AddRemoveFavorites(Game game)
         {
             if (game == null) return;
@@ -926,17 +929,18 @@ namespace IV_Play
             if (newFavoriteState) DatabaseManager.FavoriteKeys.Add(favoriteKey);
             else DatabaseManager.FavoriteKeys.Remove(favoriteKey);
 
-            // Run the slower file I/O and DB Sync tasks in the background.
-            _ = Task.Run(async () =>
+            // Run the slower file I/O and DB Sync tasks in the background, one save after the
+            // other. The lines are taken here, on the thread that changes the set.
+            var sortedLines = DatabaseManager.FavoriteKeys.OrderBy(name => name).ToList();
+            _favoritesSave = _favoritesSave.ContinueWith(async _ =>
             {
                 // 1. Update INI file
-                var sortedLines = DatabaseManager.FavoriteKeys.OrderBy(name => name).ToList();
                 await File.WriteAllLinesAsync(SettingsManager.favorites_ini, sortedLines, Encoding.ASCII);
 
                 // 2. Update Database
                 await DatabaseManager.Instance.UpdateFavoriteFlagsInDatabaseAsync();
                 LogDebug("Updated favorites.ini and triggered DB sync in the background.");
-            });
+            }, TaskScheduler.Default).Unwrap();
 
             // --- Dynamic Refresh Logic ---
             // Refresh the list immediately instead of lazy invalidation

@@ -116,7 +116,7 @@ namespace IV_Play
                 Padding = padding
             };
             // The field is cleared on close so a later call does not Close() a disposed form, and
-            // focus goes back to the list.
+            // focus goes back to the list; the form is disposed once ShowDialog returns.
             _mameErrorOverlayForm.FormClosed += (s, args) =>
             {
                 LogDebug("MAME error overlay form closed.");
@@ -229,7 +229,7 @@ namespace IV_Play
                     owner.Visible = true;
                     owner.Activate();
                 }
-                _mameErrorOverlayForm.ShowDialog(owner);
+                using (_mameErrorOverlayForm) _mameErrorOverlayForm.ShowDialog(owner);
             }
             else
             {
@@ -237,7 +237,7 @@ namespace IV_Play
                 _mameErrorOverlayForm.StartPosition = FormStartPosition.CenterScreen;
                 errorTextBox.Width = _mameErrorOverlayForm.ClientSize.Width - padding.Horizontal;
                 errorTextBox.Height = _mameErrorOverlayForm.ClientSize.Height - padding.Vertical;
-                _mameErrorOverlayForm.ShowDialog();
+                using (_mameErrorOverlayForm) _mameErrorOverlayForm.ShowDialog();
             }
         }
         public void RefreshColorBrushes()

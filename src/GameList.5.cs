@@ -113,6 +113,7 @@ public partial class GameList : UserControl
             userTheme = SettingsManager.user_selected_theme,
             gameTheme = SettingsManager.gamelist_theme,
             brightOverride = SettingsManager.BrightnessOverrideMode,
+            autoTheme = SettingsManager.auto_theme_on_brightness,
             bkgroundImage = SettingsManager.bkground_image
         };
         // The selection is restored by name later, because refiltering rebuilds the list and this
@@ -373,6 +374,7 @@ public partial class GameList : UserControl
             SettingsManager.user_selected_theme = originalSettings.userTheme;
             SettingsManager.gamelist_theme = originalSettings.gameTheme;
             SettingsManager.BrightnessOverrideMode = originalSettings.brightOverride;
+            SettingsManager.auto_theme_on_brightness = originalSettings.autoTheme;
             SettingsManager.bkground_image = originalSettings.bkgroundImage;
             // The image object itself is reassigned; restoring only bkground_image would not bring
             // back the exact background that was on screen.

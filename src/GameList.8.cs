@@ -166,9 +166,10 @@ namespace IV_Play
                     CycleDatOverlaySize(forward: true);
                 }
                 
-                // Execution falls through after overlay handling, so the same click also goes
-                // through the focus and selection code below.
+                // The click is the overlay's alone: it does not reach the view cycling and row
+                // selection below.
                 Focus();
+                return;
             }
 
             try

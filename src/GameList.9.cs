@@ -883,7 +883,9 @@ public partial class GameList : UserControl
                     }
                     catch (FilterParseException)
                     {
-                        // Ignore invalid filter strings
+                        // A filter that does not parse matches no software favourite, as it
+                        // matches no machine.
+                        filteredSoftlistKeys = Enumerable.Empty<string>();
                     }
                 }
 

@@ -546,7 +546,8 @@ namespace IV_Play
         /// <summary>
         /// Letters, digits, '.' and '_' pass through as they are. Backslash and braces are
         /// backslash-escaped. Every other character becomes an RTF hex escape, so for example "a b"
-        /// becomes "a\'20b".
+        /// becomes "a\'20b"; above 255 it becomes an RTF Unicode escape, "\u8482?" for the trade
+        /// mark sign.
         /// </summary>
         private static string EscapeForRtf(string text)
         {
@@ -565,7 +566,7 @@ namespace IV_Play
                         }
                         else
                         {
-                            sb.Append("\\'" + ((int)c).ToString("x2"));
+                            sb.Append(c > 255 ? "\\u" + (short)c + "?" : "\\'" + ((int)c).ToString("x2"));
                         }
                         break;
                 }

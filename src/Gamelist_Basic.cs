@@ -427,11 +427,13 @@ namespace IV_Play
             {
                 if (ex is SharpGen.Runtime.SharpGenException dxEx
                     && (dxEx.ResultCode.Code == Vortice.DXGI.ResultCode.DeviceRemoved.Code
-                        || dxEx.ResultCode.Code == Vortice.DXGI.ResultCode.DeviceReset.Code))
+                        || dxEx.ResultCode.Code == Vortice.DXGI.ResultCode.DeviceReset.Code
+                        || dxEx.ResultCode.Code == Vortice.Direct2D1.ResultCode.RecreateTarget.Code))
                 {
                     LogDebug("DirectX device lost. Reinitializing...");
-                    // Device removed or reset means every GPU resource is invalid. Any other error
-                    // is only logged, and the frame is dropped.
+                    // Device removed or reset, or Direct2D asking for its target to be recreated,
+                    // means every GPU resource is invalid. Any other error is only logged, and the
+                    // frame is dropped.
                     InitializeDirectX();
                 }
                 else

@@ -166,6 +166,9 @@ namespace IV_Play.Tests
         [Fact]
         public void Softlist_view_groups_clones_under_their_parent_and_Escape_leaves_it()
         {
+            // A title that merely holds the letters "pal" has no PAL tag: the NTSC machine lists it.
+            string nes = Path.Combine(_env.EmulatorDir, "hash", "nes.xml");
+            File.WriteAllText(nes, File.ReadAllText(nes).Replace("Aerobics Studio", "Palace Aerobics"));
             Run(async (form, list) =>
             {
                 list.SelectAndCenterGame(list.GetGameByName("nes"));
@@ -282,6 +285,11 @@ namespace IV_Play.Tests
                 Assert.Contains("Romset: puckman is the parent", text.Text); // mameinfo.dat, by the parent's entry
                 Key(list, Keys.Tab);
                 Assert.Contains("Puck Man (c) 1980 Namco.", text.Text); // history.xml
+                // A right click while the overlay shows is the overlay's; the view mode stays.
+                Click(list, MouseButtons.Right, 10, 10);
+                await Task.Delay(200);
+                Assert.Equal(0, SettingsManager.icon_size_mode);
+                Assert.True(list.IsDatOverlayActive);
                 Key(list, Keys.Oemtilde);
                 Assert.False(list.IsDatOverlayActive);
 

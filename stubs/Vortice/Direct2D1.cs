@@ -30,6 +30,11 @@ namespace Vortice.Direct2D1
 
     public enum DeviceContextOptions { None = 0 }
 
+    public static class ResultCode
+    {
+        public static readonly Result RecreateTarget = new Result(0x8899000Cu);
+    }
+
     public struct BitmapProperties
     {
         public Vortice.DCommon.PixelFormat PixelFormat;
