@@ -45,7 +45,7 @@ namespace IV_Play.Data
             }
         }
 
-        public const int CURRENT_SCHEMA_VERSION = 23;
+        public const int CURRENT_SCHEMA_VERSION = Constants.DB_SCHEMA_VERSION;
         /// <summary>
         /// Defines parent-clone compatibility for software.
         /// Key: The clone system name (e.g., "a1200").
@@ -255,7 +255,7 @@ namespace IV_Play.Data
                         // read in the exact order SaveSoftlistIndexCache writes it: version,
                         // fingerprint JSON, format marker, string table, then items. Any mismatch
                         // returns false so the caller rebuilds the cache.
-                        if (version != 2)
+                        if (version != Constants.SOFTLIST_INDEX_VERSION)
                         {
                             LogDebug("Softlist index cache version mismatch.");
                             return false;
@@ -396,7 +396,7 @@ namespace IV_Play.Data
                 using (var fs = new FileStream(cachePath, FileMode.Create, FileAccess.Write))
                 using (var writer = new BinaryWriter(fs, System.Text.Encoding.UTF8, leaveOpen: false))
                 {
-                    writer.Write(2); // Cache version 2
+                    writer.Write(Constants.SOFTLIST_INDEX_VERSION);
                     writer.Write(jsonFp);
 
                     // Write format marker and string table
