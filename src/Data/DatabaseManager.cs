@@ -101,7 +101,7 @@ namespace IV_Play.Data
             return context;
         }
 
-        public IV_Play.Data.Models.Machine? GetMachineDetails(long machineId)
+        public Machine? GetMachineDetails(long machineId)
         {
             LogDebug($"GetMachineDetails called for ID: {machineId}");
             try
@@ -126,16 +126,16 @@ namespace IV_Play.Data
             if (UseSummaryTableForLoad)
             {
                 LogDebug("Loading machines using SQLite Summary Table (Fast Path - Raw ADO.NET)...");
-                var sw = System.Diagnostics.Stopwatch.StartNew();
+                var sw = Stopwatch.StartNew();
                 try 
                 {
                     // Pre-allocate capacity
-                    var machines = new List<IV_Play.Data.Models.Machine>(45000);
+                    var machines = new List<Machine>(45000);
                     
                     // String pool to deduplicate repetitive metadata strings
                     var stringPool = new Dictionary<string, string>(capacity: 1000);
 
-                    using (var connection = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={SettingsManager.DatabasePath}"))
+                    using (var connection = new SqliteConnection($"Data Source={SettingsManager.DatabasePath}"))
                     {
                         await connection.OpenAsync();
                         using (var command = connection.CreateCommand())
@@ -154,7 +154,7 @@ namespace IV_Play.Data
                             {
                                 while (await reader.ReadAsync())
                                 {
-                                    var m = new IV_Play.Data.Models.Machine();
+                                    var m = new Machine();
                                     // Ordinals follow the SELECT column order above. Adding or
                                     // reordering a column shifts every index after it.
                                     m.Id = reader.GetInt32(0);
@@ -228,7 +228,7 @@ namespace IV_Play.Data
         private async Task LoadAllMachinesFullHydrationAsync()
         {
             LogDebug("Loading all machines via Full Hydration (Legacy Path)...");
-            var sw = System.Diagnostics.Stopwatch.StartNew();
+            var sw = Stopwatch.StartNew();
             using (var context = this.GetContext())
             {
                 AllMachines = await context.Machines.AsNoTracking().ToListAsync();
@@ -240,7 +240,7 @@ namespace IV_Play.Data
 
         public bool LoadSoftlistIndexCache()
         {
-            var sw = System.Diagnostics.Stopwatch.StartNew();
+            var sw = Stopwatch.StartNew();
             string cachePath = SettingsManager.SoftlistIndexCachePath;
 
             if (File.Exists(cachePath))
@@ -342,7 +342,7 @@ namespace IV_Play.Data
         {
             string cachePath = SettingsManager.SoftlistIndexCachePath;
             LogDebug($"Saving {SoftlistIndex.Count} softlist items to cache: {cachePath}");
-            var sw = System.Diagnostics.Stopwatch.StartNew();
+            var sw = Stopwatch.StartNew();
 
             try
             {
@@ -425,7 +425,7 @@ namespace IV_Play.Data
         public async Task RebuildDatabaseAsync(List<Machine> machines, MameInfo mameInfo, IProgress<(int current, int total)> progress)
         {
             LogDebug("Starting database rebuild...");
-            var sw = System.Diagnostics.Stopwatch.StartNew();
+            var sw = Stopwatch.StartNew();
 
             if (File.Exists(SettingsManager.DatabasePath))
             {
