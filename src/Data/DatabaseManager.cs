@@ -731,7 +731,7 @@ namespace IV_Play.Data
             LogDebug("Starting background update of IsFavorite flags in database...");
             using (var context = GetContext())
             {
-                // 1. Clear all existing favorite flags efficiently
+                // Clear all existing favorite flags efficiently
                 await context.Database.ExecuteSqlRawAsync("UPDATE Machines SET IsFavorite = 0;");
                 await context.Database.ExecuteSqlRawAsync("UPDATE MachinesSummary SET IsFavorite = 0;");
 
