@@ -746,7 +746,7 @@ namespace IV_Play
 
             // Determine and set the active IVPlayDir (sandbox path) based on loaded config
             string path = string.Empty;
-            bool isUserPathValidated = false;
+            bool userPathSupplied = false;
             string userPath = readValues.GetValueOrDefault("asset_directory", "");
 
             if (!string.IsNullOrWhiteSpace(userPath))
@@ -754,7 +754,7 @@ namespace IV_Play
                 // This flag records only that a user path was supplied. It does not record that
                 // the path passed the check. The final log also tests asset_directory to tell the
                 // two cases apart.
-                isUserPathValidated = true;
+                userPathSupplied = true;
                 // Validate and use the user-defined path
                 try
                 {
@@ -1010,11 +1010,11 @@ namespace IV_Play
                         game_list_nonworking_color = ParseColor(colorParts[3]);
 
                         // Load specific settings if they exist, else Defaults
-                        string defSC = $"{DefaultScrollbarThumbColor.R},{DefaultScrollbarThumbColor.G},{DefaultScrollbarThumbColor.B}";
-                        string defBD = $"{DefaultArtBorderColor.R},{DefaultArtBorderColor.G},{DefaultArtBorderColor.B}";
+                        string defaultThumb = $"{DefaultScrollbarThumbColor.R},{DefaultScrollbarThumbColor.G},{DefaultScrollbarThumbColor.B}";
+                        string defaultBorder = $"{DefaultArtBorderColor.R},{DefaultArtBorderColor.G},{DefaultArtBorderColor.B}";
 
-                        scrollbar_thumb_color = ParseColor(readFromFile("scrollbar_thumb_color", defSC));
-                        art_border_color = ParseColor(readFromFile("art_border_color", defBD));
+                        scrollbar_thumb_color = ParseColor(readFromFile("scrollbar_thumb_color", defaultThumb));
+                        art_border_color = ParseColor(readFromFile("art_border_color", defaultBorder));
 
                         // Update in-memory CSV for consistency
                         LogDebug($"[ReloadFromFile] Restored 4 custom text colors from OLD format. Loaded thumb ({scrollbar_thumb_color}) and border ({art_border_color}) separately/from defaults.");
@@ -1069,7 +1069,7 @@ namespace IV_Play
             }
 
             // Log final path configuration for debug
-            if (isUserPathValidated && !string.IsNullOrEmpty(asset_directory))
+            if (userPathSupplied && !string.IsNullOrEmpty(asset_directory))
             {
                 Logger.WriteToLog($"[SM] Using user-defined asset path: '{path}'");
             }
@@ -1486,23 +1486,23 @@ namespace IV_Play
                 {
                     // Dynamic palettes only supply the four text colours. The thumb and border
                     // colours are derived from the clone colour just below.
-                    var (fav, parent, clone, unn) = Classes.DynamicThemeGenerator.GeneratePalette(themeToApply, dominantColor);
+                    var (fav, parent, clone, nonWorking) = Classes.DynamicThemeGenerator.GeneratePalette(themeToApply, dominantColor);
                     game_list_color = parent;
                     game_list_clone_color = clone;
                     favorites_color = fav;
-                    game_list_nonworking_color = unn;
+                    game_list_nonworking_color = nonWorking;
 
                     // LADDER / SATURATION REMAP (CLEAN)
                     // Map ParentOrClone -> Scroll Handle and ParentOrClone -> Border
-                    var hslColorCombo = RgbToHsl(game_list_clone_color);
+                    var cloneHsl = RgbToHsl(game_list_clone_color);
                     // The thumb is lighter than the clone colour and the border darker. For a
                     // clone colour with L = 0.5, the thumb gets L = 0.6 and the border gets L =
                     // 0.25. Saturation is also reduced by 20% and 40%. The clamps keep the thumb
                     // visible, between 0.1 and 0.9, and the border dark, at 0.5 or below.
-                    float thumbL = Math.Clamp(hslColorCombo.L * 1.2f, 0.1f, 0.9f);
-                    float borderL = Math.Clamp(hslColorCombo.L * 0.5f, 0.0f, 0.5f);
-                    scrollbar_thumb_color = HslToRgb(hslColorCombo.H, hslColorCombo.S * 0.8f, thumbL);
-                    art_border_color = HslToRgb(hslColorCombo.H, hslColorCombo.S * 0.6f, borderL);
+                    float thumbL = Math.Clamp(cloneHsl.L * 1.2f, 0.1f, 0.9f);
+                    float borderL = Math.Clamp(cloneHsl.L * 0.5f, 0.0f, 0.5f);
+                    scrollbar_thumb_color = HslToRgb(cloneHsl.H, cloneHsl.S * 0.8f, thumbL);
+                    art_border_color = HslToRgb(cloneHsl.H, cloneHsl.S * 0.6f, borderL);
 
                     LogDebug($"[ThemeLogic] Applied dynamically generated text colors for '{themeToApply}'. Derived Thumb: {scrollbar_thumb_color}, Border: {art_border_color}");
                 }
