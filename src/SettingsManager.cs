@@ -305,10 +305,10 @@ namespace IV_Play
         public static FormWindowState WindowState { get; set; } = FormWindowState.Normal;
 
         [Category("Window")]
-        public static int window_width { get; set; } = 1015;
+        public static int window_width { get; set; } = Constants.DEFAULT_WINDOW_WIDTH;
 
         [Category("Window")]
-        public static int window_height { get; set; } = 432;
+        public static int window_height { get; set; } = Constants.DEFAULT_WINDOW_HEIGHT;
 
         [Category("Window")]
         public static bool start_in_fullscreen { get; set; } = false;
@@ -1772,7 +1772,7 @@ namespace IV_Play
             history.Insert(0, successfulFilter);
 
             // Keep only the top three entries.
-            var trimmedHistory = history.Take(3);
+            var trimmedHistory = history.Take(Constants.FILTER_HISTORY_COUNT);
             filter_history = string.Join("|", trimmedHistory);
         }
 
@@ -1877,8 +1877,8 @@ namespace IV_Play
                 // Example at 144 DPI: the scale is 1.5, giving 1522 × 648 (1015 × 1.5 = 1522.5,
                 // truncated). The window is then centred in the working area, which excludes the
                 // taskbar.
-                window_width = (int)(1015 * scale);
-                window_height = (int)(432 * scale);
+                window_width = (int)(Constants.DEFAULT_WINDOW_WIDTH * scale);
+                window_height = (int)(Constants.DEFAULT_WINDOW_HEIGHT * scale);
 
                 // Center the window on the current screen
                 window_x = currentScreen.WorkingArea.Left + (currentScreen.WorkingArea.Width - window_width) / 2;
@@ -2092,8 +2092,8 @@ namespace IV_Play
 
             // Scale window size based on DPI
             float scale = dpi / 96f;
-            window_width = (int)(1015 * scale);
-            window_height = (int)(432 * scale);
+            window_width = (int)(Constants.DEFAULT_WINDOW_WIDTH * scale);
+            window_height = (int)(Constants.DEFAULT_WINDOW_HEIGHT * scale);
 
             // Center the window on the current screen
             window_x = screen.WorkingArea.Left + (screen.WorkingArea.Width - window_width) / 2;
