@@ -525,7 +525,7 @@ namespace IV_Play
         [Category("Features")]
         public static bool group_softlist_favorites { get; set; } = true;
 
-        // Toggle between V.1 (Unified/Instant) and V.2 (Hardened/Legacy Ready) grouping
+        // Toggle between the unified (instant) and the hardened (legacy-ready) softlist grouping
         [Category("Features")]
         public static bool enable_legacy_softlist_grouping { get; set; } = false;
 
@@ -1492,7 +1492,7 @@ namespace IV_Play
                     favorites_color = fav;
                     game_list_nonworking_color = nonWorking;
 
-                    // LADDER / SATURATION REMAP (CLEAN)
+                    // LADDER / SATURATION REMAP
                     // Map ParentOrClone -> Scroll Handle and ParentOrClone -> Border
                     var cloneHsl = RgbToHsl(game_list_clone_color);
                     // The thumb is lighter than the clone colour and the border darker. For a
@@ -1953,10 +1953,10 @@ namespace IV_Play
             art_border_color = DefaultArtBorderColor; // Default Art Border
 
             auto_theme_on_brightness = true;
-            random_dynamic_theme = true;      // <<< Default is TRUE
-            _cachedRandomDynamicTheme = null; // <<< Ensure cache is clear
-            BrightnessOverrideMode = ThemeOverrideMode.None; // <<< Reset internal mode
-            _lastUsedRandomDynamicTheme = null; // <<< Also reset the persisted choice
+            random_dynamic_theme = true;      // Default is TRUE
+            _cachedRandomDynamicTheme = null; // Ensure cache is clear
+            BrightnessOverrideMode = ThemeOverrideMode.None; // Reset internal mode
+            _lastUsedRandomDynamicTheme = null; // Also reset the persisted choice
 
             string allDynamicDefault = string.Join(",", Themes.Keys.Concat(AllDynamicThemeNames).Distinct(StringComparer.OrdinalIgnoreCase));
             string safeDynamicDefault = string.Join(",", AllDynamicThemeNames.Where(t => t != "Miami Pastels"));
@@ -1985,7 +1985,7 @@ namespace IV_Play
             hide_nonworking_mechanical = true; // Default to true
             include_parents_in_filter = false;
             include_favorites_in_filter = false;
-            include_softlist_in_filter = true; // <<< Default to true
+            include_softlist_in_filter = true; // Default to true
             filter_history = "";
             command_line_history = string.Join("|", DefaultCommandLines);
             record_player = false;
@@ -2329,7 +2329,7 @@ namespace IV_Play
 
             // An empty art_view_folders triggers the standard folder set, either because it was
             // never configured or because a forced refresh cleared it.
-            if (string.IsNullOrEmpty(art_view_folders)) // <--- This is the trigger for the default path setup
+            if (string.IsNullOrEmpty(art_view_folders)) // This is the trigger for the default path setup
             {
                 // 1. Clear the list, setting 'None' as the only initial entry
                 ArtPaths.Clear();
