@@ -520,15 +520,14 @@ namespace IV_Play
 
             atlasTotalWidth = Math.Max(atlasTotalWidth, currentX);
             int atlasTotalHeight = currentY + maxRowHeight;
-            int atlasWidth = atlasTotalWidth;
 
             swLocal.Stop();
-            Logger.LogDebug($"[IconTrace] Layout calculated in {swLocal.ElapsedMilliseconds}ms. Atlas size: {atlasWidth}x{atlasTotalHeight}");
+            Logger.LogDebug($"[IconTrace] Layout calculated in {swLocal.ElapsedMilliseconds}ms. Atlas size: {atlasTotalWidth}x{atlasTotalHeight}");
             swLocal.Restart();
 
             // Draw Atlas
             _iconAtlas?.Dispose();
-            _iconAtlas = new Bitmap(atlasWidth, atlasTotalHeight, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
+            _iconAtlas = new Bitmap(atlasTotalWidth, atlasTotalHeight, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
             using (var g = Graphics.FromImage(_iconAtlas))
             {
                 g.Clear(System.Drawing.Color.Transparent);
@@ -539,7 +538,7 @@ namespace IV_Play
                     var icon = kvp.Value;
                     // Wraps against the measured width. For the same sorted order this reproduces
                     // the rows of the first pass.
-                    if (currentX + icon.Width > atlasWidth)
+                    if (currentX + icon.Width > atlasTotalWidth)
                     {
                         currentX = 0;
                         currentY += maxRowHeight;

@@ -142,7 +142,7 @@ public static class BackgroundManager
     {
         // Fisher-Yates shuffle. Walking down from the last slot, each slot swaps with a random
         // slot at or below it. For 3 pictures, k is drawn from 0..2 and then from 0..1.
-        _shuffleBag = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Range(0, _backgroundPaths.Length));
+        _shuffleBag = Enumerable.Range(0, _backgroundPaths.Length).ToList();
         int n = _shuffleBag.Count;
         while (n > 1) {
             n--;
