@@ -18,11 +18,10 @@ namespace IV_Play.Classes
         /// </summary>
         public static (Color Working, Color Clone, Color NonWorking, Color Default) GeneratePalette(string strategy, Color dominantColor)
         {
-            string safeStrategy = strategy;
             dominantColor = EnsureBaseContrast(dominantColor);
             var hsl = RgbToHsl(dominantColor);
 
-            switch (safeStrategy)
+            switch (strategy)
             {
                 case "Brightness Ladder":
                     return GenerateBrightnessLadder(dominantColor, hsl);
@@ -39,8 +38,8 @@ namespace IV_Play.Classes
             // Unknown names fall back to the stored themes and then to "Default", which must exist
             // or the lookup throws. The stored tuple order differs: Item3 is Working, Item1 Clone,
             // Item2 NonWorking and Item4 Default.
-            var palette = SettingsManager.Themes.ContainsKey(safeStrategy)
-                ? SettingsManager.Themes[safeStrategy]
+            var palette = SettingsManager.Themes.ContainsKey(strategy)
+                ? SettingsManager.Themes[strategy]
                 : SettingsManager.Themes["Default"];
 
             return (palette.Item3, palette.Item1, palette.Item2, palette.Item4); 
@@ -138,7 +137,7 @@ namespace IV_Play.Classes
             // Non-Working: Darker + Muted Saturation
             Color nw = HslToRgb(hsl.H, Math.Clamp(hsl.S - saturationStep, 0f, 1f), Math.Clamp(hsl.L - lightnessStep, 0f, 1f));
 
-            // Safety Clamping for the darker StatBox color
+            // Safety Clamping for the darker non-working color
             float nwBrightness = nw.GetBrightness();
             // GetBrightness is HSL lightness. With L 0.30 the dark steps give non-working 0.05,
             // which is lifted to 0.60, while working reaches 0.675 and clone 0.55.
@@ -188,7 +187,7 @@ namespace IV_Play.Classes
 
             Color w = HslToRgb(parentHue, 0.90f, pastelLightness); 
             Color c = HslToRgb(cloneHue, 0.90f, pastelLightness);
-            Color pbg = HslToRgb(parentHue, Math.Clamp(1f, 0f, 1f), Math.Clamp(pastelLightness + 0.08f, 0f, 1f));
+            Color pbg = HslToRgb(parentHue, 1f, Math.Clamp(pastelLightness + 0.08f, 0f, 1f));
             Color d = Color.LightGray;
 
             // The return order differs from the names. Working gets the fully saturated parent hue
