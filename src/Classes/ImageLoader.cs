@@ -84,35 +84,34 @@ namespace IV_Play.Classes
             {
                 string artType = null;
                 string assetName = null;
-                string normalizedFilePath = filePath;
 
                 // Detect archives embedded in the path.
-                int archiveTypeIndex = normalizedFilePath.IndexOf(".7z" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+                int sevenZipIndex = filePath.IndexOf(".7z" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
                 // When both ".7z" and ".zip" segments appear, ".7z" wins even if ".zip" comes
                 // first in the path.
-                int zipTypeIndex = normalizedFilePath.IndexOf(".zip" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+                int zipIndex = filePath.IndexOf(".zip" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 
-                int firstArchiveIndex = -1;
+                int archiveIndex = -1;
                 string archiveExtension = null;
 
-                if (archiveTypeIndex != -1)
+                if (sevenZipIndex != -1)
                 {
-                    firstArchiveIndex = archiveTypeIndex;
+                    archiveIndex = sevenZipIndex;
                     archiveExtension = ".7z";
                 }
-                else if (zipTypeIndex != -1)
+                else if (zipIndex != -1)
                 {
-                    firstArchiveIndex = zipTypeIndex;
+                    archiveIndex = zipIndex;
                     archiveExtension = ".zip";
                 }
 
-                if (firstArchiveIndex != -1)
+                if (archiveIndex != -1)
                 {
                     // The path contains an archive, parse it correctly.
-                    string archivePathPart = filePath.Substring(0, firstArchiveIndex + archiveExtension.Length);
+                    string archivePathPart = filePath.Substring(0, archiveIndex + archiveExtension.Length);
                     // Everything after the archive name and one separator is the asset. For
                     // "snap.zip\pacman.png" the art type is "snap" and the asset is "pacman.png".
-                    assetName = filePath.Substring(firstArchiveIndex + archiveExtension.Length + 1);
+                    assetName = filePath.Substring(archiveIndex + archiveExtension.Length + 1);
                     artType = Path.GetFileNameWithoutExtension(archivePathPart);
                 }
                 else
