@@ -117,8 +117,8 @@ namespace IV_Play.Classes
             _preservedBios = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             _cloneToParentMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-            // First pass: Gather all Working Clones grouped by their Parent
-            var workingClonesByParent = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            // First pass: map clones to parents and note parents with a working clone
+            var parentsWithWorkingClones = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // The set holds parent names that have at least one working clone, not the clones
             // themselves.
             foreach (var machine in allMachines)
@@ -128,7 +128,7 @@ namespace IV_Play.Classes
                     _cloneToParentMap[machine.Name] = machine.CloneOf;
                     if (machine.Working)
                     {
-                        workingClonesByParent.Add(machine.CloneOf);
+                        parentsWithWorkingClones.Add(machine.CloneOf);
                     }
                 }
             }
@@ -149,7 +149,7 @@ namespace IV_Play.Classes
                     _workingSet.Add(machine.Name);
                 }
 
-                // B. SoftlistTable Pool
+                // B. Softlist machines
                 if (!string.IsNullOrEmpty(machine.SoftlistNameDb))
                 {
                     _fullPreservedSet.Add(machine.Name);
@@ -162,7 +162,7 @@ namespace IV_Play.Classes
                 }
 
                 // D. False Parents Rule: "Machine is not a clone, is not a device, is not working, but is a parent for clone(s) that are working."
-                if (!isClone && !isDevice && !isWorking && workingClonesByParent.Contains(machine.Name))
+                if (!isClone && !isDevice && !isWorking && parentsWithWorkingClones.Contains(machine.Name))
                 {
                     _falseParents.Add(machine.Name);
                 }
