@@ -33,22 +33,22 @@ class DatInfoParser : InfoParser
             string fileContent = File.ReadAllText(datPath);
             // The lookahead split keeps "$info" at the start of each piece, so each entry can be
             // matched on its own.
-            string[] ents = Regex.Split(fileContent, @"(?=\$info)");
+            string[] entries = Regex.Split(fileContent, @"(?=\$info)");
 
-            foreach (string ent in ents)
+            foreach (string entry in entries)
             {
-                if (string.IsNullOrWhiteSpace(ent) || !ent.StartsWith("$info")) continue;
+                if (string.IsNullOrWhiteSpace(entry) || !entry.StartsWith("$info")) continue;
 
                 // Each entry has "$info=" and names on one line, then $bio or $mame, then text up
                 // to $end.
-                var infoMatch = Regex.Match(ent, @"^\$info=([^\r\n]*)\s*(\$bio|\$mame)\s*([\s\S]*?)\s*\$end", RegexOptions.Multiline);
+                var infoMatch = Regex.Match(entry, @"^\$info=([^\r\n]*)\s*(\$bio|\$mame)\s*([\s\S]*?)\s*\$end", RegexOptions.Multiline);
                 if (infoMatch.Success)
                 {
                     string romList = infoMatch.Groups[1].Value;
-                    string biosText = infoMatch.Groups[3].Value.Trim();
+                    string infoText = infoMatch.Groups[3].Value.Trim();
 
                     string[] romNames = romList.Split(',');
-                    if (romNames.Length > 0 && !string.IsNullOrEmpty(biosText))
+                    if (romNames.Length > 0 && !string.IsNullOrEmpty(infoText))
                     {
                         foreach (string name in romNames)
                         {
@@ -57,7 +57,7 @@ class DatInfoParser : InfoParser
                             // with empty text add nothing.
                             if (!string.IsNullOrWhiteSpace(key) && !_infoDictionary.ContainsKey(key))
                             {
-                                _infoDictionary.Add(key, biosText);
+                                _infoDictionary.Add(key, infoText);
                             }
                         }
                     }
