@@ -52,7 +52,7 @@ namespace IV_Play.Classes
             // Copied so that adding icons_directory never changes the caller's list.
             List<string> pathsToScan = new List<string>(artPaths);
 
-            // Ensure our internal icons_directory is always allowed to be scanned by P4
+            // Ensure our internal icons_directory is always scanned
             if (!pathsToScan.Contains(SettingsManager.icons_directory, StringComparer.OrdinalIgnoreCase))
             {
                 pathsToScan.Add(SettingsManager.icons_directory);
@@ -127,12 +127,12 @@ namespace IV_Play.Classes
                         }
                         else if (!isDat)
                         {
-                            LogDebug($"Registering '{artType}' in Filesystem Mode (P4).");
+                            LogDebug($"Registering '{artType}' in Filesystem Mode.");
                             // TryAdd keeps the first directory registered for an art type. A later
                             // path that resolves to the same name is ignored.
                             _directoryMaps.TryAdd(artType, fullPath);
                             
-                            // Check for Child/Subset archives (P5) inside the folder
+                            // Check for Child/Subset archives inside the folder
                             List<string> subsetCandidates = new List<string>();
                             subsetCandidates.Add(Path.Combine(fullPath, artType + ".7z"));
                             subsetCandidates.Add(Path.Combine(fullPath, artType + ".zip"));
@@ -144,9 +144,9 @@ namespace IV_Play.Classes
                             {
                                 if (File.Exists(candidate))
                                 {
-                                    LogDebug($"Found P5 SUB archive for '{artType}' at: {candidate}");
+                                    LogDebug($"Found SUB archive for '{artType}' at: {candidate}");
                                     TryLoadArchive(artType, candidate, candidate.EndsWith(".7z", StringComparison.OrdinalIgnoreCase));
-                                    break; // P5 found
+                                    break; // subset archive found
                                 }
                             }
                         }

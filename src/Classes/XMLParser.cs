@@ -436,7 +436,6 @@ namespace IV_Play.Classes
                     var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore };
                     using (var reader = XmlReader.Create(outputStream, settings))
                     {
-                        // Instead of a manual loop, we deserialize the entire stream .
                         var serializer = new XmlSerializer(typeof(MameXml));
                         // The whole document is deserialized in one call, so all machines are held
                         // in memory at the same moment.
