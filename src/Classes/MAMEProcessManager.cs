@@ -33,8 +33,6 @@ namespace IV_Play.Classes
         // For detecting window flags that indicate windowed mode immediately
         private static readonly Regex _windowFlagRegex = new(@"-n?o?window\b", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
-        private static bool _debugMode => SettingsManager.debug_mode;
-
         public static bool IsMameRunning()
         {
             return !ActiveProcesses.IsEmpty;
@@ -71,14 +69,14 @@ namespace IV_Play.Classes
                 Logger.WriteToLog($"[ProcMgr] Concurrent instances disabled; launch prevented for game={game.Name}. Running: {runningGames}");
                 
                 // Inform the user via a non-blocking toast on the main game list.
-                var mainFormCheck = Program.MainForm as MainForm;
-                var glCheck = mainFormCheck?.GetGameListControl();
-                glCheck?.ShowToast($"MAME instance already running: {runningGames}", Color.OrangeRed);
+                var mainForm = Program.MainForm as MainForm;
+                var gameList = mainForm?.GetGameListControl();
+                gameList?.ShowToast($"MAME instance already running: {runningGames}", Color.OrangeRed);
                 return null; // Return null to indicate launch failed
             }
 
             // Build args: user switches + game + record/playback
-            string remainingArgs = BuildArgs(
+            string arguments = BuildArgs(
                 userArgs: SettingsManager.command_line_switches ?? "",
                 gameArgument: gameArgument,
                 recordPlaybackArgument: recordPlaybackArgument,
@@ -91,7 +89,7 @@ namespace IV_Play.Classes
             var psi = new ProcessStartInfo
             {
                 FileName = exePath,
-                Arguments = remainingArgs,
+                Arguments = arguments,
                 WorkingDirectory = workingDir,
                 UseShellExecute = false, // Direct execution to track process
                 CreateNoWindow = true,
@@ -112,7 +110,7 @@ namespace IV_Play.Classes
                 Pid = /* will be set after Start() */ 0,
                 Game = game.Name,
                 StartTime = DateTime.Now,
-                Arguments = remainingArgs,
+                Arguments = arguments,
                 Process = process,
                 GameListEntry = game,
                 RecordingName = gameNameForRecording
@@ -142,7 +140,7 @@ namespace IV_Play.Classes
                     // Add to tracking AFTER starting (so PID is valid)
                     if (ActiveProcesses.TryAdd(process.Id, realMeta))
                     {
-                        Logger.WriteToLog($"[ProcMgr] Launching MAME: game={game.Name}, pid={process.Id}, args={remainingArgs}");
+                        Logger.WriteToLog($"[ProcMgr] Launching MAME: game={game.Name}, pid={process.Id}, args={arguments}");
                     }
                 }
 
