@@ -116,17 +116,17 @@ namespace IV_Play.Classes
                 }
                 else
                 {
-                    // The path is a regular filesystem path, parse it using the original heuristic.
-                    string filePathOriginal = filePath; // Keep a copy for fallback logging
+                    // The path is a regular filesystem path, parse it by its folder names.
+                    string trimmedPath = filePath; // filePath stays whole for the log lines
 
                     // Strip a leading relative-path prefix.
-                    if (filePathOriginal.StartsWith("." + Path.DirectorySeparatorChar))
+                    if (trimmedPath.StartsWith("." + Path.DirectorySeparatorChar))
                     {
                         // Removes the two characters "." and the separator.
-                        filePathOriginal = filePathOriginal.Substring(2);
+                        trimmedPath = trimmedPath.Substring(2);
                     }
 
-                    string[] segments = filePathOriginal.Split(
+                    string[] segments = trimmedPath.Split(
                         new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar },
                         StringSplitOptions.RemoveEmptyEntries);
 
@@ -148,7 +148,7 @@ namespace IV_Play.Classes
                     }
                     else
                     {
-                        // As a last resort, use the original heuristic
+                        // As a last resort, the first folder is the art type
                         if (segments.Length < 2)
                         {
                             Logger.WriteToLog($"[ImageLoader] Filesystem miss. Could not parse archive path: {filePath}");
