@@ -149,10 +149,10 @@ namespace IV_Play.Classes
             }
 
             // Default Tab Color:  deeply muted grayscale
-            var originalHsl = RgbToHsl(c);
+            var cloneHsl = RgbToHsl(c);
             // A clone lightness of 0.55 gives gray 0.385; below 0.5 the 0.35 floor applies.
-            float grayLightness = Math.Max(MinNonWorkingLightness, originalHsl.L * 0.7f);  // Must stay readable on dark backgrounds
-            Color d = HslToRgb(originalHsl.H, 0f, grayLightness);
+            float grayLightness = Math.Max(MinNonWorkingLightness, cloneHsl.L * 0.7f);  // Must stay readable on dark backgrounds
+            Color d = HslToRgb(cloneHsl.H, 0f, grayLightness);
 
             return (w, c, nw, d);
         }
