@@ -103,7 +103,7 @@ namespace IV_Play.Tests
     }
 
     /// <summary>
-    /// The jobs, on the stand-in emulator's catalogue, through GameList.Filter as MainForm sets it.
+    /// Filtering on the stand-in emulator's catalogue, through GameList.Filter as MainForm sets it.
     /// </summary>
     public class FilterJobTests : IDisposable
     {

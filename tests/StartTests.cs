@@ -5,7 +5,7 @@ using IV_Play.Data.Models;
 namespace IV_Play.Tests
 {
     /// <summary>
-    /// The main window's jobs (issue 8), each through MainForm as Program.Main starts it, on a copy of
+    /// The main window's jobs, each through MainForm as Program.Main starts it, on a copy of
     /// the stand-in emulator, with keys as the focused list passes them on.
     /// </summary>
     public class StartTests
