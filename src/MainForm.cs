@@ -146,7 +146,7 @@ namespace IV_Play
                 Hide();
                 if (notifyIcon != null)
                 {
-                    // Do not hide the NotifyIcon. This is a critical change.
+                    // The NotifyIcon is not hidden while the game runs.
                     // This ensures the system tray remains responsive and understands
                     // when another application gains focus, which fixes subsequent
                     // minimization issues with the main window.
@@ -627,7 +627,7 @@ namespace IV_Play
             _assetCache = new AssetCache();
             _gameList.SetAssetCache(_assetCache);
 
-            // MULTIATLAS: Resize slot 0 to match the atlas dimensions
+            // Resize slot 0 to match the atlas dimensions
             _gameList.UploadNewAtlas(_assetCache.IconAtlasBitmap);
 
             try
@@ -1243,7 +1243,7 @@ namespace IV_Play
 
             if (ShortcutManager.CycleIconsKeys.Contains(keyData))
             {
-                // SPECIAL CASE: We no longer block this key when a custom list is active.
+                // This key is not blocked when a custom list is active.
                 // This allows the user to switch icon sizes even in Arcade mode 
                 // while still blocking the actual favorite toggling.
                 CycleIconSizingPreset();
@@ -2260,7 +2260,7 @@ namespace IV_Play
                 _assetCache = new AssetCache();
                 _gameList.SetAssetCache(_assetCache);
 
-                // MULTIATLAS: Resize should still only ever be 2048x2048 even after re-initializing the new asset cache in the new slot.
+                // Resize should still only ever be 2048x2048 even after re-initializing the new asset cache in the new slot.
                 _gameList.UploadNewAtlas(_assetCache.IconAtlasBitmap);
                 SettingsManager.InitializeArtPaths();
                 ArchiveProvider.Instance.Initialize(SettingsManager.ArtPaths);
