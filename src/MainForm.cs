@@ -2057,7 +2057,7 @@ namespace IV_Play
                     this.Cursor = Cursors.WaitCursor;
 
                     // Capture current game and selection to restore
-                    string? gameNameToRestoreName = _gameList.SelectedGame?.Name;
+                    string? gameNameToRestore = _gameList.SelectedGame?.Name;
 
                     try
                     {
@@ -2089,7 +2089,7 @@ namespace IV_Play
                         await RebuildIconCacheAsync(refreshResult.AllMachines);
 
                         // 5. Update UI
-                        _gameList.ApplyFilterResults(refreshResult.gameList, refreshResult.softwareList, gameNameToRestoreName);
+                        _gameList.ApplyFilterResults(refreshResult.favoriteGames, refreshResult.mainGames, gameNameToRestore);
                         _gameList.StartIconFadeIn();
                     }
                     catch (Exception ex)
@@ -2248,7 +2248,7 @@ namespace IV_Play
             this.Cursor = Cursors.WaitCursor;
 
             // --- 🛡️ Capture current selection by Name to restore after refresh ---
-            string? gameNameToRestoreName = _gameList.SelectedGame?.Name;
+            string? gameNameToRestore = _gameList.SelectedGame?.Name;
 
             try
             {
@@ -2276,7 +2276,7 @@ namespace IV_Play
                 // The list is rebuilt with saving on, so the canonical cache reflects the new
                 // database before the filtered results are applied.
                 await _gameList.BuildGameLists(true);
-                _gameList.ApplyFilterResults(refreshResult.gameList, refreshResult.softwareList, gameNameToRestoreName);
+                _gameList.ApplyFilterResults(refreshResult.favoriteGames, refreshResult.mainGames, gameNameToRestore);
                 _gameList.StartIconFadeIn();
             }
             catch (Exception ex)
@@ -2375,7 +2375,7 @@ namespace IV_Play
             }
         }
 
-        private async Task<(List<Game> gameList, List<Game> softwareList, List<Machine> AllMachines)> RefreshGames(bool forceRebuildCheck, Game? gameToRestore = null)
+        private async Task<(List<Game> favoriteGames, List<Game> mainGames, List<Machine> AllMachines)> RefreshGames(bool forceRebuildCheck, Game? gameToRestore = null)
         {
             Logger.LogDebug("[Main] RefreshGames started.");
             List<Machine> allMachines = DatabaseManager.AllMachines;
@@ -2754,7 +2754,7 @@ namespace IV_Play
                     LogDebug("[Main] Config OK/Yes: Filters changed or Reset confirmed. Invalidating cache and applying new filters/defaults.");
 
                     // Store by NAME to ensure we can find our place in the new list
-                    string? gameNameToRestoreName = _gameList.SelectedGame?.Name;
+                    string? gameNameToRestore = _gameList.SelectedGame?.Name;
 
                     // Only save the cache if no filter is active.
                     // Filtered results are a subset of the full list and should not be saved,
@@ -2762,11 +2762,11 @@ namespace IV_Play
                     bool shouldSave = string.IsNullOrEmpty(_gameList.Filter);
                     LogDebug($"[Main] ShouldSaveCache={shouldSave} (Filter is '{_gameList.Filter}').");
 
-                    var result2 = await _gameList.GenerateFilteredListsAsync(_gameList.SelectedGame, null, shouldSave);
-                    var gameList = result2.Item1;
-                    var softwareList = result2.Item2;
+                    var filteredLists = await _gameList.GenerateFilteredListsAsync(_gameList.SelectedGame, null, shouldSave);
+                    var favoriteGames = filteredLists.Item1;
+                    var mainGames = filteredLists.Item2;
 
-                    _gameList.ApplyFilterResults(gameList, softwareList, gameNameToRestoreName);
+                    _gameList.ApplyFilterResults(favoriteGames, mainGames, gameNameToRestore);
                 }
                 else
                 {
