@@ -3445,17 +3445,17 @@ namespace IV_Play
                 // The width and height ceiling here is 80% of the client area and the floor is 25%
                 // of it (half of 50%). For example, a 1600 px wide client gives a width between
                 // 400 and 1280.
-                int maxW = (int)(mainForm.ClientSize.Width * 0.5);
-                int maxH = (int)(mainForm.ClientSize.Height * 0.5);
+                int halfW = (int)(mainForm.ClientSize.Width * 0.5);
+                int halfH = (int)(mainForm.ClientSize.Height * 0.5);
 
-                int minW = (int)(mainForm.ClientSize.Width * 0.8);
-                int minH = (int)(mainForm.ClientSize.Height * 0.8);
+                int limitW = (int)(mainForm.ClientSize.Width * 0.8);
+                int limitH = (int)(mainForm.ClientSize.Height * 0.8);
 
                 // Calculate internal text dimensions by temporarily overriding available horizontal space
-                int textAreaMaxWidth = maxW - _solidArchiveOverlayForm.Padding.Horizontal - SystemInformation.VerticalScrollBarWidth - 40;
+                int textAreaMaxWidth = halfW - _solidArchiveOverlayForm.Padding.Horizontal - SystemInformation.VerticalScrollBarWidth - 40;
                 // The measured width is at least 100 px, so the preferred-size measurement never
                 // gets a collapsed width.
-                var textAreaSize = new Size(Math.Max(100, Math.Min(textAreaMaxWidth, minW - _solidArchiveOverlayForm.Padding.Horizontal - SystemInformation.VerticalScrollBarWidth - 40)), int.MaxValue);
+                var textAreaSize = new Size(Math.Max(100, Math.Min(textAreaMaxWidth, limitW - _solidArchiveOverlayForm.Padding.Horizontal - SystemInformation.VerticalScrollBarWidth - 40)), int.MaxValue);
                 var preferred = rtb.GetPreferredSize(textAreaSize);
 
                 // Nine lines of the text box font are measured and added to the height as headroom
@@ -3470,8 +3470,8 @@ namespace IV_Play
 
                 // Clamps the desired size between the floor and ceiling above. For example,
                 // desiredW of 300 with a 1600 px client gives 400.
-                int finalW = Math.Min(Math.Max(desiredW, maxW / 2), minW);
-                int finalH = Math.Min(Math.Max(desiredH, maxH / 2), minH);
+                int finalW = Math.Min(Math.Max(desiredW, halfW / 2), limitW);
+                int finalH = Math.Min(Math.Max(desiredH, halfH / 2), limitH);
 
                 _solidArchiveOverlayForm.Size = new Size(finalW, finalH);
                 _solidArchiveOverlayForm.Left = mainForm.Left + (mainForm.Width - finalW) / 2;
