@@ -1,4 +1,4 @@
-using IV_Play;
+using IV_Play.Classes;
 using IV_Play.Data;
 using IV_Play.Data.Models;
 using System.Text;
@@ -165,19 +165,19 @@ namespace IV_Play
             // Show the ROM list in one multiline cell
             string romAll = game.Roms ?? "";
             // Each line of the ROM list is one entry
-            string[] convertedLines = romAll.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] romLines = romAll.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
             // The cell first gets the whole ROM text; only when there are more than 20 non-empty
             // lines is it replaced by the first 20 plus a "more" line, so the Tag is set only in
             // that case and Ctrl+C falls back to the grid's own copy otherwise.
             int romRow = grid.Rows.Add(_rm.GetString("Label_Roms"), romAll);
-            if (convertedLines.Length > 20)
+            if (romLines.Length > Constants.PROPERTIES_MAX_ROMS_TO_SHOW)
             {
                 var sb = new System.Text.StringBuilder();
-                for (int li = 0; li < 20; li++)
-                    sb.AppendLine(convertedLines[li]);
+                for (int li = 0; li < Constants.PROPERTIES_MAX_ROMS_TO_SHOW; li++)
+                    sb.AppendLine(romLines[li]);
                 // The count excludes blank lines because the split drops empty entries, e.g. 25
                 // ROM lines give "5" here.
-                sb.AppendFormat(_rm.GetString("Roms_More")!, convertedLines.Length - 20);
+                sb.AppendFormat(_rm.GetString("Roms_More")!, romLines.Length - Constants.PROPERTIES_MAX_ROMS_TO_SHOW);
                 grid.Rows[romRow].Cells[1].Value = sb.ToString();
                 // Keep the full original string available for clipboard copy
                 grid.Rows[romRow].Cells[1].Tag = game.Roms;
@@ -344,9 +344,7 @@ namespace IV_Play
             string status;
             Color bgColor;
 
-            bool working = game.Working;
-
-            if (!working)
+            if (!game.Working)
             {
                 status = "Not Working";
                 bgColor = Color.Red;
