@@ -9,7 +9,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using static IV_Play.MainForm;
 using Timer = System.Windows.Forms.Timer;
 
 namespace IV_Play
@@ -179,8 +178,7 @@ namespace IV_Play
         {
             get
             {
-                CreateParams cp = base.CreateParams;
-                return cp;
+                return base.CreateParams;
             }
         }
 
@@ -215,7 +213,7 @@ namespace IV_Play
         protected override void WndProc(ref Message m)
         {
             // 1. Keep the aspect ratio while resizing with Ctrl held (WM_SIZING)
-            if (m.Msg == WM_SIZING && ((int)Control.ModifierKeys & 0x00020000) == 0x00020000)
+            if (m.Msg == WM_SIZING && (Control.ModifierKeys & Keys.Control) == Keys.Control)
             {
                 try
                 {
@@ -413,7 +411,7 @@ namespace IV_Play
             }
 
             // Re-apply DPI-sensitive window defaults on first run, a new machine, the stock window size or a minimized position
-            bool isDefaultSize = SettingsManager.window_width == 1015 && SettingsManager.window_height == 432;
+            bool isDefaultSize = SettingsManager.window_width == Constants.DEFAULT_WINDOW_WIDTH && SettingsManager.window_height == Constants.DEFAULT_WINDOW_HEIGHT;
             bool isMinimizedPosition = SettingsManager.window_x == -32000 || SettingsManager.window_y == -32000;
             bool applyDefaults = SettingsManager.IsFirstRun || isNewMachine || isDefaultSize || isMinimizedPosition;
             SettingsManager.ApplyDpiSensitiveDefaults(this, applyDefaults);
@@ -1717,8 +1715,7 @@ namespace IV_Play
 
             await _gameList.FilterGamesAsync();
 
-            string displayName = nextList; 
-            _gameList.ShowToast("Gamelist: " + displayName);
+            _gameList.ShowToast("Gamelist: " + nextList);
 
             _gameList.SetFocus();
         }
@@ -2921,12 +2918,12 @@ namespace IV_Play
             Logger.LogDebug($"[Main]   - New Title: " + this.Text);
         }
 
-        private void OnTitleChanged(string s)
+        private void OnTitleChanged(string title)
         {
             UpdateTitleBar();
         }
 
-        private void OnFavoritesCountChanged(int i)
+        private void OnFavoritesCountChanged(int count)
         {
             UpdateTitleBar();
         }
