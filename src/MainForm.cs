@@ -81,11 +81,14 @@ namespace IV_Play
         private DateTime _lastThemeInfoShown = DateTime.MinValue;
         private DateTime _lastGamelistInfoShown = DateTime.MinValue;
         /// <summary>
-        /// Snapshot of the settings compared by HaveFiltersChanged. The field order must match both
-        /// assignments and every Item1..Item19 comparison; adding a setting means changing all four
-        /// places together.
+        /// Snapshot of the settings compared by HaveFiltersChanged, each field named after its
+        /// setting. The field order must match both assignments; adding a setting means changing all
+        /// four places together.
         /// </summary>
-        private (bool, bool, int, string, bool, bool, bool, bool, bool, float, float, int, Font, bool, int, int, bool, bool, bool) _filterSettingsState;
+        private (bool hide_clones, bool hide_nonworking, int favorites_mode, string custom_gamelist, bool non_working_overlay,
+            bool GridViewMode, bool include_parents_in_filter, bool include_favorites_in_filter, bool hide_nonworking_mechanical,
+            float icon_size_regular, float icon_size_large, int icon_size_mode, Font game_list_font, bool allow_grouping,
+            int art_type, int art_border_width, bool audit_favorites_on_launch, bool group_softlist_favorites, bool include_softlist_in_filter) _filterSettingsState;
 
         //Overlays
         private bool _isFilterPanelVisible = false; // Track if filter progress panel is visible so the delay doesn't trigger after a short load
@@ -2827,25 +2830,25 @@ namespace IV_Play
         {
             // Any change among these 19 settings counts, including cosmetic ones such as icon
             // sizes, font and art border width, which all lead to the lists being regenerated.
-            bool changed = _filterSettingsState.Item1 != SettingsManager.hide_clones
-                        || _filterSettingsState.Item2 != SettingsManager.hide_nonworking
-                        || _filterSettingsState.Item3 != SettingsManager.favorites_mode
-                        || _filterSettingsState.Item4 != SettingsManager.custom_gamelist
-                        || _filterSettingsState.Item5 != SettingsManager.non_working_overlay
-                        || _filterSettingsState.Item6 != SettingsManager.GridViewMode
-                        || _filterSettingsState.Item7 != SettingsManager.include_parents_in_filter
-                        || _filterSettingsState.Item8 != SettingsManager.include_favorites_in_filter
-                        || _filterSettingsState.Item9 != SettingsManager.hide_nonworking_mechanical
-                        || _filterSettingsState.Item10 != SettingsManager.icon_size_regular
-                        || _filterSettingsState.Item11 != SettingsManager.icon_size_large
-                        || _filterSettingsState.Item12 != SettingsManager.icon_size_mode
-                        || !_filterSettingsState.Item13.Equals(SettingsManager.game_list_font)
-                        || _filterSettingsState.Item14 != SettingsManager.allow_grouping
-                        || _filterSettingsState.Item15 != SettingsManager.art_type
-                        || _filterSettingsState.Item16 != SettingsManager.art_border_width
-                        || _filterSettingsState.Item17 != SettingsManager.audit_favorites_on_launch
-                        || _filterSettingsState.Item18 != SettingsManager.group_softlist_favorites
-                        || _filterSettingsState.Item19 != SettingsManager.include_softlist_in_filter;
+            bool changed = _filterSettingsState.hide_clones != SettingsManager.hide_clones
+                        || _filterSettingsState.hide_nonworking != SettingsManager.hide_nonworking
+                        || _filterSettingsState.favorites_mode != SettingsManager.favorites_mode
+                        || _filterSettingsState.custom_gamelist != SettingsManager.custom_gamelist
+                        || _filterSettingsState.non_working_overlay != SettingsManager.non_working_overlay
+                        || _filterSettingsState.GridViewMode != SettingsManager.GridViewMode
+                        || _filterSettingsState.include_parents_in_filter != SettingsManager.include_parents_in_filter
+                        || _filterSettingsState.include_favorites_in_filter != SettingsManager.include_favorites_in_filter
+                        || _filterSettingsState.hide_nonworking_mechanical != SettingsManager.hide_nonworking_mechanical
+                        || _filterSettingsState.icon_size_regular != SettingsManager.icon_size_regular
+                        || _filterSettingsState.icon_size_large != SettingsManager.icon_size_large
+                        || _filterSettingsState.icon_size_mode != SettingsManager.icon_size_mode
+                        || !_filterSettingsState.game_list_font.Equals(SettingsManager.game_list_font)
+                        || _filterSettingsState.allow_grouping != SettingsManager.allow_grouping
+                        || _filterSettingsState.art_type != SettingsManager.art_type
+                        || _filterSettingsState.art_border_width != SettingsManager.art_border_width
+                        || _filterSettingsState.audit_favorites_on_launch != SettingsManager.audit_favorites_on_launch
+                        || _filterSettingsState.group_softlist_favorites != SettingsManager.group_softlist_favorites
+                        || _filterSettingsState.include_softlist_in_filter != SettingsManager.include_softlist_in_filter;
             LogDebug(changed ? "Filters HAVE changed." : "Filters have NOT changed.");
             return changed;
         }
