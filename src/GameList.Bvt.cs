@@ -14,7 +14,7 @@ namespace IV_Play
     public partial class GameList : UserControl
     {
         /// <summary>
-        /// The report of the running RunBVT (GameList.5.cs), shared by RunTest and the checks below.
+        /// The report of the running RunBVT (GameList.BvtAndDat.cs), shared by RunTest and the checks below.
         /// Each test leaves the list, filter and settings in the state the next one
         /// starts from, so reordering tests changes what they see. progress receives the whole
         /// accumulated report after each test, not just the latest line.

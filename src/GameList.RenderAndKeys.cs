@@ -596,7 +596,7 @@ namespace IV_Play
                     case Keys.Down:
                         ActivateTextView(); // Re-focus the text view
                         e.Handled = true;
-                        return; // Stop processing in Gamelist_Basic with these specific keys
+                        return; // Stop processing in OnKeyDown with these specific keys
                 }
             }
 

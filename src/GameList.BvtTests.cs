@@ -246,7 +246,7 @@ namespace IV_Play
             }
         }
 
-        // The checks RunBVT (GameList.5.cs) runs, joined to the tests that carry them.
+        // The checks RunBVT (GameList.BvtAndDat.cs) runs, joined to the tests that carry them.
         private Task<bool> CheckBagLogic() => new BuildVerificationTests(this).TestBackgroundRandomizationAsync();
         private Task<bool> CheckGridNavigation() => new BuildVerificationTests(this).TestHomeEndWrapAsync();
         private Task<bool> CheckGridArrowKeys() => new BuildVerificationTests(this).TestGridArrowKeysAsync();
