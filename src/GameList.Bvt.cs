@@ -204,7 +204,7 @@ namespace IV_Play
 
 
 
-            // ============================ X. Auto‑theme on pure‑white background ============================
+            // ============================ Auto‑theme on pure‑white background ============================
             async Task<bool> CheckThemeSuppression()
             {
                 // The override mode and the "Default" theme are set first; the test passes only if
@@ -228,7 +228,7 @@ namespace IV_Play
                 return resetToDefault;
             }
 
-            // ============================ X+1. Auto‑theme with override disabled ============================
+            // ============================ Auto‑theme with override disabled ============================
             Image originalBgImage;
 
             async Task<bool> CheckThemeSwitch()

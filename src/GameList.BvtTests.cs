@@ -34,7 +34,7 @@ namespace IV_Play
                 BackgroundManager.Initialize();
 
                  
-                // 1. Verify Unique Picks:
+                // Verify Unique Picks:
                 HashSet<string> drawnFilenames = new HashSet<string>();
                 int drawCount = 5;
 
@@ -56,7 +56,7 @@ namespace IV_Play
                     _gameList.InvalidateView();
                     await Task.Delay(400);
 
-                    // 🛡️ Failure Detection: Duplicate Check
+                    // Failure Detection: Duplicate Check
                     if (!drawnFilenames.Add(result.ResourceKey))
                     {
                         Logger.WriteToLog($"[BVT] Background Logic Failure: Duplicate image '{result.ResourceKey}' returned within {drawCount} draws.");
@@ -109,7 +109,7 @@ namespace IV_Play
 
                 if (mirror)
                 {
-                    // 🛡️ Closes the gap between Favorites and Main List
+                    // Closes the gap between Favorites and Main List
                     bool isWrapBoundary = _gameList.SelectedRow == _gameList.FavoritesCount; 
                      
                     _gameList.HandleHomeKey(); // Wrap up into Favorites

@@ -531,7 +531,7 @@ namespace IV_Play
                     content = "Error reading log file: " + ex.Message;
                 }
         
-                // *** NEW DYNAMIC WIDTH CALCULATION ***
+                // Window width from the widest log line
                 int textContentWidth = 0;
                 // Widths are measured with the same font the viewer uses, so the window width fits
                 // the rendered text.

@@ -14,7 +14,7 @@ namespace IV_Play
         // ============================================================================
         public async Task<bool> RunRuntimeTests()
         {
-            // 1. Focus the Game List to ensure input is correctly routed
+            // Focus the Game List to ensure input is correctly routed
             this.Focus();
             Thread.Sleep(300);
 
@@ -69,7 +69,7 @@ namespace IV_Play
             return success;
         }
         
-        // 1. RESTORATION TEST: Selects a game, changes the filter, then checks the selection is restored.
+        // RESTORATION TEST: Selects a game, changes the filter, then checks the selection is restored.
         private async Task<bool> RunStateRestorationTest()
         {
             // Select a known entry.
@@ -198,7 +198,7 @@ namespace IV_Play
             return trackValid && thumbValid && midY > startY;        
         }
         
-        // 3. THEME TEST: Cycles forward AND backward through themes
+        // THEME TEST: Cycles forward AND backward through themes
         private async Task<bool> RunThemeAsyncTest()
         {
             // Forward
@@ -226,7 +226,7 @@ namespace IV_Play
             return true;
         }
 
-        // 2. VIEW MODE CYCLE TEST: The selection must survive every view mode change
+        // VIEW MODE CYCLE TEST: The selection must survive every view mode change
         private async Task<bool> RunViewCycleTest()
         {
             string targetGame = "sf2";
