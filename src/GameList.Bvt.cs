@@ -346,8 +346,7 @@ namespace IV_Play
                 vk._search.Search('f');
                 await Task.Delay(800);
                 // Compares the selected game's name case-sensitively with the lowercase "sheriff".
-                bool passed10 = vk.SelectedGame?.Name == "sheriff";
-                return passed10;
+                return vk.SelectedGame?.Name == "sheriff";
             }
     }
 }
