@@ -896,11 +896,11 @@ namespace IV_Play
             if (shift)
             {
                 // The high bit 0x80 marks a key as down in a GetKeyboardState array.
-                keyboardState[0x10] = 0x80; // 0x10 is VK_SHIFT
+                keyboardState[(int)Keys.ShiftKey] = 0x80;
             }
             else
             {
-                keyboardState[0x10] = 0; // Ensure it's not pressed
+                keyboardState[(int)Keys.ShiftKey] = 0; // Ensure it's not pressed
             }
 
             // Convert the WinForms key to a raw Virtual Key code
