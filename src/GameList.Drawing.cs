@@ -261,7 +261,7 @@ namespace IV_Play
         {
             float scaleFactor = GetDpiScale();
             var d2dRowBounds = new Rect(rowBounds.X / scaleFactor, rowBounds.Y / scaleFactor, rowBounds.Width / scaleFactor, rowBounds.Height / scaleFactor);
-            var lowModeApply = InterpolationMode.HighQualityCubic;
+            var interpolationMode = InterpolationMode.HighQualityCubic;
             g.PushAxisAlignedClip(d2dRowBounds, AntialiasMode.PerPrimitive);
             // Favourites sit at the start of the list, so an index below the favourite count marks
             // a favourite.
@@ -271,14 +271,14 @@ namespace IV_Play
             // control.
             if (_contentHeight > ClientSize.Height)
                 lineScrollbarWidthD2D = 28f / scaleFactor;
-            float imageAreareScrollbarWidthD2D;
+            float rowAreaWidthD2D;
             if (_imageArea.IsEmpty)
             {
-                imageAreareScrollbarWidthD2D = ClientSize.Width / scaleFactor - lineScrollbarWidthD2D;
+                rowAreaWidthD2D = ClientSize.Width / scaleFactor - lineScrollbarWidthD2D;
             }
             else
             {
-                imageAreareScrollbarWidthD2D = _imageArea.X - lineScrollbarWidthD2D;
+                rowAreaWidthD2D = _imageArea.X - lineScrollbarWidthD2D;
             }
             if (isSelected)
             {
@@ -286,7 +286,7 @@ namespace IV_Play
                 if (_highlightTextBrush != null)
                 {
                     using var backgroundBrush = g.CreateSolidColorBrush(new Color4(highlightColor.R / 255.0f, highlightColor.G / 255.0f, highlightColor.B / 255.0f, SettingsManager.selection_transparency_percent / 100.0f));
-                    g.FillRectangle(new Rect(0, d2dRowBounds.Top, imageAreareScrollbarWidthD2D, d2dRowBounds.Height), backgroundBrush);
+                    g.FillRectangle(new Rect(0, d2dRowBounds.Top, rowAreaWidthD2D, d2dRowBounds.Height), backgroundBrush);
                 }
             }
             // Colour precedence: selected, then non-working, then favourite, then parent, then
@@ -313,7 +313,7 @@ namespace IV_Play
                 _zoomedIconDestinationRect = new Rect(zoomedIconXOffsetD2D, d2dRowBounds.Top + (d2dRowBounds.Height - zoomedIconSizeD2DVal.Height) / 2f, zoomedIconSizeD2DVal.Width, zoomedIconSizeD2DVal.Height);
                 textXOffsetD2D = zoomedIconXOffsetD2D + zoomedIconSizeD2DVal.Width + textStartPos;
             }
-            var textAvailableWidth = imageAreareScrollbarWidthD2D - textXOffsetD2D - textStartPos;
+            var textAvailableWidth = rowAreaWidthD2D - textXOffsetD2D - textStartPos;
             const float partNameColumnWidth = 100f;
             // In softlist view with a part name, 100 units are held back at the right for the part
             // column.
@@ -338,7 +338,7 @@ namespace IV_Play
                 // Only the first character is upper-cased; PartName is known to be non-empty here.
                 var capitalizedPartName = char.ToUpper(game.PartName[0]) + game.PartName.Substring(1);
                 const float rightMargin = 24f;
-                var partNameRectD2D = new Rect(0, d2dRowBounds.Top, imageAreareScrollbarWidthD2D - rightMargin, d2dRowBounds.Height);
+                var partNameRectD2D = new Rect(0, d2dRowBounds.Top, rowAreaWidthD2D - rightMargin, d2dRowBounds.Height);
                 if (textBrushForRow != null && _textFormatRight != null)
                 {
                     g.DrawText(capitalizedPartName, _textFormatRight, partNameRectD2D, textBrushForRow, DrawTextOptions.NoSnap | DrawTextOptions.Clip);
@@ -367,7 +367,7 @@ namespace IV_Play
                     // Atlas coordinates are in pixels and are scaled into the same DIP space as
                     // the atlas bitmap.
                     var iconSourceRectD2D = new Rect(iconRect.X / scaleFactor, iconRect.Y / scaleFactor, iconRect.Width / scaleFactor, iconRect.Height / scaleFactor);
-                    g.DrawBitmap(_iconAtlasGpu, iconDestRectD2D, opacity, lowModeApply, iconSourceRectD2D);
+                    g.DrawBitmap(_iconAtlasGpu, iconDestRectD2D, opacity, interpolationMode, iconSourceRectD2D);
                    
                     if (isEffectivelyNonWorking && SettingsManager.non_working_overlay && _nonWorkingOverlayGpu != null)
                     {
@@ -418,8 +418,8 @@ namespace IV_Play
             if (iconRect.IsEmpty) return;
             float scaleFactor = GetDpiScale();
             var iconSourceRectD2D = new Rect(iconRect.X / scaleFactor, iconRect.Y / scaleFactor, iconRect.Width / scaleFactor, iconRect.Height / scaleFactor);
-            var lowModeApply = InterpolationMode.HighQualityCubic;
-            g.DrawBitmap(_iconAtlasGpu, _zoomedIconDestinationRect, 1.0f, lowModeApply, iconSourceRectD2D);
+            var interpolationMode = InterpolationMode.HighQualityCubic;
+            g.DrawBitmap(_iconAtlasGpu, _zoomedIconDestinationRect, 1.0f, interpolationMode, iconSourceRectD2D);
             if (IsEffectivelyNonWorking(_gameToDrawZoomed) && SettingsManager.non_working_overlay && _nonWorkingOverlayGpu != null)
             {
                 var overlayWidth = _zoomedIconDestinationRect.Width * 0.375f;

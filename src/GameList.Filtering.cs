@@ -135,22 +135,22 @@ public partial class GameList : UserControl
 
             // Session-Local Overrides
             var targetSystem = ExtractToken(ref actualFilter, "target_system");
-            var tReg = ExtractToken(ref actualFilter, "target_region");
+            var targetRegion = ExtractToken(ref actualFilter, "target_region");
             var targetSoftware = ExtractToken(ref actualFilter, "target_software");
 
             var translated = NaturalLanguageParser.Translate(actualFilter);
 
-            var tSysTrans = ExtractToken(ref translated, "target_system");
+            var systemFromNlp = ExtractToken(ref translated, "target_system");
             // Tokens written explicitly in the filter win. A token produced by translation only
             // fills a slot that is still empty.
-            if (!string.IsNullOrEmpty(tSysTrans) && string.IsNullOrEmpty(targetSystem)) targetSystem = tSysTrans;
+            if (!string.IsNullOrEmpty(systemFromNlp) && string.IsNullOrEmpty(targetSystem)) targetSystem = systemFromNlp;
 
-            var tRegTrans = ExtractToken(ref translated, "target_region");
-            if (!string.IsNullOrEmpty(tRegTrans) && string.IsNullOrEmpty(tReg)) tReg = tRegTrans;
+            var regionFromNlp = ExtractToken(ref translated, "target_region");
+            if (!string.IsNullOrEmpty(regionFromNlp) && string.IsNullOrEmpty(targetRegion)) targetRegion = regionFromNlp;
 
             // A region taken from the filter replaces the machine's region only when it is
             // non-null.
-            var effectiveRegion = tReg ?? _currentMachineRegion;
+            var effectiveRegion = targetRegion ?? _currentMachineRegion;
 
             var filterString = translated;
             // "IsFavorite = false" in the translated filter sets this flag, and the flag then

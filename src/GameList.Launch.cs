@@ -114,12 +114,12 @@ namespace IV_Play
                     // exist in the inp folder.
                     string pathWithoutExt = Path.Combine(mameWorkingDir, "inp", playbackName);
 
-                    bool isControlPressed_ = (Control.ModifierKeys & Keys.Control) == Keys.Control;
+                    bool isControlPressed = (Control.ModifierKeys & Keys.Control) == Keys.Control;
                     // Playback is only offered to the first instance and only while Control is
                     // held; every other instance records.
-                    if (i == 0 && isControlPressed_)
+                    if (i == 0 && isControlPressed)
                     {
-                        LogDebug($"[RecordPlayer] Control key pressed: {isControlPressed_}");
+                        LogDebug($"[RecordPlayer] Control key pressed: {isControlPressed}");
                         LogDebug($"[RecordPlayer] Checking for playback file at: {expectedPlaybackPath}");
                         LogDebug($"[RecordPlayer] OR at: {pathWithoutExt}");
 

@@ -279,14 +279,14 @@ namespace IV_Play
         {
             if (ClientSize.Width <= 0 || ClientSize.Height <= 0) { _imageArea = RectangleF.Empty; return; }
 
-            var g = GetDpiScale();
-            float logicalWidth = ClientSize.Width / g;
-            float logicalHeight = ClientSize.Height / g;
+            var dpiScale = GetDpiScale();
+            float logicalWidth = ClientSize.Width / dpiScale;
+            float logicalHeight = ClientSize.Height / dpiScale;
             float logicalScrollbarReservedWidth = 0;
 
             if (_contentHeight > ClientSize.Height)
             {
-                logicalScrollbarReservedWidth = 28 / g;
+                logicalScrollbarReservedWidth = 28 / dpiScale;
             }
 
             // The scrollbar reservation is worked out before this early return but is only used
@@ -297,7 +297,7 @@ namespace IV_Play
             // bottom, and narrowed by the scrollbar reservation when the list overflows.
             float imageSectionWidth = logicalWidth * 0.4f;
             float infoSectionX = logicalWidth - imageSectionWidth;
-            float offset = SettingsManager.gamelist_offset_parent / g;
+            float offset = SettingsManager.gamelist_offset_parent / dpiScale;
 
             _imageArea.X = infoSectionX;
             _imageArea.Y = offset;

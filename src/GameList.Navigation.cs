@@ -60,12 +60,12 @@ namespace IV_Play
             if (row < _favoriteGameList.Count)
                 return _favoriteGameList[row];
 
-            int rr = row - _favoriteGameList.Count;
+            int mainRow = row - _favoriteGameList.Count;
 
-            if (rr >= _mainGameList.Count)
+            if (mainRow >= _mainGameList.Count)
                 return null;
 
-            return _mainGameList[rr];
+            return _mainGameList[mainRow];
         }
 
         public void NavigateTo(int row)
