@@ -20,7 +20,7 @@ namespace IV_Play
         /// accumulated report after each test, not just the latest line.
         /// </summary>
             IProgress<string>? progress = null;
-            GameList vk => this;
+            GameList gameList => this;
             StringBuilder results = new StringBuilder();
             int totalTests = 0;
             int failedTests = 0;
@@ -98,7 +98,7 @@ namespace IV_Play
                 try
                 {
                     // Ensure the filter text box contains the exact query
-                    vk.Filter = query;
+                    gameList.Filter = query;
 
                     // Give the filter time to apply.
                     await Task.Delay(1500); // arbitrary 1.5 s
@@ -107,8 +107,8 @@ namespace IV_Play
                     bool hasCorrectControlText = Program.MainForm.Text.Contains("Filtered");
                     // Read after the wait so the count reflects the applied filter. RunTest prints
                     // it even when the test fails.
-                    lastTestResultCount = vk.TotalGamesInView; // Capture result count
-                    bool actualHasResults = vk.TotalGamesInView > 0;
+                    lastTestResultCount = gameList.TotalGamesInView; // Capture result count
+                    bool actualHasResults = gameList.TotalGamesInView > 0;
                     if (!actualHasResults) { Logger.WriteToLog($"[BVT] Filter '{query}' returned ZERO results."); }
                     return hasCorrectControlText && actualHasResults;
                 }
@@ -142,9 +142,9 @@ namespace IV_Play
                     // FilterOptions exactly.
                     SettingsManager.custom_gamelist = gameListName == "Full" ? "" : gameListName;
 
-                    await vk.FilterGamesAsync();
+                    await gameList.FilterGamesAsync();
 
-                    vk.ShowToast($"Gamelist: {gameListName} ({vk.TotalGamesInView})");
+                    gameList.ShowToast($"Gamelist: {gameListName} ({gameList.TotalGamesInView})");
                     await Task.Delay(200);
                 }
 
@@ -157,9 +157,9 @@ namespace IV_Play
                 {
                     SettingsManager.custom_gamelist = gameListName == "Full" ? "" : gameListName;
 
-                    await vk.FilterGamesAsync();
+                    await gameList.FilterGamesAsync();
 
-                    vk.ShowToast($"Gamelist: {gameListName} ({vk.TotalGamesInView})");
+                    gameList.ShowToast($"Gamelist: {gameListName} ({gameList.TotalGamesInView})");
                     await Task.Delay(200);
                 }
 
@@ -172,32 +172,32 @@ namespace IV_Play
             // ============================ 2. Non-working overlay ============================
             async Task<bool> CheckNonWorkingArtworkFallback()
             {
-                string originalFilter = vk.Filter;
-                vk.Filter = "nonworking machines";
-                await vk.FilterGamesAsync();
+                string originalFilter = gameList.Filter;
+                gameList.Filter = "nonworking machines";
+                await gameList.FilterGamesAsync();
 
                 // With no non-working machines the snap cannot be checked, so that case passes
                 // rather than fails.
-                if (vk.Count > 0)
+                if (gameList.Count > 0)
                 {
-                    vk.SelectAndCenterGame(vk.GetNodeAtRow(0));
+                    gameList.SelectAndCenterGame(gameList.GetNodeAtRow(0));
                     await Task.Delay(500);
 
                     // Reads the private flag by reflection. If the field is renamed, snapField
                     // becomes null, the next line throws, and RunTest records a failure.
                     var snapField = typeof(GameList).GetField("_isDisplayingNonWorkingSnap", BindingFlags.Instance | BindingFlags.NonPublic);
-                    bool isDisplayingSnap = (bool)snapField.GetValue(vk);
+                    bool isDisplayingSnap = (bool)snapField.GetValue(gameList);
 
                     // The filter is restored before returning so later tests start from the user's
                     // own filter.
-                    vk.Filter = originalFilter;
-                    await vk.FilterGamesAsync();
+                    gameList.Filter = originalFilter;
+                    await gameList.FilterGamesAsync();
                     return isDisplayingSnap;
                 }
 
                 // Nothing to check when there are no non-working machines.
-                vk.Filter = originalFilter;
-                await vk.FilterGamesAsync();
+                gameList.Filter = originalFilter;
+                await gameList.FilterGamesAsync();
                 return true;
             }
 
@@ -218,10 +218,10 @@ namespace IV_Play
                 using (var g = Graphics.FromImage(blank))
                 {
                     g.Clear(Color.White);
-                    vk.AdaptColorSchemeToBackground(blank, false);
+                    gameList.AdaptColorSchemeToBackground(blank, false);
                 }
 
-                vk.InvalidateView();
+                gameList.InvalidateView();
                 await Task.Delay(500);
                 bool resetToDefault = SettingsManager.gamelist_theme == "Default";
 
@@ -243,16 +243,16 @@ namespace IV_Play
                 using (var g = Graphics.FromImage(blank))
                 {
                     g.Clear(Color.White);
-                    vk.AdaptColorSchemeToBackground(blank, true);
+                    gameList.AdaptColorSchemeToBackground(blank, true);
                 }
 
-                vk.InvalidateView();
+                gameList.InvalidateView();
                 await Task.Delay(500);
                 bool resetToDefault = SettingsManager.gamelist_theme == "Black";
 
                 // Re-adapts to the real background to undo the theme change. This runs only when
                 // no exception was thrown earlier in the test.
-                vk.AdaptColorSchemeToBackground(originalBgImage, true);
+                gameList.AdaptColorSchemeToBackground(originalBgImage, true);
 
                 return resetToDefault;
             }
@@ -268,7 +268,7 @@ namespace IV_Play
             // single setting the dialog does not toggle fails the whole test.
             async Task<bool> CheckSettingsDifferenceVisual(bool invert)
             {
-                using (var form = new ConfigForm(null, vk, ((Control)vk).BackgroundImage, null))
+                using (var form = new ConfigForm(null, gameList, ((Control)gameList).BackgroundImage, null))
                 {
                     form.Show(Program.MainForm); // Test the GUI code page.
                     await Task.Delay(500);
@@ -331,22 +331,22 @@ namespace IV_Play
                 // Feeds characters one at a time with short pauses, as if typed, so incremental
                 // search can act between keystrokes; the longer final pause lets the selection
                 // settle.
-                vk._search.Search('s');
+                gameList._search.Search('s');
                 await Task.Delay(50);
-                vk._search.Search('h');
+                gameList._search.Search('h');
                 await Task.Delay(50);
-                vk._search.Search('e');
+                gameList._search.Search('e');
                 await Task.Delay(50);
-                vk._search.Search('r');
+                gameList._search.Search('r');
                 await Task.Delay(50);
-                vk._search.Search('i');
+                gameList._search.Search('i');
                 await Task.Delay(50);
-                vk._search.Search('f');
+                gameList._search.Search('f');
                 await Task.Delay(50);
-                vk._search.Search('f');
+                gameList._search.Search('f');
                 await Task.Delay(800);
                 // Compares the selected game's name case-sensitively with the lowercase "sheriff".
-                return vk.SelectedGame?.Name == "sheriff";
+                return gameList.SelectedGame?.Name == "sheriff";
             }
     }
 }
