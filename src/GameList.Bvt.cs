@@ -268,7 +268,7 @@ namespace IV_Play
             // single setting the dialog does not toggle fails the whole test.
             async Task<bool> CheckSettingsDifferenceVisual(bool invert)
             {
-                using (var form = new ConfigForm(null, gameList, ((Control)gameList).BackgroundImage, null))
+                using (var form = new ConfigForm(null, gameList, gameList.BackgroundImage, null))
                 {
                     form.Show(Program.MainForm); // Test the GUI code page.
                     await Task.Delay(500);
