@@ -56,7 +56,7 @@ public partial class GameList : UserControl
             // The icon size settings are treated as physical sizes and divided by the scale so
             // they can be compared with the font height in logical units. E.g. at scale 1.5 a
             // large icon setting of 48 becomes 32 logical.
-            float targetLogicalIconHeight = SettingsManager.icon_size_mode == 1
+            float targetLogicalIconHeight = SettingsManager.icon_size_mode == (int)IconSizeMode.Large
                 ? SettingsManager.icon_size_large
                 : SettingsManager.icon_size_regular;
             // Factor out the Dpi Scaling
@@ -139,7 +139,7 @@ public partial class GameList : UserControl
         }
 
         // --- FORCE EXPLICIT FULL DEFAULT VIEW STATE ---
-        SettingsManager.favorites_mode = 1; // "All (Favorites Move to Top)"
+        SettingsManager.favorites_mode = (int)FavoritesMode.FavoritesAndGames; // "All (Favorites Move to Top)"
         SettingsManager.custom_gamelist = "";
         SettingsManager.hide_clones = false;
         SettingsManager.hide_nonworking = false;
@@ -148,7 +148,7 @@ public partial class GameList : UserControl
         this.Filter = ""; // Clear active text filter
 
         SettingsManager.GridViewMode = false;        // Start in List View
-        SettingsManager.icon_size_mode = 0;          // Start with normal icons
+        SettingsManager.icon_size_mode = (int)IconSizeMode.Regular; // Start with normal icons
         // ----------------------------------------------
 
         // Apply the forced baseline before beginning any test suites

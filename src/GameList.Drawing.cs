@@ -298,12 +298,12 @@ namespace IV_Play
             // Clones are indented with the child offset only when grouping is on and the row is
             // not a favourite.
             float currentIconXOffsetD2D = game.IsClone && SettingsManager.allow_grouping && !isFavorite ? childOffsetD2D : parentOffsetD2D;
-            var iconSizeD2D = new System.Drawing.SizeF((SettingsManager.icon_size_mode == 1 ? SettingsManager.icon_size_large : SettingsManager.icon_size_regular) / scaleFactor, (SettingsManager.icon_size_mode == 1 ? SettingsManager.icon_size_large : SettingsManager.icon_size_regular) / scaleFactor);
+            var iconSizeD2D = new System.Drawing.SizeF((SettingsManager.icon_size_mode == (int)IconSizeMode.Large ? SettingsManager.icon_size_large : SettingsManager.icon_size_regular) / scaleFactor, (SettingsManager.icon_size_mode == (int)IconSizeMode.Large ? SettingsManager.icon_size_large : SettingsManager.icon_size_regular) / scaleFactor);
             var textXOffsetD2D = currentIconXOffsetD2D + iconSizeD2D.Width + textStartPos;
             // In regular icon mode the selected row's icon is not drawn here; its large-size
             // rectangle is stored and DrawZoomedIconOverlay draws it later, so it can extend past
             // this row's clip. The text moves right to clear the larger icon.
-            if (isSelected && SettingsManager.icon_size_mode == 0 && !GridViewMode)
+            if (isSelected && SettingsManager.icon_size_mode == (int)IconSizeMode.Regular && !GridViewMode)
             {
                 doDrawIcons = false;
                 _gameToDrawZoomed = game;

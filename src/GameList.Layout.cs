@@ -210,7 +210,7 @@ namespace IV_Play
                 return;
             }
             float dpiScale = GetDpiScale();
-            float iconSize = (SettingsManager.icon_size_mode == 1) ? SettingsManager.icon_size_large : SettingsManager.icon_size_regular;
+            float iconSize = (SettingsManager.icon_size_mode == (int)IconSizeMode.Large) ? SettingsManager.icon_size_large : SettingsManager.icon_size_regular;
             SizeF logicalIconSize = new SizeF(iconSize / dpiScale, iconSize / dpiScale);
 
             // Eight wide "M" glyphs set the cell width, so names up to about that length fit
@@ -514,7 +514,7 @@ namespace IV_Play
             }
 
             // Icon
-            float iconSize = (SettingsManager.icon_size_mode == 1) ? SettingsManager.icon_size_large : SettingsManager.icon_size_regular;
+            float iconSize = (SettingsManager.icon_size_mode == (int)IconSizeMode.Large) ? SettingsManager.icon_size_large : SettingsManager.icon_size_regular;
             SizeF logicalIconSize = new SizeF(iconSize / dpiScale, iconSize / dpiScale);
             float logicalPadding = 5;
             float iconX = cellRect.X + (cellRect.Width - logicalIconSize.Width) / 2;
