@@ -1023,18 +1023,18 @@ namespace IV_Play
             {
                 // Outside a softlist, the system comes from the game's own ParentSystemName, not
                 // from the current provider.
-                string podSystemName = SelectedGame.ParentSystemName;
-                string podSoftwareName = SelectedGame.Name;
-                string? podRequiredSoftware = SelectedGame.RequiredSoftware;
+                string systemName = SelectedGame.ParentSystemName;
+                string softwareName = SelectedGame.Name;
+                string? requiredSoftware = SelectedGame.RequiredSoftware;
                 
-                if (!string.IsNullOrEmpty(podRequiredSoftware))
+                if (!string.IsNullOrEmpty(requiredSoftware))
                 {
-                    string? podInterface = SelectedGame.Interface?.Split('_').LastOrDefault();
-                    if (!string.IsNullOrEmpty(podInterface))
-                        return $"{podSystemName} {podRequiredSoftware} -{podInterface} \"{podSoftwareName}\"";
-                    return $"{podSystemName} {podRequiredSoftware} \"{podSoftwareName}\"";
+                    string? interfaceType = SelectedGame.Interface?.Split('_').LastOrDefault();
+                    if (!string.IsNullOrEmpty(interfaceType))
+                        return $"{systemName} {requiredSoftware} -{interfaceType} \"{softwareName}\"";
+                    return $"{systemName} {requiredSoftware} \"{softwareName}\"";
                 }
-                return podSystemName + " \"" + podSoftwareName + "\"";
+                return systemName + " \"" + softwareName + "\"";
             }
             
             // Case 3: A regular game is selected.
